@@ -1,0 +1,11 @@
+namespace UCBMonitorService;
+
+/// <summary>
+/// Class: UCB Versions
+/// </summary>
+public class UCBVersions
+{
+    public string? Version { get; set; }
+
+    public string? SimulatorVersion { get; set; }
+}

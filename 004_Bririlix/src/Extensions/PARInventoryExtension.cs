@@ -1,0 +1,79 @@
+using System.Linq;
+using System;
+using Bririlix.Database;
+using Microsoft.EntityFrameworkCore;
+
+namespace Bririlix.Extensions
+{
+    public static class PARInventoryExtension
+    {
+        private static readonly NLog.Logger logger = NLog.LogManager.GetLogger("VENTURE");
+
+        /// <summary>
+        /// Counts units sold since the slot's last fill and flags the slot out of stock once that
+        /// count reaches Par. preSale counts the item about to be sold as one. A null slot or a
+        /// failure returns the starting values.
+        /// </summary>
+        public static PARInventoryStatus CheckInventory(this PlanogramSlot pogItem, bool preSale = false)
+        {
+            PARInventoryStatus status = new PARInventoryStatus
+            {
+                OutOfStock = false,
+                ToFillValue = preSale == true ? 1 : 0,
+                POGSlotProduct = null
+            };
+            try
+            {
+                using (var _context = new EFDBContext())
+                {
+                    if(pogItem != null)
+                    {
+                        // Null when no product has the slot's product code.
+                        status.POGSlotProduct = _context.Products.Where(x => x.Code == pogItem.ProductCode).FirstOrDefault();
+
+                        //Factor in previous sales since last fill datetime.
+                        DateTime dt = pogItem.FillDate;
+                        // Loads every sale after FillDate together with its items.
+                        var sales = _context.Sales.Include("SaleItems").Where(x => x.TransactionDate > dt).ToList();
+                        if(sales.Any())
+                        {
+                            foreach(Sale sale in sales)
+                            {
+                                foreach(SaleItem sitem in sale.SaleItems)
+                                {
+                                    // Matches any barcode containing the slot number's digits, so
+                                    // slot 1 also counts barcodes containing 12 or 31.
+                                    if(sitem.ScannedBarcode.Contains(pogItem.SlotNum.ToString()))
+                                    {
+                                        status.ToFillValue += sitem.Quantity;
+                                    }
+                                }
+                            }
+                        }
+
+                        // Example: Par 10 with 9 sold since the fill, plus preSale, gives 10,
+                        // which flags the slot as out of stock.
+                        if(status.ToFillValue >= pogItem.Par)
+                        {
+                            status.OutOfStock = true;
+                        }
+                    }
+                }
+            }
+            catch(Exception e)
+            {
+                logger.Error(e,"An exception was thrown while attempting to get PAR fill value");
+            }
+            return status;
+        }
+    }
+
+    public class PARInventoryStatus
+    {
+        public bool OutOfStock { get; set; }
+
+        public int ToFillValue { get; set; }
+
+        public Product? POGSlotProduct { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Bririlix.Helper;
+using Bririlix.Models.MiddlewareService;
+using Bririlix.Models.UCBMonitorService;
+using Bririlix.ViewModels;
+
+namespace Bririlix.Views;
+
+public class ResolveConflictsView : UserControl
+{
+
+    public ResolveConflictsView()
+    {
+        // Builds this view's content from its paired XAML; it stays empty until then.
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+}

@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Bririlix.Views
+{
+    public class ShowProductView : UserControl
+    {
+        public ShowProductView()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// Loads ShowProductView.axaml, whose x:Class must name this class.
+        /// </summary>
+        private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    }
+}

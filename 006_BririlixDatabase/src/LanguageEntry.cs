@@ -1,0 +1,49 @@
+namespace Bririlix.Database
+{
+    /// <summary>
+    /// Members are numbered implicitly in alphabetical order, so inserting one shifts every later
+    /// value.
+    /// </summary>
+    public enum LanguageEntry
+    {
+	ADD_MORE,
+	BACK_TO_CART,
+	BROWSE_ALL_PRODUCTS,
+	CANCEL,
+	CARD,
+	CASH,
+	CHECKOUT,
+	CLEAR,
+	CREDIT,
+	DELETE,
+	DESCRIPTION,
+	ENJOY,
+	ENGLISH,
+	ENTER_YOUR_SELECTION,
+	FANTASTIC_SELECTION,
+	FRENCH,
+	HANG_TIGHT,
+	INSERT_CREDIT,
+	LOADING_PLEASE_WAIT,
+	MODIFY,
+	PAY_NOW,
+	PRICE,
+	PRODUCTS,
+	QTY,
+	SELECT_LANGUAGE,
+	SELECTION,
+	SHOPPING_CART,
+	SNACK_TIME,
+	SPANISH,
+	SYSTEM_VOLUME,
+	TEST_AUDIO,
+	TRANSACTION_CANCELLED,
+	UCB_PRICING,
+	UNABLE_TO_VEND,
+	VENDING,
+	VENTURE_SETTINGS,
+	VIEW_PRODUCTS_AND_PRICES,
+	WELCOME,
+	YOU_MADE_GREAT_SELECTIONS,
+    };
+}
