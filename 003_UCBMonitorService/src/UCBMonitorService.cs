@@ -44,7 +44,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public Dictionary<int, int>? MerchantTranslationIDs { get; set; }
 
     /// <summary>
-    /// Set when new RPC machine-control events arrive; stays true until ResetPriceChangeEvent is
+    /// Set when new remote price-change events arrive; stays true until ResetPriceChangeEvent is
     /// called.
     /// </summary>
     public bool PriceChangeReady { get; set; }
@@ -437,7 +437,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                         EventsQueue?.Enqueue(item);
                         EventsLogger.Info($"{item.Event} | Return Value = {item.Parameter}");
 
-                        if (item.Event == UCBEventTypes.RPC_MACHINE_CTRL)
+                        if (item.Event == UCBEventTypes.EVENT_REMOTE_PRICE_CHANGE)
                         {
                             rpcEvents = rpcEvents + 1;
                         }

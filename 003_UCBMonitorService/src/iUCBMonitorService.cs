@@ -42,7 +42,7 @@ namespace UCBMonitorService
         /// <summary>
         /// The price may be null.
         /// </summary>
-        SellResult Sell(int slotNum, decimal? price);
+        SellResult Sell(int slotNum, decimal? price = null);
         void Key(string key);
         string GetSelections();
         void ResetPriceChangeEvent();
@@ -64,7 +64,7 @@ namespace UCBMonitorService
         string GetDex();
         string GetTemperature();
         HealthStatus GetHealth();
-        MotionSensorStatus GetMotionSensor();
+        MotionSensorStatus? GetMotionSensor();
 
         void Escrow();
         void Restart();

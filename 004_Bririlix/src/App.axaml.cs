@@ -31,7 +31,7 @@ namespace Bririlix
     /// container. Init fills them in a fixed order, and each step reads fields set by earlier
     /// steps.
     /// </summary>
-    public class App : Avalonia.Application
+    public partial class App : Avalonia.Application
     {
         public static DeviceService.iDeviceService DeviceService;
 
@@ -127,8 +127,6 @@ namespace Bririlix
         public static Uri CancelGif;
 
         public static Uri SpinnerGif;
-
-        private IAssetLoader assetLoader;
 
         private bool autoResetLanguages = true;
         
@@ -318,10 +316,9 @@ namespace Bririlix
             
             UpdateProgress("Loading Assets, Please Wait . . .");
 
-            assetLoader = AvaloniaLocator.Current.GetService<IAssetLoader>();
             // Lists every resource under the Assets folder. The Select is an identity projection
             // and ToList materialises it.
-            AssetImages = assetLoader.GetAssets(uri: new Uri("avares://Bririlix/Assets/"), baseUri: null).Select(x => x).ToList();
+            AssetImages = AssetLoader.GetAssets(new Uri("avares://Bririlix/Assets/"), null).Select(x => x).ToList();
 
             // Matching is by substring of the path. If several assets match, the last one wins. If
             // none match, the Uri stays null.
@@ -391,55 +388,55 @@ namespace Bririlix
             var services = new ServiceCollection();
 
             #region ViewModels
-            services.AddSingleton(new MainWindowViewModel(config: VentureConfig, shoppingCartService: ShoppingCartService, ucbMonitorService: UCBMonitorService));
+            services.AddSingleton(new MainWindowViewModel(VentureConfig, ShoppingCartService, UCBMonitorService));
 
-            services.AddSingleton(new MainMenuViewModel(ucbMonitor: UCBMonitorService, shoppingCart: ShoppingCartService, language: LanguageService, config: VentureConfig, deviceService: DeviceService));
+            services.AddSingleton(new MainMenuViewModel(UCBMonitorService, ShoppingCartService, LanguageService, VentureConfig, DeviceService));
 
-            services.AddSingleton(new ShowProductViewModel(ucbMonitor: UCBMonitorService, deviceService: DeviceService, shoppingCart: ShoppingCartService, language: LanguageService, config: VentureConfig));
+            services.AddSingleton(new ShowProductViewModel(UCBMonitorService, DeviceService, ShoppingCartService, LanguageService, VentureConfig));
 
-            services.AddSingleton(new ShoppingCartViewModel(shoppingCart: ShoppingCartService, language: LanguageService, ucbMonitor: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new ShoppingCartViewModel(ShoppingCartService, LanguageService, UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new AllProductsViewModel(shoppingCart: ShoppingCartService, language: LanguageService, ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new AllProductsViewModel(ShoppingCartService, LanguageService, UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new ScreenSaverViewModel(language: LanguageService, deviceService: DeviceService, ucbMonitor: UCBMonitorService));
+            services.AddSingleton(new ScreenSaverViewModel(LanguageService, DeviceService, UCBMonitorService));
 
-            services.AddSingleton(new OperatorMenuViewModel(deviceService: DeviceService, ucbMonitor: UCBMonitorService, middleWareService: MiddlewareService, language: LanguageService, config: VentureConfig));
+            services.AddSingleton(new OperatorMenuViewModel(DeviceService, UCBMonitorService, MiddlewareService, LanguageService, VentureConfig));
 
-            services.AddSingleton(new UCBConsoleViewModel(ucbMonitorService: UCBMonitorService, language: LanguageService, deviceService: DeviceService));
+            services.AddSingleton(new UCBConsoleViewModel(UCBMonitorService, LanguageService, DeviceService));
 
-            services.AddSingleton(new ManagePlanogramViewModel(language: LanguageService, configuration: VentureConfig, middleWareService: MiddlewareService, ucbMonitor: UCBMonitorService, deviceService: DeviceService));
+            services.AddSingleton(new ManagePlanogramViewModel(LanguageService, VentureConfig, MiddlewareService, UCBMonitorService, DeviceService));
 
-            services.AddSingleton(new ResolveConflictsViewModel(language: LanguageService));
+            services.AddSingleton(new ResolveConflictsViewModel(LanguageService));
 
             services.AddSingleton(new GeneralDialogViewModel());
 
             services.AddSingleton(new ProcessingDialogViewModel());
 
-            services.AddSingleton(new SettingsDialogViewModel(deviceService: DeviceService, configuration: VentureConfig, language: LanguageService, ucbMonitorService: UCBMonitorService));
+            services.AddSingleton(new SettingsDialogViewModel(DeviceService, VentureConfig, LanguageService, UCBMonitorService));
 
             services.AddSingleton(new PriceChangeDialogViewModel());
 
-            services.AddSingleton(new UCBEventsViewModel(ucbMonitorService: UCBMonitorService, language: LanguageService));
+            services.AddSingleton(new UCBEventsViewModel(UCBMonitorService, LanguageService));
 
             services.AddSingleton(new EventMessageViewModel());
 
-            services.AddSingleton(new ChangeLanguageViewModel(language: LanguageService, config: VentureConfig));
+            services.AddSingleton(new ChangeLanguageViewModel(LanguageService, VentureConfig));
 
-            services.AddSingleton(new PaymentDialogViewModel(language: LanguageService));
+            services.AddSingleton(new PaymentDialogViewModel(LanguageService));
 
-            services.AddSingleton(new UCBHubViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new UCBHubViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new MotorCouplingViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new MotorCouplingViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new DropSensorViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new DropSensorViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new DexExportViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new DexExportViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new LockoutManagerViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new LockoutManagerViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new TemperatureManagerViewModel(ucbMonitorService: UCBMonitorService, config: VentureConfig));
+            services.AddSingleton(new TemperatureManagerViewModel(UCBMonitorService, VentureConfig));
 
-            services.AddSingleton(new SettingsViewModel(deviceService: DeviceService, configuration: VentureConfig, language: LanguageService, ucbMonitorService: UCBMonitorService));
+            services.AddSingleton(new SettingsViewModel(DeviceService, VentureConfig, LanguageService, UCBMonitorService));
 
             services.AddSingleton(new ImportContentViewModel());
             #endregion

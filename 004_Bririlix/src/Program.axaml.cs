@@ -67,7 +67,7 @@ namespace Bririlix
         /// Bririlix.Views.MainMenuView. Type.GetType with a bare name only searches the calling
         /// assembly and the core library.
         /// </summary>
-        public IControl Build(object data)
+        public Control Build(object data)
         {
             string name = data.GetType().FullName!.Replace("ViewModel", "View");
             Type type = System.Type.GetType(name);

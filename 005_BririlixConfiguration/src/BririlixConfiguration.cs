@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
 using Bririlix.Database;
 
 namespace Bririlix.Configuration
@@ -19,13 +22,15 @@ namespace Bririlix.Configuration
     }
 
     /// <summary>
-    /// Members have implicit values 0 and 1. REVISION_DOOR is both the default for an unassigned
+    /// Members have implicit values from 0. REVISION_DOOR is both the default for an unassigned
     /// property and the stored default.
     /// </summary>
-    public enum UCBMachineMode { REVISION_DOOR, MERCHANT }
+    public enum UCBMachineMode { REVISION_DOOR, MERCHANT, LIGHTNING_REDBIRD, Monitor30, Monitor45, Alto, Plus, SingleLaneType, TripleLaneType, A_BLOCK, SPECIAL }
 
     public class BririlixConfiguration
     {
+        private static readonly NLog.Logger logger = NLog.LogManager.GetLogger("VENTURE");
+
         #region Database storage settings.
 
         /// <summary>
@@ -185,6 +190,180 @@ namespace Bririlix.Configuration
                 new Setting(){ Name = $"UCBPricingEnable", Value = $"{true}", LocalOnly = true },
                 new Setting(){ Name = $"VerboseLoggingEnable", Value = $"{false}", LocalOnly = true },
             };
+        }
+
+        /// <summary>
+        /// Reads the Settings table into the properties and stores the default of every name not
+        /// stored yet. A value that does not parse leaves the default. Returns this.
+        /// </summary>
+        public BririlixConfiguration LoadFromDB()
+        {
+            foreach (Setting setting in Settings)
+            {
+                SetProperty(setting.Name, setting.Value);
+            }
+
+            try
+            {
+                using (EFDBContext db = new EFDBContext())
+                {
+                    List<Setting> stored = db.Settings.ToList();
+
+                    foreach (Setting setting in Settings)
+                    {
+                        Setting row = stored.FirstOrDefault(s => s.Name == setting.Name);
+
+                        if (row == null)
+                        {
+                            db.Settings.Add(setting);
+                            continue;
+                        }
+
+                        setting.Value = row.Value;
+                        setting.LocalOnly = row.LocalOnly;
+                        setting.LastModified = row.LastModified;
+                        SetProperty(setting.Name, setting.Value);
+                    }
+
+                    db.SaveChanges();
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "There was an error while loading the configuration");
+            }
+
+            return this;
+        }
+
+        /// <summary>
+        /// Stores the properties whose value differs from the one last loaded or saved, so other
+        /// instances' changes to other settings are kept.
+        /// </summary>
+        public void Save()
+        {
+            try
+            {
+                using (EFDBContext db = new EFDBContext())
+                {
+                    foreach (Setting setting in Settings)
+                    {
+                        PropertyInfo property = GetType().GetProperty(setting.Name);
+
+                        if (property == null)
+                        {
+                            continue;
+                        }
+
+                        string value = Convert.ToString(property.GetValue(this), CultureInfo.InvariantCulture);
+
+                        if (value == setting.Value)
+                        {
+                            continue;
+                        }
+
+                        setting.Value = value;
+                        setting.LastModified = DateTime.UtcNow;
+                        Store(db, setting);
+                    }
+
+                    db.SaveChanges();
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "There was an error while saving the configuration");
+            }
+        }
+
+        /// <summary>
+        /// The stored setting, else the default of a known name, else null.
+        /// </summary>
+        public Setting GetSetting(string name)
+        {
+            using (EFDBContext db = new EFDBContext())
+            {
+                return db.Settings.FirstOrDefault(s => s.Name == name) ?? Settings.FirstOrDefault(s => s.Name == name);
+            }
+        }
+
+        /// <summary>
+        /// Stores the value at once and sets the matching property.
+        /// </summary>
+        public void UpdateOrAddSetting(string name, string value)
+        {
+            Setting setting = Settings.FirstOrDefault(s => s.Name == name);
+
+            if (setting == null)
+            {
+                setting = new Setting() { Name = name };
+                Settings.Add(setting);
+            }
+
+            setting.Value = value;
+            setting.LastModified = DateTime.UtcNow;
+            SetProperty(name, value);
+
+            using (EFDBContext db = new EFDBContext())
+            {
+                Store(db, setting);
+                db.SaveChanges();
+            }
+        }
+
+        private static void Store(EFDBContext db, Setting setting)
+        {
+            Setting row = db.Settings.Find(setting.Name);
+
+            if (row == null)
+            {
+                db.Settings.Add(setting);
+            }
+            else
+            {
+                row.Value = setting.Value;
+                row.LastModified = setting.LastModified;
+            }
+        }
+
+        /// <summary>
+        /// Sets the property named like the setting from its text; text that does not parse is
+        /// ignored.
+        /// </summary>
+        private void SetProperty(string name, string value)
+        {
+            PropertyInfo property = GetType().GetProperty(name);
+
+            if (property == null || value == null)
+            {
+                return;
+            }
+
+            if (property.PropertyType == typeof(bool))
+            {
+                if (bool.TryParse(value, out bool flag))
+                {
+                    property.SetValue(this, flag);
+                }
+            }
+            else if (property.PropertyType == typeof(int))
+            {
+                if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number))
+                {
+                    property.SetValue(this, number);
+                }
+            }
+            else if (property.PropertyType == typeof(UCBMachineMode))
+            {
+                if (Enum.TryParse(value, true, out UCBMachineMode mode))
+                {
+                    property.SetValue(this, mode);
+                }
+            }
+            else if (property.PropertyType == typeof(string))
+            {
+                property.SetValue(this, value);
+            }
         }
     }
 }

@@ -24,7 +24,11 @@ namespace Bririlix.Database
         Screensaver, // 5
         MarqueeImageSmall, // 6
         SplitScreenVideoSmall, // 7
-        SplitScreenVideoLarge // 8
+        SplitScreenVideoLarge, // 8
+        /// <summary>
+        /// A menu bar banner that shows the default image instead of stored content.
+        /// </summary>
+        MenuBarImageStatic // 9
     }
     public enum PaymentType
     {
@@ -35,6 +39,10 @@ namespace Bririlix.Database
         STORED_VALUE,
         CREDIT_CARD,
         CASH,
-        BADGE
+        BADGE,
+        /// <summary>
+        /// Paid with credit held by the control board.
+        /// </summary>
+        UCB
     }
 }

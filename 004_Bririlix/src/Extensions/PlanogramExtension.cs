@@ -163,8 +163,8 @@ namespace Bririlix.Extensions
                 // key gives a null priceResult.
                 PriceResult priceResult = App.Current.IoC.GetService<ManagePlanogramViewModel>().UcbPriceResults.GetValueOrDefault(slotNum.ToString());
 
-                ProductImage currentImage = item.CurrentSelection?.GetSelectionImage(ImageTypes.PLANOGRAM.ToString());
-                ProductImage pendingImage = item.PendingSelection?.GetSelectionImage(ImageTypes.PLANOGRAM.ToString());
+                ProductImage currentImage = item.CurrentSelection?.GetSelectionImage(ImageTypes.Thumbnail.ToString());
+                ProductImage pendingImage = item.PendingSelection?.GetSelectionImage(ImageTypes.Thumbnail.ToString());
 
                 if (item.CurrentSelection?.ProductCode != null)
                 {
@@ -410,7 +410,7 @@ namespace Bririlix.Extensions
                     foreach (PlanogramSlot item in planogramSlots.OrderBy(x => GetRow(x.SlotNum, mode)).ThenBy(x => x.SlotNum))
                     {
                         Product product = GetProductFromCode(item.ProductCode);
-                        Bitmap thumbnail = ProductImageExtension.GetProductImageSource(ProductImageExtension.GetProductImage(item.ProductCode, ImageTypes.PLANOGRAM.ToString()));
+                        Bitmap thumbnail = ProductImageExtension.GetProductImageSource(ProductImageExtension.GetProductImage(item.ProductCode, ImageTypes.Thumbnail.ToString()));
 
                         SelectionModel model = new(languageService)
                         {
@@ -507,7 +507,7 @@ namespace Bririlix.Extensions
         /// <param name="slotNum">The slot number</param>
         /// <param name="mode">The UCB machine mode</param>
         /// <returns>The slot row number</returns>
-        public static int GetRow(int slotNum, UCBMachineMode mode)
+        public static int GetRow(this int slotNum, UCBMachineMode mode)
         {
             // In LIGHTNING_REDBIRD mode the row is the hundreds part, e.g. slot 215 is row 2.
             // Otherwise it is slot / 10, so slot 215 is row 21 and the machine digit is part of

@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Avalonia.Media.Imaging;
 using Bririlix.Database;
+using Bririlix.Extensions;
 
 namespace Bririlix.Models
 {
@@ -10,6 +12,11 @@ namespace Bririlix.Models
 
         [ObservableProperty]
         private List<PlanogramSlot> slotNumbers;
+
+        /// <summary>
+        /// The product's planogram thumbnail for its tile, or null when it has none.
+        /// </summary>
+        public Bitmap Image => ProductImageExtension.GetProductImageSource(ProductImageExtension.GetProductImage(Product.Code, ImageTypes.Thumbnail.ToString()));
 
         /// <summary>
         /// The slot list is held by reference, so caller changes to it show here.

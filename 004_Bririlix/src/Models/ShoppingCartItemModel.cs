@@ -9,7 +9,7 @@ namespace Bririlix.Models
     /// Only a Quantity change raises PropertyChanged. Product, ScannedBarcode and SlotNumbers
     /// change without notification.
     /// </summary>
-    public class ShoppingCartItemModel
+    public class ShoppingCartItemModel : INotifyPropertyChanged
     {
         private int _quantity = 0;
         public event PropertyChangedEventHandler? PropertyChanged;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Bririlix.Database;
 using Bririlix.Configuration;
+using UCBMonitorService;
 
 namespace Bririlix.Services
 {

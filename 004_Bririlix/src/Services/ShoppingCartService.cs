@@ -3,6 +3,7 @@ using NLog;
 using Bririlix.Database;
 using Bririlix.Extensions;
 using Bririlix.Models;
+using UCBMonitorService;
 
 namespace Bririlix.Services
 {

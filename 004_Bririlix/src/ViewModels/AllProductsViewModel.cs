@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Bririlix.Database;
-using Bririlix.Database.sql;
 using Bririlix.Services;
 using Bririlix.Models;
 using Bririlix.Extensions;
@@ -138,6 +137,7 @@ namespace Bririlix.ViewModels
                             }
                             else
                             {
+                                vendedPrice = UCBMonitorService.CashlessCredit > 0.00M ? selectedProduct.Price + ((decimal)ventureConfig.TieredPricingFee / 100) : selectedProduct.Price;
                                 DoVend(this.currentSelection, selectedProduct);
                             }
                         }
@@ -156,11 +156,11 @@ namespace Bririlix.ViewModels
         }
         public void LoadContent()
         {
-            LoadingText = languageService.GetValue(LanguageEntry.LOADINGTEXT);
+            LoadingText = languageService.GetValue(LanguageEntry.LOADDEVICES);
             
             BackToCartText = languageService.GetValue(LanguageEntry.BACKTOCART);
             ProductsText = languageService.GetValue(LanguageEntry.PRODUCTS);
-            SelectionText = languageService.GetValue(LanguageEntry.SELECTIONTEXT);
+            SelectionText = languageService.GetValue(LanguageEntry.SELECTION);
             LeftVisible = RightVisible = false;
             // A page index set through SetCurrentPage before loading is used once, then cleared in
             // ApplyGridProducts.
@@ -426,7 +426,7 @@ namespace Bririlix.ViewModels
                 {
                     // The payment type is fixed when the vend starts: any cashless credit counts
                     // as a card sale.
-                    PaymentType paymentType = UCBMonitorService.CashlessCredit > 0.00M ? PaymentType.Card : PaymentType.Cash;
+                    PaymentType paymentType = UCBMonitorService.CashlessCredit > 0.00M ? PaymentType.CREDIT_CARD : PaymentType.CASH;
                     Sale sale = new Sale(){
                         TransactionDate = DateTime.Now,
                         TransactionId = ((Int32)(DateTime.UtcNow.Subtract(
@@ -436,10 +436,10 @@ namespace Bririlix.ViewModels
                     };
 
                     procVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
-                    procVM.SetDialog(languageService.GetValue(LanguageEntry.PROCESSTRANSACT), false, true);
+                    procVM.SetDialog(languageService.GetValue(LanguageEntry.HANGTIGHT), false, true);
                     this.ShowDialog(procVM, 60000);
                     await Task.Delay(2000);
-                    procVM.SetDialog($"{languageService.GetValue(LanguageEntry.SELECTIONVEND)}{Environment.NewLine}{selection}", false, true);
+                    procVM.SetDialog($"{languageService.GetValue(LanguageEntry.VENDING)}{Environment.NewLine}{selection}", false, true);
                     await Task.Delay(250);
                     #region InventoryOverhaul_2024
                     // Sell blocks, so it runs off the UI thread and the processing dialog keeps
@@ -458,9 +458,9 @@ namespace Bririlix.ViewModels
                     // dialog.
                     if (resultOfSale != null)
                     {
-                        if (resultOfSale.Status == UCBMachineStatus.VendOK)
+                        if (resultOfSale.Status == UCBMachineStatus.SELECTION_OK)
                         {
-                            procVM.SetDialog(languageService.GetValue(LanguageEntry.SELLSUCCESS), false, true);
+                            procVM.SetDialog(languageService.GetValue(LanguageEntry.ENJOY), false, true);
                             await Task.Delay(2000);
                             ShowVideo(AnimationType.BURST);
                             HideVideo(ventureConfig.PurchaseVideoPlayTime);
@@ -468,7 +468,7 @@ namespace Bririlix.ViewModels
                             // Stock is checked only for slots with a par level above zero.
                             if (ps != null && ps.Par > 0)
                             {
-                                PARInventoryStatus status = ps.CheckInventory(lowStockEmail:true);
+                                PARInventoryStatus status = ps.CheckInventory(true);
                                 if (status.OutOfStock)
                                 {
                                     this.SendActivityAlert("OutOfStock",

@@ -7,7 +7,6 @@ using DeviceService.DataClasses;
 using Microsoft.Extensions.DependencyInjection;
 using MiddlewareService;
 using System.Windows.Input;
-using Bririlix.Database.DataClasses;
 
 namespace Bririlix.ViewModels
 {

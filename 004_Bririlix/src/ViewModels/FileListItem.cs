@@ -3,7 +3,6 @@ using System.Windows.Input;
 using Bririlix.Configuration;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Bririlix.Interface.Service;
 
 namespace Bririlix.ViewModels
 {

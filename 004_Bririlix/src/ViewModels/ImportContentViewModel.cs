@@ -855,7 +855,7 @@ namespace Bririlix.ViewModels
                             // One GUID links Advertisement.DataFileGuid to DataFile.Id. Both rows
                             // go in with the same SaveChanges.
                             string fileGuid = System.Guid.NewGuid().ToString();
-                            var st = AdvertisementTypes.SCREENSAVER_ALL_LOCATIONS;
+                            var st = AdvertisementTypes.Screensaver;
                             if (item.Type == FileItemType.IMAGE)
                             {
                                 //convert to data                               
@@ -869,14 +869,14 @@ namespace Bririlix.ViewModels
                                         data = ms.ToArray();
                                     }
                                     var size = ImageDisplay.Size;
-                                    st = size.Width > size.Height ? AdvertisementTypes.BANNER : AdvertisementTypes.SCREENSAVER_ALL_LOCATIONS; //random location
+                                    st = size.Width > size.Height ? AdvertisementTypes.MenuBarImage : AdvertisementTypes.Screensaver; //random location
                                 }
                             }
                             else if (item.Type == FileItemType.MOVIE)
                             {
                                 //convert the movie file to a byte array
                                 data = FileToByteArray(ROOT_FOLDER + TEMP_FOLDER + item.FileName.Trim());
-                                st = AdvertisementTypes.VIDEO;
+                                st = AdvertisementTypes.CarouselVideo;
                             }
                             if (data != null)
                             {
@@ -884,8 +884,8 @@ namespace Bririlix.ViewModels
                                 Advertisement ad = new Advertisement()
                                 {
                                     DataFileGuid = fileGuid,
-                                    ScreenSaver = st != AdvertisementTypes.BANNER,
-                                    FullScreen = st != AdvertisementTypes.BANNER,
+                                    ScreenSaver = st != AdvertisementTypes.MenuBarImage,
+                                    FullScreen = st != AdvertisementTypes.MenuBarImage,
                                     AdvertisementType = st,
                                     Description = item.FileName,
                                 };
@@ -1061,7 +1061,7 @@ namespace Bririlix.ViewModels
                                     // Banner and screensaver ads are decoded as images. Video
                                     // bytes are written out to a file because playback takes a
                                     // path.
-                                    if (ad.AdvertisementType == AdvertisementTypes.BANNER || ad.AdvertisementType == AdvertisementTypes.SCREENSAVER_ALL_LOCATIONS)
+                                    if (ad.AdvertisementType == AdvertisementTypes.MenuBarImage || ad.AdvertisementType == AdvertisementTypes.Screensaver)
                                     {
                                         //image
                                         ImageDisplay = new Bitmap(ms);
@@ -1075,7 +1075,7 @@ namespace Bririlix.ViewModels
                                         VideoIconVisible = false;
                                         ImageIconVisible = true;
                                     }
-                                    else if (ad.AdvertisementType == AdvertisementTypes.VIDEO)
+                                    else if (ad.AdvertisementType == AdvertisementTypes.CarouselVideo)
                                     {
                                         //video
                                         loadedVideoPath = Path.GetTempPath() + "videoAdPreview.mp4";

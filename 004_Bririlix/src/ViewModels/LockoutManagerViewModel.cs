@@ -285,40 +285,6 @@ namespace Bririlix.ViewModels
                                     {
                                         if (Enum.IsDefined(typeof(LockoutDay), value))
                                         {
-                                            lo.EndDay = (LockoutDay)value;
-                                        }
-                                    }
-
-                                    if (int.TryParse(numbers[1], out value))
-                                    {
-                                        lo.EndHour = value;
-                                    }
-
-                                    if (int.TryParse(numbers[2], out value))
-                                    {
-                                        lo.EndMinute = value;
-                                    }
-                                }
-                                else
-                                {
-                                    lo.EndDay = LockoutDay.NONE;
-                                }
-                            }
-                            else if (!string.IsNullOrEmpty(enableLockout))
-                            {
-                                if (lo == null)
-                                {
-                                    lo = new Lockout(loType, index);
-                                }
-
-                                numbers = item.Substring(item.IndexOf(";") + 1).Split(",");
-
-                                if (numbers.Length > 3)
-                                {
-                                    if (int.TryParse(numbers[0], out value))
-                                    {
-                                        if (Enum.IsDefined(typeof(LockoutDay), value))
-                                        {
                                             lo.StartDay = (LockoutDay)value;
                                         }
                                     }
@@ -336,6 +302,40 @@ namespace Bririlix.ViewModels
                                 else
                                 {
                                     lo.StartDay = LockoutDay.NONE;
+                                }
+                            }
+                            else if (!string.IsNullOrEmpty(enableLockout))
+                            {
+                                if (lo == null)
+                                {
+                                    lo = new Lockout(loType, index);
+                                }
+
+                                numbers = item.Substring(item.IndexOf(";") + 1).Split(",");
+
+                                if (numbers.Length > 3)
+                                {
+                                    if (int.TryParse(numbers[0], out value))
+                                    {
+                                        if (Enum.IsDefined(typeof(LockoutDay), value))
+                                        {
+                                            lo.EndDay = (LockoutDay)value;
+                                        }
+                                    }
+
+                                    if (int.TryParse(numbers[1], out value))
+                                    {
+                                        lo.EndHour = value;
+                                    }
+
+                                    if (int.TryParse(numbers[2], out value))
+                                    {
+                                        lo.EndMinute = value;
+                                    }
+                                }
+                                else
+                                {
+                                    lo.EndDay = LockoutDay.NONE;
                                 }
 
                                 loadedLockouts.Add(lo);

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Input;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -347,11 +348,11 @@ namespace Bririlix.ViewModels {
             DelADAText = "DEL";
             CreditText = languageService.GetValue(LanguageEntry.CREDIT, true);
             WelcomeText = languageService.GetValue(LanguageEntry.WELCOME, true);
-            ViewProductsText = languageService.GetValue(LanguageEntry.VIEW_PRODUCTS, false);
-            BackToCartText = languageService.GetValue(LanguageEntry.RETURN_TO_CART, false);
+            ViewProductsText = languageService.GetValue(LanguageEntry.VIEWPRODUCTSANDPRICING, false);
+            BackToCartText = languageService.GetValue(LanguageEntry.BACKTOCART, false);
             // MachineDisabled starts true, so the disabled text shows until CheckUCBStatus sees a
             // display without "MACH.DISABLED".
-            SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, true);
+            SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, true);
             ValidUCBSelections = new List<string>();
             NavButtonsEnabled = false;
 
@@ -531,7 +532,7 @@ namespace Bririlix.ViewModels {
             DelKeyPresses = 0;
             count = 0;
             DelKeyValue = string.Empty;
-            SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, false);
+            SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, false);
             keypadValue = string.Empty;
             OosKeypadVisible = false;
             ucbOnlineTimer.Start();
@@ -675,7 +676,7 @@ namespace Bririlix.ViewModels {
                     // empty and the welcome text stays.
                     promos = db.Advertisements
                         .Include("DataFile")
-                        .Where(p => (p.AdvertisementType == AdvertisementTypes.BANNER_DYNAMIC || p.AdvertisementType == AdvertisementTypes.BANNER_STATIC) &&
+                        .Where(p => (p.AdvertisementType == AdvertisementTypes.MenuBarImage || p.AdvertisementType == AdvertisementTypes.MenuBarImageStatic) &&
                         (p.StartDate == null || p.StartDate < DateTime.UtcNow) &&
                         (p.EndDate == null || p.EndDate > DateTime.UtcNow))
                         .ToList();
@@ -724,7 +725,7 @@ namespace Bririlix.ViewModels {
 
                 bannerProduct = null;
 
-                if (currentPromotion is not null && currentPromotion.AdvertisementType == AdvertisementTypes.BANNER_DYNAMIC) {
+                if (currentPromotion is not null && currentPromotion.AdvertisementType == AdvertisementTypes.MenuBarImage) {
                     using (MemoryStream ms = new MemoryStream(currentPromotion.DataFile.Data)) {
                         AdBannerImage = new Bitmap(ms);
                         // A linked product is looked up only when ProductId is above 0; otherwise
@@ -873,7 +874,7 @@ namespace Bririlix.ViewModels {
 
                         // Check for 0 press, if SelectionText Length is < 3 and UCB is online, 
                         // Then ask for temperature from the UCB and display it on the Touchscreen display
-                        if (SelectionText.Length < 3 && UCBMonitorService.GetHealth() != HealthStatus.FAILED) {
+                        if (SelectionText.Length < 3 && UCBMonitorService.GetHealth() != HealthStatus.FAIL) {
                             // An entry of "0" or "00" parses to 0 and is replaced by the
                             // temperature, but only while UCB health is not FAILED. A numeric
                             // reply such as "38" shows as "TEMPERATURE 38°F"; any other reply is
@@ -1073,7 +1074,7 @@ namespace Bririlix.ViewModels {
                 using (EFDBContext db = new EFDBContext()) {
 
                     // Any cashless credit at all marks the sale as Credit, otherwise Cash.
-                    PaymentType ptype = (UCBMonitorService.CashlessCredit > 0.00m) ? PaymentType.Credit : PaymentType.Cash;
+                    PaymentType ptype = (UCBMonitorService.CashlessCredit > 0.00m) ? PaymentType.CREDIT_CARD : PaymentType.CASH;
                     // TransactionId is the whole number of seconds since 1970-01-01 UTC, as text.
                     // For example, 1,700,000,000 seconds gives "1700000000", and two sales in the
                     // same second share an id.
@@ -1084,7 +1085,7 @@ namespace Bririlix.ViewModels {
                     sale.SaleItems = new List<SaleItem>();
 
                     procVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
-                    procVM.SetDialog(languageService.GetValue(LanguageEntry.PROCESSING, false), false);
+                    procVM.SetDialog(languageService.GetValue(LanguageEntry.HANGTIGHT, false), false);
                     // The processing dialog gets a 60 second ceiling. CloseDialog below dismisses
                     // it once the sale is saved.
                     this.ShowDialog(procVM, 60000); 
@@ -1108,8 +1109,8 @@ namespace Bririlix.ViewModels {
 
                     // A null result writes no sale and only shows an error dialog.
                     if (resultOfSale is not null) {
-                        if (resultOfSale.Status == UCBMachineStatus.SUCCEEDED) {
-                            procVM.SetDialog(languageService.GetValue(LanguageEntry.THANK_YOU, false), false);
+                        if (resultOfSale.Status == UCBMachineStatus.SELECTION_OK) {
+                            procVM.SetDialog(languageService.GetValue(LanguageEntry.ENJOY, false), false);
 
                             await Task.Delay(2000);
 
@@ -1130,7 +1131,7 @@ namespace Bririlix.ViewModels {
                             logger.Info($"Vend Result OK, selection {selection} sold for {product.Price:c}");
                         }
                         else {
-                            procVM.SetDialog(languageService.GetValue(LanguageEntry.OOPS, false) + selection, false);
+                            procVM.SetDialog(languageService.GetValue(LanguageEntry.UNABLETOVEND, false) + selection, false);
                             await Task.Delay(2000);
                             this.SendActivityAlert("TransactionFailure", resultOfSale.Status.ToString());
                             logger.Warn($"Unable to vend {selection}, UCB returned {resultOfSale.Status}");
@@ -1145,8 +1146,8 @@ namespace Bririlix.ViewModels {
                             Quantity = 1
                         });
 
-                        // GrandTotal takes vendedPrice, which LookupSelection sets just before a
-                        // direct vend, while the item row keeps the base price. A sale row is
+                        // GrandTotal takes vendedPrice, which is set just before each vend, while
+                        // the item row keeps the base price. A sale row is
                         // saved for every non-null result, whatever its Status.
                         sale.GrandTotal = vendedPrice;
 
@@ -1269,6 +1270,7 @@ namespace Bririlix.ViewModels {
                             }
                             else {
                                 // Close Payment Dialog
+                                vendedPrice = (UCBMonitorService.CashlessCredit > 0.00m) ? selectedProduct.Price + ((decimal)ventureConfig.TieredPricingFee / 100) : selectedProduct.Price;
                                 DoVend(currentSelection, selectedProduct);
                             }
                         }
@@ -1289,7 +1291,7 @@ namespace Bririlix.ViewModels {
             }
             else {
                 Dispatcher.UIThread.InvokeAsync(() => {
-                    SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, false);
+                    SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, false);
                 }, DispatcherPriority.Normal);
 
                 displayUCBMessage = true;
@@ -1336,7 +1338,7 @@ namespace Bririlix.ViewModels {
             if (viewLoaded == true) {
                 Dispatcher.UIThread.InvokeAsync(() => {
                     SetSelectionsAndSingleVend();
-                    SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, true);
+                    SelectionText = MachineDisabled ? MACHINE_DISABLED : languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, true);
                 }, DispatcherPriority.Normal);
             }
         }
@@ -1365,7 +1367,7 @@ namespace Bririlix.ViewModels {
                         // shorter one only updates the popup text.
                         if (PhysicalKeypadText.Length >= 3) {
                             procVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
-                            procVM.SetDialog(languageService.GetValue(LanguageEntry.PROCESSING, false), false);
+                            procVM.SetDialog(languageService.GetValue(LanguageEntry.HANGTIGHT, false), false);
                             this.ShowDialog(procVM, 4000);
                             procVM.SetDialog(languageService.GetValue(LanguageEntry.VENDING, false) + Environment.NewLine + number.ToString(), false);
                             // While this is set, further SELECT messages are ignored. It is
@@ -1491,7 +1493,7 @@ namespace Bririlix.ViewModels {
             // starts.
             await Task.Delay(250);
             procVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
-            procVM.SetDialog(languageService.GetValue(LanguageEntry.THANK_YOU, false), false);
+            procVM.SetDialog(languageService.GetValue(LanguageEntry.ENJOY, false), false);
             await Task.Delay(250);
             ShowVideo(type);
         }
@@ -1609,7 +1611,7 @@ namespace Bririlix.ViewModels {
                     if (MachineDisabled)
                     {
                         MachineDisabled = false;
-                        SelectionText = languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, false);
+                        SelectionText = languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, false);
                     }
                 }
             }
@@ -1618,7 +1620,7 @@ namespace Bririlix.ViewModels {
                 if (MachineDisabled)
                 {
                     MachineDisabled = false;
-                    SelectionText = languageService.GetValue(LanguageEntry.MAKE_SELECTION_MESSAGE, false);
+                    SelectionText = languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, false);
                 }
             }
 

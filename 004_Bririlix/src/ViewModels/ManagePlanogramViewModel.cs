@@ -9,8 +9,7 @@ using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
+using Avalonia.Media.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -22,7 +21,6 @@ using UCBMonitorService;
 using Bririlix.Configuration;
 using Bririlix.Database;
 using Bririlix.Extensions;
-using Bririlix.Helpers;
 using Bririlix.Models;
 using Bririlix.Services;
 using Bririlix.Views;
@@ -626,9 +624,9 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                 string ft = "png";
                                 string mt = "image/png";
 
-                                if (a.AdvertisementType == AdvertisementTypes.Video ||
-                                    a.AdvertisementType == AdvertisementTypes.FillersAndPromotions ||
-                                    a.AdvertisementType == AdvertisementTypes.Promotions)
+                                if (a.AdvertisementType == AdvertisementTypes.CarouselVideo ||
+                                    a.AdvertisementType == AdvertisementTypes.SplitScreenVideoSmall ||
+                                    a.AdvertisementType == AdvertisementTypes.SplitScreenVideoLarge)
                                 {
                                     ft = "mp4";
                                     mt = "video/mp4";
@@ -935,9 +933,9 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
                     using (MemoryStream ms = new MemoryStream(data))
                     {
-                        using (Image img = Image.FromStream(ms))
+                        using (Bitmap img = new Bitmap(ms))
                         {
-                            img.Save(path + name + ".png", ImageFormat.Png);
+                            img.Save(path + name + ".png");
                         }
                     }
                 }
@@ -955,9 +953,9 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
                     using (MemoryStream ms = new MemoryStream(data))
                     {
-                        using (Image img = Image.FromStream(ms))
+                        using (Bitmap img = new Bitmap(ms))
                         {
-                            img.Save($"{path}{name}_{type}.png", ImageFormat.Png);
+                            img.Save($"{path}{name}_{type}.png");
                         }
                     }
                 }

@@ -1436,7 +1436,7 @@ namespace Bririlix.ViewModels
 
                                                     this.ActivityDetected();
 
-                                                    if (importProduct.ImageType == Database.ImageTypes.MODEL3D.ToString())
+                                                    if (importProduct.ImageType == Database.ImageTypes.ThreeDModelObjects.ToString())
                                                     {
                                                         skip = true;
                                                         skipCount++;
@@ -1858,7 +1858,7 @@ namespace Bririlix.ViewModels
                             ManagePOG();
                             break;
                         case RequestedService.UCB_SETUP:
-                            ShowUCBConsole();
+                            ShowUCBSetup();
                             break;
                         case RequestedService.SETTINGS:
                             ShowSettings();

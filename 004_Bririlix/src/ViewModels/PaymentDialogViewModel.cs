@@ -53,7 +53,7 @@ namespace Bririlix.ViewModels
             AvailableCredit = 0.00m;
             // "c" formats with the current culture's currency, e.g. 5.5 shows as "$5.50" under
             // en-US.
-            FundsText = FundsText = (languageService.GetValue(LanguageEntry.AvailableFunds, false) + ": " + AvailableCredit.ToString("c"));
+            FundsText = FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
             CancelCommand = new RelayCommand(Cancel);
         }
 
@@ -83,7 +83,7 @@ namespace Bririlix.ViewModels
 
             // Must follow the AvailableCredit assignment; FundsText is a snapshot and is not
             // recomputed when the credit changes.
-            FundsText = (languageService.GetValue(LanguageEntry.AvailableFunds, false) + ": " + AvailableCredit.ToString("c"));
+            FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Bririlix.ViewModels
         {
             AvailableCredit = credit;
             // Rebuilt here because the bound text does not track AvailableCredit on its own.
-            FundsText = (languageService.GetValue(LanguageEntry.AvailableFunds, false) + ": " + AvailableCredit.ToString("c"));
+            FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
         }
 
         private void Cancel()
@@ -109,9 +109,9 @@ namespace Bririlix.ViewModels
             // service.
             Title = "Insert cash or use credit card to pay.";
             // Labels are fetched on every load, so a language change between shows takes effect.
-            CashLabel = (languageService.GetValue(LanguageEntry.Cash, false) + ":");
-            CardLabel = (languageService.GetValue(LanguageEntry.Card, false) + ":");
-            CancelText = (languageService.GetValue(LanguageEntry.CancelText, false));
+            CashLabel = (languageService.GetValue(LanguageEntry.CASH, false) + ":");
+            CardLabel = (languageService.GetValue(LanguageEntry.CARD, false) + ":");
+            CancelText = (languageService.GetValue(LanguageEntry.CANCEL, false));
         }
         public void UnloadContent()
         {

@@ -20,9 +20,6 @@ using System.Security.Cryptography;
 using UCBMonitorService;
 using Bririlix.Configuration;
 using Bririlix.Database;
-using Bririlix.Extentions;
-using Bririlix.ViewModels.Patient_Tests.BaselineNeuroCognitive.ImPACTTestModal.BaselineTest;
-using Bririlix.ViewModels.Patient_Tests.SLSModal;
 using Bririlix.Views;
 using Window = Avalonia.Controls.Window;
 

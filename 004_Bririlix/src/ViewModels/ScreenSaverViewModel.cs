@@ -192,9 +192,9 @@ namespace Bririlix.ViewModels
                     .Advertisements
                     .Include("DataFile")
                     .Where(p =>
-                           (p.AdvertisementType == AdvertisementTypes.Advertisement && p.ScreenSaver == true) ||
-                           (p.AdvertisementType == AdvertisementTypes.Advertisement) ||
-                           ((p.AdvertisementType == AdvertisementTypes.Session) && ((p.StartDate == null || p.StartDate < DateTime.UtcNow) && (p.EndDate == null || p.EndDate > DateTime.UtcNow))))
+                           (p.AdvertisementType == AdvertisementTypes.Screensaver && p.ScreenSaver == true) ||
+                           (p.AdvertisementType == AdvertisementTypes.Screensaver) ||
+                           ((p.AdvertisementType == AdvertisementTypes.CarouselVideo) && ((p.StartDate == null || p.StartDate < DateTime.UtcNow) && (p.EndDate == null || p.EndDate > DateTime.UtcNow))))
                     .ToList();
             }
         }
@@ -343,7 +343,7 @@ namespace Bririlix.ViewModels
                 }
                 else
                 {
-                    if (currentPromo.AdvertisementType == AdvertisementTypes.Advertisement)
+                    if (currentPromo.AdvertisementType == AdvertisementTypes.Screensaver)
                     {
                         if (string.IsNullOrEmpty(this.AdTitle) && string.IsNullOrEmpty(this.AdDescription))
                         {
@@ -382,7 +382,7 @@ namespace Bririlix.ViewModels
                             }
                         }
                     }
-                    else if (currentPromo.AdvertisementType == AdvertisementTypes.Session)
+                    else if (currentPromo.AdvertisementType == AdvertisementTypes.CarouselVideo)
                     {
                         // Each session video is written once to the temp folder as
                         // advertisement{Id}.mp4 and reused while that file exists. UnloadContent

@@ -15,10 +15,7 @@ using DeviceService;
 using Avalonia.Collections;
 using System.Timers;
 using UCBMonitorService;
-using static UCBDevice.iUCB;
-using Bririlix.Models.UCB;
 using Bririlix.Models;
-using Bririlix.Models.Media;
 using DeviceService.Devices;
 
 namespace Bririlix.ViewModels;
@@ -125,10 +122,10 @@ public partial class SettingsDialogViewModel : ObservableObject, iViewModel
 
     public void LoadContent()
     {
-        SystemVolumeTitle = languageService.GetValue(LanguageEntry.SystemVolume).ToUpper();
-        TestAudioText = languageService.GetValue(LanguageEntry.TestAudio).ToUpper();
-        TitleText = languageService.GetValue(LanguageEntry.Settings).ToUpper();
-        SelectionPricingTitle = languageService.GetValue(LanguageEntry.SelectionPricing).ToUpper();
+        SystemVolumeTitle = languageService.GetValue(LanguageEntry.SYSTEMVOLUME).ToUpper();
+        TestAudioText = languageService.GetValue(LanguageEntry.TESTAUDIO).ToUpper();
+        TitleText = languageService.GetValue(LanguageEntry.VENTURESETTINGS).ToUpper();
+        SelectionPricingTitle = languageService.GetValue(LanguageEntry.UCBPRICING).ToUpper();
         EnabledText = "Enabled";
         DisabledText = "Disabled";
         MachineModeTitle = "MERCHANT / BEV-MAX MODE";

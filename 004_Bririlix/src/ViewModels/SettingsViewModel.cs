@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Input;
 using UCBMonitorService;
 using Bririlix.Configuration;
@@ -222,10 +223,10 @@ namespace Bririlix.ViewModels
         /// </summary>
         public void LoadContent()
         {
-            SystemVolumeTitle = languageService.GetValue(LanguageEntry.VOLUME, false);
-            TestAudioText = languageService.GetValue(LanguageEntry.TEST, false);
-            TitleText = languageService.GetValue(LanguageEntry.SETTINGS, false);
-            SelectionPricingTitle = languageService.GetValue(LanguageEntry.CODE_ENTRY, false);
+            SystemVolumeTitle = languageService.GetValue(LanguageEntry.SYSTEMVOLUME, false);
+            TestAudioText = languageService.GetValue(LanguageEntry.TESTAUDIO, false);
+            TitleText = languageService.GetValue(LanguageEntry.VENTURESETTINGS, false);
+            SelectionPricingTitle = languageService.GetValue(LanguageEntry.UCBPRICING, false);
             EnabledText = "Enabled";
             DisabledText = "Disabled";
             ShoppingCartTitle = "Shopping Cart";

@@ -186,17 +186,17 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
     {
         //init the ui components
         NavButtonFontSize = 35;
-        AddRemoveText = languageService.GetValue(LanguageEntry.ADD_REMOVE, false);
-        QuantityText = languageService.GetValue(LanguageEntry.QUANTITY, false);
+        AddRemoveText = languageService.GetValue(LanguageEntry.MODIFY, false);
+        QuantityText = languageService.GetValue(LanguageEntry.QTY, false);
         DescriptionText = languageService.GetValue(LanguageEntry.DESCRIPTION, false);
         PriceText = languageService.GetValue(LanguageEntry.PRICE, false);
         CreditText = languageService.GetValue(LanguageEntry.CREDIT, true);
-        TitleText = languageService.GetValue(LanguageEntry.SHOPPING_CART, false);
-        CardText = languageService.GetValue(LanguageEntry.CREDIT_CARD, true);
+        TitleText = languageService.GetValue(LanguageEntry.SHOPPINGCART, false);
+        CardText = languageService.GetValue(LanguageEntry.CARD, true);
         CashText = languageService.GetValue(LanguageEntry.CASH, true);
-        ButtonMessage = languageService.GetValue(LanguageEntry.SELECT_PLEASE, true);
+        ButtonMessage = languageService.GetValue(LanguageEntry.ENTERYOURSELECTION, true);
         CancelText = languageService.GetValue(LanguageEntry.CANCEL, true);
-        PayNowText = languageService.GetValue(LanguageEntry.PAY_NOW, true);
+        PayNowText = languageService.GetValue(LanguageEntry.PAYNOW, true);
 
         //this is a hack to make the french text fit on the button
         if (languageService.GetCurrentLanguage().ISO639Code == Services.ISOLanguage.FRENCH.ISO639Code)
@@ -288,7 +288,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
             }
             else
             {
-                CheckoutButtonText = languageService.GetValue(LanguageEntry.PAY_NOW, false);
+                CheckoutButtonText = languageService.GetValue(LanguageEntry.PAYNOW, false);
             }
         });
     }
@@ -355,10 +355,9 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
             CreditTotalText = $"Credit Total";
             foreach (var item in shoppingCartService.ShoppingCart)
             {
-                // The card surcharge is TieredPricingFee read as cents and added once per cart
-                // entry, whatever that entry's Quantity. For example, a fee of 25 on a 1.50 item
-                // gives 1.75, and two such entries give 3.50.
-                creditTotal += item.Product.Price + ((decimal)ventureConfig.TieredPricingFee / 100m);
+                // The card surcharge is TieredPricingFee read as cents and added per unit. For
+                // example, a fee of 25 on a 1.50 item gives 1.75, and two units give 3.50.
+                creditTotal += (item.Product.Price + ((decimal)ventureConfig.TieredPricingFee / 100m)) * item.Quantity;
             }
             CreditTotalValue = creditTotal;
         }
@@ -421,7 +420,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                 //setup our processing dialog
                 processingVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
                 this.ShowDialog(processingVM, 30000);
-                processingVM.SetDialog(languageService.GetValue(LanguageEntry.VEND_STARTED, false), false, true);
+                processingVM.SetDialog(languageService.GetValue(LanguageEntry.VENDING, false), false, true);
                 await Task.Delay(2000);
 
                 // A snapshot of the cart is passed, so the loop works on a fixed list even though
@@ -451,7 +450,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
         {
             TransactionDate = DateTime.Now,
             TransactionId = ((int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds).ToString(),
-            PaymentTypeId = PaymentType.Credit,
+            PaymentTypeId = PaymentType.CREDIT_CARD,
             SaleItems = new List<SaleItem>()
         };
 
@@ -472,7 +471,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                     {
                         processingVM = App.Current.IoC.GetService<ProcessingDialogViewModel>();
                         this.ShowDialog(processingVM, 60000);
-                        processingVM.SetDialog($"{languageService.GetValue(LanguageEntry.SELECTION_STARTED, false)}{Environment.NewLine}{item.SlotNumbers[i]}", false, true);
+                        processingVM.SetDialog($"{languageService.GetValue(LanguageEntry.VENDING, false)}{Environment.NewLine}{item.SlotNumbers[i]}", false, true);
                     });
                     await Task.Delay(250);
 
@@ -493,11 +492,11 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                     // differently from a machine status that is not VendOK.
                     if (resultOfSell != null)
                     {
-                        if (resultOfSell.Status == DeviceService.Devices.UCBMachineStatus.VendOK)
+                        if (resultOfSell.Status == DeviceService.Devices.UCBMachineStatus.SELECTION_OK)
                         {
                             purchaseQTY++;
                             //update the processing dialog      
-                            processingVM.SetDialog(languageService.GetValue(LanguageEntry.DISPENSING, false), false, true);
+                            processingVM.SetDialog(languageService.GetValue(LanguageEntry.VENDING, false), false, true);
 
                             //check inventory for OOS
                             using (var context = new EFDBContext())
@@ -519,7 +518,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                         }
                         else
                         {
-                            processingVM.SetDialog($"{languageService.GetValue(LanguageEntry.FAILURE_DISPENSE, false)}{item.SlotNumbers[i]}", false, false);
+                            processingVM.SetDialog($"{languageService.GetValue(LanguageEntry.UNABLETOVEND, false)}{item.SlotNumbers[i]}", false, false);
                             await Task.Delay(2000);
                             this.SendActivityAlert("TransactionFailure", resultOfSell.Status.ToString());
                             logger.Warn($"Unable to vend {item.SlotNumbers[i]}, UCB returned {resultOfSell.Status}");

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using Bririlix.Models;
 using UCBMonitorService;
 using Bririlix.Extensions;
-using Bririlix.Dialogs;
+using Microsoft.EntityFrameworkCore;
 using Bririlix.Configuration;
 using DeviceService;
 using Microsoft.Extensions.DependencyInjection;
@@ -118,7 +118,7 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
         //'subscribe' to the UCB credit changes to update display as needed
         UCBMonitorService.CreditChanged += UCBMonitorService_CreditChanged;
         //Perform a SELECT and/or 'map' data from previous screen.
-        ucbCreditText = languageService.GetValue(LanguageEntry.MAIN_SCREEN_PAY_UCB_CREDIT_MESSAGE);
+        ucbCreditText = languageService.GetValue(LanguageEntry.CREDIT);
         SelectionText = "Selection";
         PriceText = "Cash Price";
         CreditPriceText = "Credit Price";
@@ -137,7 +137,7 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
         // becomes Vend and spans both columns.
         if (ventureConfig.ShoppingCartEnable)
         {
-            CheckoutText = languageService.GetValue(LanguageEntry.BUTTON_CART);
+            CheckoutText = languageService.GetValue(LanguageEntry.CHECKOUT);
             AddToCartVisible = true;
             CheckoutColumnSpan = 1;
         }
@@ -229,7 +229,7 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
             {
                 var imgRecord = Database.ProductImages
                 .Include("DataFile")
-                .Where(x => x.ImageType == ImageTypes.Nutritional.ToString() && x.ProductCode == item.Product.Code)
+                .Where(x => x.ImageType == ImageTypes.NutritionalPortrait.ToString() && x.ProductCode == item.Product.Code)
                 .FirstOrDefault();
 
                 // With a nutrition image the name is the title; without one the name moves into
@@ -359,7 +359,7 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
 
             if (sellResult != null)
             {
-                if (sellResult.Status == UCBMachineStatus.Success)
+                if (sellResult.Status == UCBMachineStatus.SELECTION_OK)
                 {
                     message = $"{item.Name} vended OK";
                     processingVM.SetDialog(message, false, false);
@@ -436,7 +436,7 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
                     Task.Delay(250);
                     
                     //force escrow of UCB in case still inialised and there is remining credit
-                    if (sellResult.Status == UCBMachineStatus.Success && UCBMonitorService.Credit > 0.01M)
+                    if (sellResult.Status == UCBMachineStatus.SELECTION_OK && UCBMonitorService.Credit > 0.01M)
                     {
                         UCBMonitorService.Escrow();
                     }

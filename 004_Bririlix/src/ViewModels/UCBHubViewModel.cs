@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Bririlix.Configuration;
-using Bririlix.ViewModels.Interface;
 using System.Timers;
 using Bririlix.Extensions;
 using System.ComponentModel.DataAnnotations;
@@ -550,7 +549,7 @@ namespace Bririlix.ViewModels
 
         private void KeypadEmulator()
         {
-
+            this.ChangeView(App.Current.IoC.GetService<UCBConsoleViewModel>());
         }
 
         private void SaveAndExit()

@@ -18,7 +18,7 @@ namespace Bririlix.Views
     /// <summary>
     /// Code-behind only loads the paired AXAML markup. The class adds no logic of its own.
     /// </summary>
-    public class ChangeLanguageView : UserControl
+    public partial class ChangeLanguageView : UserControl
     {
         public ChangeLanguageView()
         {

@@ -5,7 +5,7 @@ using System;
 
 namespace Bririlix.Views;
 
-public class DexExportView : UserControl
+public partial class DexExportView : UserControl
 {
 
     private DexExportViewModel _viewModel;

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Bririlix.Views;
 
-public class LEDLightingView : UserControl
+public partial class LEDLightingView : UserControl
 {
     /// <summary>
     /// Only loads the paired XAML; this screen has no code-behind logic.

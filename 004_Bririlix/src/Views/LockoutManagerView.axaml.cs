@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Bririlix.Views;
 
-public class LockoutManagerView : UserControl
+public partial class LockoutManagerView : UserControl
 {
     /// <summary>
     /// Only loads the paired XAML; this screen has no code-behind logic.

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Bririlix.Configuration.Extensions;
 using Bririlix.ViewModels;
 
 namespace Bririlix.Views;

@@ -7,8 +7,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Microsoft.Extensions.DependencyInjection;
-using Bririlix.Database.Database;
-using Bririlix.Database.Interfaces;
 using Bririlix.ViewModels;
 
 namespace Bririlix.Views;

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using Bririlix.Common;
 using Bririlix.Models;
 using Bririlix.ViewModels;
 using Bririlix.Configuration;
@@ -11,7 +10,7 @@ namespace Bririlix.Views
     /// <summary>
     /// Code-behind only loads the paired AXAML markup, nothing more.
     /// </summary>
-    public class PaymentDialogView : UserControl
+    public partial class PaymentDialogView : UserControl
     {
         public PaymentDialogView()
         {

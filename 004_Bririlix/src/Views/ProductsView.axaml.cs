@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Bririlix.Views
 {
-    public class AllProductsView : UserControl
+    public partial class AllProductsView : UserControl
     {
 
         public AllProductsView()

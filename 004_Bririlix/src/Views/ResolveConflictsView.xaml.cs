@@ -1,13 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using Bririlix.Helper;
-using Bririlix.Models.MiddlewareService;
-using Bririlix.Models.UCBMonitorService;
 using Bririlix.ViewModels;
 
 namespace Bririlix.Views;
 
-public class ResolveConflictsView : UserControl
+public partial class ResolveConflictsView : UserControl
 {
 
     public ResolveConflictsView()

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Bririlix.Views
 {
-    public class ShowProductView : UserControl
+    public partial class ShowProductView : UserControl
     {
         public ShowProductView()
         {

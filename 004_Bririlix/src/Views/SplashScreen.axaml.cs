@@ -7,7 +7,7 @@ namespace Bririlix.Views
     /// Shows the fallback loading text and a full progress bar when DisplayText and ProgressValue
     /// are unbound.
     /// </summary>
-    public class SplashScreen : Window
+    public partial class SplashScreen : Window
     {
         public SplashScreen()
         {

@@ -4,10 +4,10 @@ using Avalonia.Markup.Xaml;
 namespace Bririlix.Views
 {
     /// <summary>
-    /// Each site stacks three borders in one cell, shown or hidden by sensor-connection and
-    /// in-range bindings.
+    /// The board temperature, its set point and the health-lockout exemptions; panels open over
+    /// the screen by visibility bindings.
     /// </summary>
-    public class TemperatureManagerView : UserControl
+    public partial class TemperatureManagerView : UserControl
     {
         public TemperatureManagerView()
         {

@@ -1,6 +1,6 @@
 namespace Bririlix.Views
 {
-    public class UCBConsoleView : Avalonia.Controls.UserControl
+    public partial class UCBConsoleView : Avalonia.Controls.UserControl
     {
         // Constructor
         public UCBConsoleView()

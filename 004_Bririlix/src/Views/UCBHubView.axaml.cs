@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Bririlix.Views
 {
-    public class UCBHubView : UserControl
+    public partial class UCBHubView : UserControl
     {
         public UCBHubView()
         {

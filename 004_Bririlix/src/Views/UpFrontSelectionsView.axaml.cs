@@ -4,7 +4,7 @@ using Avalonia.ReactiveUI;
 
 namespace Bririlix.Views;
 
-public class UpFrontSelectionsView : UserControl
+public partial class UpFrontSelectionsView : UserControl
 {
     public UpFrontSelectionsView()
     {

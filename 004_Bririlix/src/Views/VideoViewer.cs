@@ -12,7 +12,7 @@ namespace Bririlix.Views;
 /// Full-screen host for the event clips; one LibVLC instance and one player serve every clip for
 /// the window's lifetime.
 /// </summary>
-public class VideoViewer : Window
+public partial class VideoViewer : Window
 {
     private VideoView videoView;
     private MediaPlayer mediaPlayer;

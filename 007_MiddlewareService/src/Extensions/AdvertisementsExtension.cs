@@ -71,7 +71,9 @@ namespace Bririlix.Extensions
                         localdatafile = new Bririlix.Database.DataFile()
                         {
                             Data = datafile.Data,
-                            Id = datafile.DataFileGuid.ToString()
+                            Id = datafile.DataFileGuid.ToString(),
+                            Created = DateTime.Now,
+                            LastAccessed = DateTime.Now
                         };
                         _context.DataFiles.Add(localdatafile);
                         _context.SaveChanges();

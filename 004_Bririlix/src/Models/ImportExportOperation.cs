@@ -1,0 +1,9 @@
+namespace Bririlix.Models
+{
+    public enum ImportExportOperation
+    {
+        IMPORT,
+        EXPORT,
+        CANCEL
+    }
+}

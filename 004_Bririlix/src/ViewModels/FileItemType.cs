@@ -1,0 +1,9 @@
+namespace Bririlix.ViewModels
+{
+    public enum FileItemType
+    {
+        NOT_SUPPORTED,
+        IMAGE,
+        MOVIE
+    }
+}
