@@ -34,6 +34,9 @@ namespace Bririlix
                 // Blocks until the application exits. Exceptions that escape the UI runtime while
                 // it runs end up in the catch below.
                 BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+
+                // The window has closed (HandleShutdown): stop the services before exiting.
+                App.Current.StopServices();
             }
             catch(Exception ex)
             {

@@ -61,27 +61,33 @@ namespace SerialPortTester.ViewModels
 
         /// <summary>
         /// Submits one board command to the registered UCB off the UI thread and logs the command
-        /// and the board's reply, or TIMEOUT when none came.
+        /// and the board's reply, or TIMEOUT when none came in time.
         /// </summary>
         private async Task Submit(string name)
         {
-            iUCBCommand command = CreateCommand(name, Argument?.Trim() ?? "");
+            iUCBCommand command = CreateCommand(name);
+            // "name=value" gives a setting its two arguments; any other text is the one argument.
+            command.SetParams((Argument ?? "").Trim().Split('=', 2));
             Log("> " + command.GetCommand());
 
             iUCB ucb = deviceService.GetDevice<iUCB>();
             iUCBResponse result = await Task.Run(() => ucb.SubmitCommand(command));
 
-            if (result is null || command.TimedOut)
+            if (command.TimedOut)
             {
                 Log("< TIMEOUT");
             }
             else
             {
-                Log("< " + result.Response);
+                // A typed command gives no result for a reply it can't read (e.g. ERR).
+                Log("< " + (result?.Response ?? "UNREADABLE REPLY"));
             }
         }
 
-        private static iUCBCommand CreateCommand(string name, string argument)
+        /// <summary>
+        /// The command named by a main menu button; its argument is set afterwards by SetParams.
+        /// </summary>
+        private static iUCBCommand CreateCommand(string name)
         {
             switch (name)
             {
@@ -89,18 +95,14 @@ namespace SerialPortTester.ViewModels
                 case "Status": return new Status();
                 case "Events": return new Events();
                 case "Funds": return new Funds();
-                case "Key": return new Key(argument);
+                case "Key": return new Key("");
                 case "Sels": return new Sels();
-                case "Price": return new Price(argument);
+                case "Price": return new Price("");
                 case "ReadSelectionPrices": return new ReadSelectionPrices();
-                case "Read": return new Read(argument == "" ? null : argument);
-                case "UcbSetting":
-                    int eq = argument.IndexOf('=');
-                    return eq < 0 ? new UcbSetting(argument, "") : new UcbSetting(argument.Substring(0, eq), argument.Substring(eq + 1));
-                case "MaxCredit":
-                    int.TryParse(argument, out int maxCredit);
-                    return new MaxCredit(maxCredit);
-                case "Sell": return new Sell(argument);
+                case "Read": return new Read(null);
+                case "UcbSetting": return new UcbSetting("", "");
+                case "MaxCredit": return new MaxCredit(0);
+                case "Sell": return new Sell("");
                 case "Escrow": return new Escrow();
                 case "Dex": return new Dex();
                 default: return null;

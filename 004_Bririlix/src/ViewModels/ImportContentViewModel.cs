@@ -168,7 +168,7 @@ namespace Bririlix.ViewModels
             FileList = new List<FileListItem>();
             tempFileList = new List<FileListItem>();
             // A single-shot timer that ends a preview after the clip's length.
-            playTimer = new Timer();
+            playTimer = new System.Timers.Timer();
             playTimer.AutoReset = false;
             playTimer.Elapsed += PlayTimer_Elapsed;
         }

@@ -165,7 +165,7 @@ namespace Bririlix.ViewModels
             DisableButtons = false;
 
             // Unlike the other toggles, this comes from local configuration rather than the board.
-            MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.Merchandiser;
+            MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.MERCHANT;
             SetClockVisible = false;
 
 
@@ -207,7 +207,7 @@ namespace Bririlix.ViewModels
                         ForceVendEnabled = false;
                         AutoHomingEnabled = false;
                         MultiVendEnabled = false;
-                        MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.Merchandiser;
+                        MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.MERCHANT;
                         // This return leaves only the dispatcher lambda. The update timer is still
                         // restarted after the await.
                         return;
@@ -316,7 +316,7 @@ namespace Bririlix.ViewModels
                         MultiVendEnabled = result.EndsWith("0") ? true : false;
 
                         //  Merchant Mode
-                        MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.Merchandiser;
+                        MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.MERCHANT;
                     }
 
                 }, Avalonia.Threading.DispatcherPriority.Background);
@@ -481,7 +481,7 @@ namespace Bririlix.ViewModels
         {
             await Task.Factory.StartNew(() =>
             {
-                ventureConfig.MachineMode = MerchantModeEnabled ? UCBMachineMode.Merchandiser : UCBMachineMode.Standard;
+                ventureConfig.MachineMode = MerchantModeEnabled ? UCBMachineMode.MERCHANT : UCBMachineMode.REVISION_DOOR;
                 ventureConfig.Save();
             });
         }

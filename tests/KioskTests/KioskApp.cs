@@ -1,0 +1,60 @@
+// Shared bootstrap of the kiosk tests: one headless Avalonia session for the whole test run, whose
+// application is the kiosk's own App. Before App starts, the program folder (the test output, where
+// Database/Migrations, Images/ and NLog.config are copied) becomes the working directory, the
+// database beside the program is deleted so App.Init creates a fresh one, and the board simulator
+// is started behind socat with UCB_PORT pointing at it. App.OnFrameworkInitializationCompleted then
+// runs App.Init as the program does; Started() waits for it to show the main window.
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Bririlix;
+using Bririlix.Views;
+
+[assembly: AvaloniaTestApplication(typeof(KioskApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class KioskApp
+{
+    /// <summary>
+    /// The board the kiosk talks to: Board.Send("coin 100"), Board.Send("door open") ...
+    /// </summary>
+    public static Simulator Board { get; private set; }
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Environment.CurrentDirectory = AppContext.BaseDirectory;
+        var database = Path.Combine(AppContext.BaseDirectory, "Database");
+        if (Directory.Exists(database))
+        {
+            foreach (var file in Directory.GetFiles(database, "VentureDB.sqlite*"))
+                File.Delete(file);
+        }
+
+        Board = new Simulator();
+        Environment.SetEnvironmentVariable("UCB_PORT", Board.Port);
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => Board.Dispose();
+
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>
+    /// Waits, letting the UI thread run, until App.Init has shown the main window (at most a
+    /// minute), and returns it. Call it first in every [AvaloniaFact].
+    /// </summary>
+    public static async Task<MainWindow> Started()
+    {
+        for (int i = 0; i < 600 && (Program.WindowMain is null || !Program.WindowMain.IsVisible); i++)
+            await Task.Delay(100);
+        Assert.NotNull(Program.WindowMain);
+        return Program.WindowMain;
+    }
+
+    /// <summary>
+    /// Lets the UI thread run for the given time (timers, posted work, bindings, layout).
+    /// </summary>
+    public static async Task Wait(int milliseconds)
+    {
+        await Task.Delay(milliseconds);
+        Dispatcher.UIThread.RunJobs();
+    }
+}

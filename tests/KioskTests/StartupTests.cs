@@ -1,0 +1,92 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Bririlix;
+using Bririlix.Database;
+using Bririlix.Extensions;
+using Bririlix.ViewModels;
+using Bririlix.Views;
+using DeviceService.Devices;
+using Microsoft.Extensions.DependencyInjection;
+using NLog;
+
+public class StartupTests
+{
+    [AvaloniaFact]
+    public async Task Init_brings_up_every_service_in_order()
+    {
+        await KioskApp.Started();
+
+        // Database and configuration come first; the fresh database holds the defaults.
+        using (var db = new EFDBContext())
+            Assert.NotEmpty(db.Settings.ToList());
+        Assert.NotNull(App.VentureConfig);
+
+        // The UCB device is registered and started: the monitor reaches the simulator.
+        Assert.True(App.DeviceService.GetDevice<iUCB>().Available);
+        Assert.NotNull(App.UCBMonitorService);
+        Assert.NotNull(App.MiddlewareService);
+        Assert.NotNull(App.ShoppingCartService);
+
+        // The language service was started: its table was seeded.
+        Assert.Equal("WELCOME", App.LanguageService.GetValue(LanguageEntry.WELCOME, true));
+        using (var db = new EFDBContext())
+            Assert.NotEmpty(db.Languages.ToList());
+
+        // The log serial number joins the configured name and the MAC address.
+        Assert.Equal(App.VentureConfig.Name + "_" + App.DeviceService.GetMacAddress(),
+            LogManager.Configuration.Variables["serialNumber"].Render(LogEventInfo.CreateNullEvent()));
+    }
+
+    [AvaloniaFact]
+    public async Task ConfigureServicesAndModels_builds_every_registered_view_model()
+    {
+        await KioskApp.Started();
+
+        var types = new[]
+        {
+            typeof(MainWindowViewModel), typeof(MainMenuViewModel), typeof(ShowProductViewModel), typeof(ShoppingCartViewModel),
+            typeof(AllProductsViewModel), typeof(ScreenSaverViewModel), typeof(OperatorMenuViewModel), typeof(UCBConsoleViewModel),
+            typeof(ManagePlanogramViewModel), typeof(ResolveConflictsViewModel), typeof(GeneralDialogViewModel),
+            typeof(ProcessingDialogViewModel), typeof(SettingsDialogViewModel), typeof(PriceChangeDialogViewModel),
+            typeof(UCBEventsViewModel), typeof(EventMessageViewModel), typeof(ChangeLanguageViewModel), typeof(PaymentDialogViewModel),
+            typeof(UCBHubViewModel), typeof(MotorCouplingViewModel), typeof(DropSensorViewModel), typeof(DexExportViewModel),
+            typeof(LockoutManagerViewModel), typeof(TemperatureManagerViewModel), typeof(SettingsViewModel), typeof(ImportContentViewModel)
+        };
+
+        foreach (var type in types)
+        {
+            var vm = App.Current.IoC.GetService(type);
+            Assert.IsAssignableFrom<iViewModel>(vm);
+            Assert.Same(vm, App.Current.IoC.GetService(type));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Main_window_shows_the_main_menu_and_a_dialog_over_it_until_its_timeout()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        var menuVM = App.Current.IoC.GetService<MainMenuViewModel>();
+
+        // The ViewLocator builds the main menu's view, with the view model as its DataContext.
+        Assert.Same(menuVM, mainVM.CurrentView);
+        var menu = window.GetVisualDescendants().OfType<MainMenuView>().Single();
+        Assert.Same(menuVM, menu.DataContext);
+
+        // A dialog sent with ShowDialog lies over the menu and closes after its time-out.
+        menuVM.ShowDialog("Hello", 2000);
+        await KioskApp.Wait(200);
+        Assert.True(mainVM.DialogVisible);
+        var dialog = window.GetVisualDescendants().OfType<GeneralDialogView>().Single();
+        Assert.True(dialog.IsEffectivelyVisible);
+        Assert.Equal("Hello", ((GeneralDialogViewModel)dialog.DataContext).Message);
+
+        await KioskApp.Wait(2500);
+        await KioskApp.Wait(100);
+        Assert.False(mainVM.DialogVisible);
+        Assert.Null(mainVM.DialogView);
+        Assert.Empty(window.GetVisualDescendants().OfType<GeneralDialogView>());
+        Assert.Same(menuVM, mainVM.CurrentView);
+    }
+}
