@@ -78,7 +78,7 @@ namespace MiddlewareService
                     Every(config.MiddlewareUpdateLocation, config.MiddlewareUpdateLocation, PullSettings);
                 }
             }
-            APIConnectionUpdated?.Invoke(this, EventArgs.Empty);
+            Updated();
         }
 
         public void Stop()
@@ -341,7 +341,22 @@ namespace MiddlewareService
             Online = state.IsSuccessStatusCode;
             if (changed)
             {
+                Updated();
+            }
+        }
+
+        /// <summary>
+        /// A subscriber's fault is logged, so it neither stops a pass halfway nor a restart.
+        /// </summary>
+        private void Updated()
+        {
+            try
+            {
                 APIConnectionUpdated?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "An APIConnectionUpdated handler failed");
             }
         }
 

@@ -8,9 +8,12 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Bririlix;
+using Bririlix.ViewModels;
 using Bririlix.Views;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(KioskApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public static class KioskApp
@@ -38,14 +41,19 @@ public static class KioskApp
     }
 
     /// <summary>
-    /// Waits, letting the UI thread run, until App.Init has shown the main window (at most a
-    /// minute), and returns it. Call it first in every [AvaloniaFact].
+    /// Waits, letting the UI thread run, until App.Init has shown the main window and the main
+    /// menu has finished its first load from the board (navigation enabled, no dialog open), at
+    /// most 90 s, and returns the window. Call it first in every [AvaloniaFact].
     /// </summary>
     public static async Task<MainWindow> Started()
     {
-        for (int i = 0; i < 600 && (Program.WindowMain is null || !Program.WindowMain.IsVisible); i++)
+        bool ready() => Program.WindowMain is { IsVisible: true } window
+            && !((MainWindowViewModel)window.DataContext).DialogVisible
+            && App.Current.IoC.GetService<MainMenuViewModel>().NavButtonsEnabled;
+
+        for (int i = 0; i < 900 && !ready(); i++)
             await Task.Delay(100);
-        Assert.NotNull(Program.WindowMain);
+        Assert.True(ready());
         return Program.WindowMain;
     }
 

@@ -13,7 +13,7 @@ using NLog;
 public class StartupTests
 {
     [AvaloniaFact]
-    public async Task Init_brings_up_every_service_in_order()
+    public async Task Init_brings_up_every_service()
     {
         await KioskApp.Started();
 
@@ -29,7 +29,7 @@ public class StartupTests
         Assert.NotNull(App.ShoppingCartService);
 
         // The language service was started: its table was seeded.
-        Assert.Equal("WELCOME", App.LanguageService.GetValue(LanguageEntry.WELCOME, true));
+        Assert.Equal("WELCOME!", App.LanguageService.GetValue(LanguageEntry.WELCOME, true));
         using (var db = new EFDBContext())
             Assert.NotEmpty(db.Languages.ToList());
 
@@ -73,6 +73,7 @@ public class StartupTests
         Assert.Same(menuVM, mainVM.CurrentView);
         var menu = window.GetVisualDescendants().OfType<MainMenuView>().Single();
         Assert.Same(menuVM, menu.DataContext);
+        Assert.Equal("WELCOME!", menuVM.WelcomeText);
 
         // A dialog sent with ShowDialog lies over the menu and closes after its time-out.
         menuVM.ShowDialog("Hello", 2000);

@@ -254,7 +254,9 @@ namespace Bririlix.Models
 
         public void Reject()
         {
-            // Accepted marks that a decision was made, not which one.
+            // Accepted marks that a decision was made, not which one; dropping the pending slot
+            // keeps the current one when the changes are saved.
+            PendingSelection = null;
             Accepted = true;
         }
 

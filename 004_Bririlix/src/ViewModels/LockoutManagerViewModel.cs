@@ -274,7 +274,7 @@ namespace Bririlix.ViewModels
 
                                 // The fields come after the first ';' and are separated by commas.
                                 // A save writes four of them: day, hour, minute and PM offset.
-                                // Only the first three are read here. Fewer than four fields set
+                                // The PM offset is taken back off the hour. Fewer than four fields set
                                 // the day to NONE. A day number that LockoutDay does not define
                                 // leaves the day unchanged.
                                 numbers = item.Substring(item.IndexOf(";") + 1).Split(",");
@@ -297,6 +297,12 @@ namespace Bririlix.ViewModels
                                     if (int.TryParse(numbers[2], out value))
                                     {
                                         lo.StartMinute = value;
+                                    }
+
+                                    if (int.TryParse(numbers[3], out value) && value > 0)
+                                    {
+                                        lo.StartPM = true;
+                                        lo.StartHour -= value;
                                     }
                                 }
                                 else
@@ -331,6 +337,12 @@ namespace Bririlix.ViewModels
                                     if (int.TryParse(numbers[2], out value))
                                     {
                                         lo.EndMinute = value;
+                                    }
+
+                                    if (int.TryParse(numbers[3], out value) && value > 0)
+                                    {
+                                        lo.EndPM = true;
+                                        lo.EndHour -= value;
                                     }
                                 }
                                 else

@@ -4,6 +4,7 @@ using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using System;
+using Avalonia.VisualTree;
 using Bririlix.ViewModels;
 
 namespace Bririlix.Views;
@@ -57,6 +58,7 @@ public partial class VideoViewer : Window
         // as it is.
         if (!videoView.MediaPlayer.IsPlaying)
         {
+            Console.WriteLine($"DEBUGXW {videoView.MediaPlayer.XWindow} {videoView.GetVisualRoot() != null} {videoView.Bounds}");
             videoView.MediaPlayer.Play();
         }
     }

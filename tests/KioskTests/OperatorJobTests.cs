@@ -1,0 +1,325 @@
+// Operator jobs (issue 8) through the view models as App wires them, on the shared headless kiosk
+// (KioskApp: fresh database, board simulator); the sync test adds the portal stand-in on loopback.
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Bririlix;
+using Bririlix.Configuration;
+using Bririlix.Database;
+using Bririlix.Extensions;
+using Bririlix.ViewModels;
+using Bririlix.Views;
+using Microsoft.Extensions.DependencyInjection;
+using MiddlewareService;
+using Newtonsoft.Json;
+
+public class OperatorJobTests
+{
+    private const string ADMIN = "4321";
+
+    private static MainWindowViewModel Main => App.Current.IoC.GetService<MainWindowViewModel>();
+
+    [AvaloniaFact]
+    public async Task Door_open_shows_the_operator_menu_and_door_close_leaves_it()
+    {
+        var window = await KioskApp.Started();
+        await Until(() => App.UCBMonitorService.DoorStateEnable && App.UCBMonitorService.DoorStateReady, 60);
+
+        KioskApp.Board.Send("door open");
+        await Until(() => Main.CurrentView is OperatorMenuViewModel);
+        await KioskApp.Wait(200);
+        Assert.Single(window.GetVisualDescendants().OfType<OperatorMenuView>());
+
+        KioskApp.Board.Send("door close");
+        await Until(() => Main.CurrentView is MainMenuViewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task Admin_keypad_refuses_a_wrong_password_and_opens_the_function_with_the_right_one()
+    {
+        var menu = await OpenMenu();
+
+        menu.ShowSettingsCommand.Execute(null);
+        Enter(menu, "1111");
+        Assert.False(menu.AdminKeypadVisible);
+        var refused = Assert.IsType<GeneralDialogViewModel>(Main.DialogView);
+        Assert.Equal("Incorrect Administrator Password Entered!", refused.Message);
+
+        menu.ShowSettingsCommand.Execute(null);
+        Enter(menu, ADMIN);
+        Assert.IsType<SettingsDialogViewModel>(Main.DialogView);
+
+        // Once entered, the other functions open without the keypad.
+        menu.CloseDialog();
+        menu.ManagePOGCommand.Execute(null);
+        Assert.False(menu.AdminKeypadVisible);
+        await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Sync_content_fills_products_planogram_and_adverts_from_the_portal()
+    {
+        var store = Directory.CreateTempSubdirectory("operator-portal-").FullName;
+        var video = Guid.NewGuid();
+        Directory.CreateDirectory(Path.Combine(store, "Media"));
+        File.WriteAllBytes(Path.Combine(store, "Media", $"{video}.mp4"), [1, 2, 3]);
+        Write(store, "products.json", new[] { new ProductDTO { Id = 901, Code = "SYNC-1", Name = "Synced chips", Price = 1.75m } });
+        Write(store, "planogram.json", new PlanogramDTO { Created = DateTime.UtcNow, LastUpdated = DateTime.UtcNow, Slots = [new PlanogramSlotDTO { SlotNum = 210, ProductCode = "SYNC-1", Par = 4 }] });
+        Write(store, "advertisements.json", new[] { new AdvertisementDTO { Id = 901, PlacementType = (int)AdvertisementTypes.CarouselVideo, Title = "Synced ad", DataFileGuid = video, Filename = $"{video}.mp4", MimeType = "video/mp4", LastUpdated = DateTime.UtcNow } });
+
+        var uri = $"http://127.0.0.1:{Enumerable.Range(5111, 9).First(Free)}";
+        var portal = PortalStandIn.Program.Build(["--urls", uri, "--store", store, "--api-key", "operator-key", "--Logging:LogLevel:Default=Warning"]);
+        await portal.StartAsync();
+        try
+        {
+            var menu = await OpenMenu();
+            App.VentureConfig.UpdateOrAddSetting("MiddlewareUri", uri);
+            App.VentureConfig.UpdateOrAddSetting("MiddlewareAPIKey", "operator-key");
+            App.MiddlewareService.Start();
+            await Until(() => App.MiddlewareService.Online && menu.GetProductsText == "SYNC" + Environment.NewLine + "CONTENT");
+
+            menu.GetMediaAndProductsCommand.Execute(null);
+            Assert.False(menu.AdminKeypadVisible);
+            await Until(() =>
+            {
+                using var db = new EFDBContext();
+                return db.Products.Where(p => p.Code == "SYNC-1").AsEnumerable().Any(p => p.Price == 1.75m)
+                    && db.PlanogramSlots.Any(s => s.SlotNum == 210 && !s.Active && s.ProductCode == "SYNC-1")
+                    && db.Advertisements.Any(a => a.Id == 901);
+            }, 30);
+        }
+        finally
+        {
+            App.VentureConfig.UpdateOrAddSetting("MiddlewareAPIKey", string.Empty);
+            App.MiddlewareService.Start();
+            await portal.StopAsync();
+            await portal.DisposeAsync();
+            Directory.Delete(store, true);
+            ClearPending();
+        }
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_save_is_read_back_and_non_numeric_passwords_are_refused()
+    {
+        var menu = await OpenMenu();
+        int fee = App.VentureConfig.TieredPricingFee;
+        menu.ShowSettingsCommand.Execute(null);
+        Enter(menu, ADMIN);
+        var settings = Assert.IsType<SettingsDialogViewModel>(Main.DialogView);
+        Assert.Equal(ADMIN, settings.AdminPassword);
+
+        settings.EquipmentName = "REFUSED";
+        settings.GeneralPassword = "abcd";
+        settings.AdminPassword = "wxyz";
+        settings.SaveCommand.Execute(null);
+        await KioskApp.Wait(300);
+        Assert.Equal("Passwords MUST be numbers only!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+        Assert.NotEqual("REFUSED", new BririlixConfiguration().LoadFromDB().Name);
+
+        menu.ShowSettingsCommand.Execute(null);
+        settings = Assert.IsType<SettingsDialogViewModel>(Main.DialogView);
+        settings.EquipmentName = "OPERATOR-TEST";
+        settings.CreditPricing = "25";
+        settings.SaveCommand.Execute(null);
+        await Until(() => new BririlixConfiguration().LoadFromDB().Name == "OPERATOR-TEST");
+        Assert.Equal(25, new BririlixConfiguration().LoadFromDB().TieredPricingFee);
+        Assert.Equal(ADMIN, new BririlixConfiguration().LoadFromDB().AdminPassword);
+
+        App.VentureConfig.UpdateOrAddSetting("TieredPricingFee", fee.ToString());
+        await KioskApp.Wait(1500);
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task A_price_change_for_a_tray_reaches_the_board()
+    {
+        var planogram = await OpenPlanogram();
+        while (!planogram.Selections.Any(s => s.CurrentSelection?.SlotNum == 201))
+            planogram.RightCommand.Execute(null);
+        decimal before = App.UCBMonitorService.GetPrice("101").Amount;
+
+        planogram.Selections.Single(s => s.CurrentSelection?.SlotNum == 201).PriceChangeCommand.Execute(null);
+        var dialog = Assert.IsType<PriceChangeDialogViewModel>(Main.DialogView);
+        dialog.SetPriceModeCommand.Execute("1");
+        foreach (var key in new[] { "1", "7", "5" })
+            dialog.KeypadEntryCommand.Execute(key);
+        Assert.Equal(1.75m.ToString("c"), dialog.CurrentPrice);
+        dialog.SubmitCommand.Execute(null);
+        Assert.Equal(1, planogram.PricesChanged);
+
+        planogram.SavePricesCommand.Execute(null);
+        await Until(() => App.UCBMonitorService.GetPrice("209")?.Amount == 1.75m, 30);
+        Assert.Equal(1.75m, App.UCBMonitorService.GetPrice("201").Amount);
+        Assert.Equal(before, App.UCBMonitorService.GetPrice("101").Amount);
+
+        await Until(() => planogram.Selections.Any(s => s.CurrentSelection?.SlotNum == 101), 60);
+        for (int slot = 201; slot <= 209; slot++)
+            KioskApp.Board.Send($"price {slot} 150");
+        planogram.ResetUCBPricing(false, true);
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Applying_the_pending_planogram_makes_it_current()
+    {
+        await AddPending((205, "POG-APPLY", 6));
+        try
+        {
+            var planogram = await OpenPlanogram();
+            Assert.True(planogram.ApplyPogVisibility);
+
+            planogram.ApplyPOGCommand.Execute(null);
+            await Until(() => Slots(205).Count == 1 && Slots(205)[0].ProductCode == "POG-APPLY");
+            Assert.True(Slots(205)[0].Active);
+            Assert.Equal(6, Slots(205)[0].Par);
+            await Until(() => planogram.ApplyPOGEnable && !planogram.ApplyPogVisibility, 30);
+        }
+        finally
+        {
+            Restore(205);
+        }
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Resolve_conflicts_accepts_one_change_and_rejects_the_other()
+    {
+        await AddPending((206, "POG-ACCEPT", 3), (207, "POG-REJECT", 4));
+        try
+        {
+            var planogram = await OpenPlanogram();
+            Assert.True(planogram.ConflictsVisibility);
+            planogram.ViewPOGConflictsCommand.Execute(null);
+            await Until(() => Main.CurrentView is ResolveConflictsViewModel);
+            var conflicts = (ResolveConflictsViewModel)Main.CurrentView;
+
+            Assert.Equal("PAGE 1 OF 2", conflicts.PaginationText);
+            Assert.Equal(206, conflicts.CurrentConflict.PendingSelection.SlotNum);
+            conflicts.AcceptCommand.Execute(null);
+            Assert.Equal(207, conflicts.CurrentConflict.PendingSelection.SlotNum);
+            conflicts.RejectCommand.Execute(null);
+
+            // The last decision saves the changes and goes back to manage planogram.
+            await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+            Assert.Equal("POG-ACCEPT", Assert.Single(Slots(206)).ProductCode);
+            Assert.Equal(3, Slots(206)[0].Par);
+            Assert.Equal("SELECTION_207", Assert.Single(Slots(207)).ProductCode);
+            Assert.All(Slots(206).Concat(Slots(207)), s => Assert.True(s.Active));
+        }
+        finally
+        {
+            Restore(206, 207);
+        }
+        await Leave();
+    }
+
+    /// <summary>
+    /// F10 opens the operator menu from any screen (admin access reset); the admin password is ADMIN.
+    /// </summary>
+    private static async Task<OperatorMenuViewModel> OpenMenu()
+    {
+        await KioskApp.Started();
+        App.VentureConfig.UpdateOrAddSetting("AdminPassword", ADMIN);
+        Main.KeyUpHandler(Key.F10);
+        await Until(() => Main.CurrentView is OperatorMenuViewModel);
+        return (OperatorMenuViewModel)Main.CurrentView;
+    }
+
+    private static async Task<ManagePlanogramViewModel> OpenPlanogram()
+    {
+        var menu = await OpenMenu();
+        menu.ManagePOGCommand.Execute(null);
+        Enter(menu, ADMIN);
+        await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+        var planogram = (ManagePlanogramViewModel)Main.CurrentView;
+        await Until(() => planogram.PaginationText?.StartsWith("ROW") == true, 60,
+            () => $"{planogram.PaginationText} / {planogram.LoadStatusText} / {(Main.DialogView as GeneralDialogViewModel)?.Message ?? Main.DialogView?.GetType().Name}");
+        return planogram;
+    }
+
+    private static void Enter(OperatorMenuViewModel menu, string code)
+    {
+        Assert.True(menu.AdminKeypadVisible);
+        foreach (char digit in code)
+            menu.KeypadTextCommand.Execute(digit.ToString());
+        menu.KeypadEnterCommand.Execute(null);
+    }
+
+    private static async Task Leave()
+    {
+        var menu = App.Current.IoC.GetService<OperatorMenuViewModel>();
+        menu.CloseDialog();
+        menu.ExitMenu();
+        await Until(() => Main.CurrentView is MainMenuViewModel);
+    }
+
+    private static async Task Until(Func<bool> condition, int seconds = 20, Func<string> state = null)
+    {
+        for (int i = 0; i < seconds * 10 && !condition(); i++)
+            await KioskApp.Wait(100);
+        Assert.True(condition(), state?.Invoke());
+    }
+
+    /// <summary>
+    /// Pending (inactive) slots beside the board's active ones; changes are reviewed, not taken at load.
+    /// </summary>
+    private static async Task AddPending(params (int Slot, string Code, int Par)[] slots)
+    {
+        await KioskApp.Started();
+        await Until(() => slots.All(s => Slots(s.Slot).Any(x => x.Active)), 60);
+        App.VentureConfig.UpdateOrAddSetting("AutoAcceptPlanogramChanges", "False");
+        ClearPending();
+        using var db = new EFDBContext();
+        foreach (var (slot, code, par) in slots)
+            db.PlanogramSlots.Add(new PlanogramSlot { SlotNum = slot, ProductCode = code, Par = par, Active = false, Created = DateTime.UtcNow, LastUpdated = DateTime.UtcNow });
+        db.SaveChanges();
+    }
+
+    private static void ClearPending()
+    {
+        using var db = new EFDBContext();
+        db.PlanogramSlots.RemoveRange(db.PlanogramSlots.Where(s => !s.Active));
+        db.SaveChanges();
+    }
+
+    private static void Restore(params int[] slots)
+    {
+        ClearPending();
+        using var db = new EFDBContext();
+        foreach (var slot in db.PlanogramSlots.Where(s => slots.Contains(s.SlotNum)))
+        {
+            slot.ProductCode = $"SELECTION_{slot.SlotNum}";
+            slot.Par = 0;
+        }
+        db.SaveChanges();
+    }
+
+    private static List<PlanogramSlot> Slots(int slot)
+    {
+        using var db = new EFDBContext();
+        return db.PlanogramSlots.Where(s => s.SlotNum == slot).ToList();
+    }
+
+    private static void Write(string store, string name, object value) =>
+        File.WriteAllText(Path.Combine(store, name), JsonConvert.SerializeObject(value));
+
+    private static bool Free(int port)
+    {
+        try
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            listener.Stop();
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+}

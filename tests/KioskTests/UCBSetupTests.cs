@@ -1,0 +1,281 @@
+using System.Globalization;
+using Avalonia.Headless.XUnit;
+using Bririlix;
+using Bririlix.Extensions;
+using Bririlix.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+
+// The UCB setup jobs (issue 9), one test each, through the view models as App wires them, against the
+// board simulator: the operator menu's UCB SETUP opens the hub, the hub opens each screen.
+public class UCBSetupTests
+{
+    private static T VM<T>() => App.Current.IoC.GetService<T>();
+
+    /// <summary>
+    /// The value the board holds for a setting: the text after the last ';' of its read reply.
+    /// </summary>
+    private static string Board(string name)
+    {
+        var reply = App.UCBMonitorService.GetSettingElement(name).Replace("\r\n", string.Empty);
+        return reply.Substring(reply.LastIndexOf(';') + 1);
+    }
+
+    private static async Task Until(Func<bool> done, int milliseconds = 20000)
+    {
+        for (int waited = 0; waited < milliseconds && !done(); waited += 100)
+            await KioskApp.Wait(100);
+        Assert.True(done());
+    }
+
+    private static async Task<T> Screen<T>(MainWindowViewModel main)
+    {
+        await Until(() => main.CurrentView is T);
+        return (T)(object)main.CurrentView;
+    }
+
+    /// <summary>
+    /// Opens the hub as the operator does: operator menu, UCB SETUP, admin password on its keypad.
+    /// </summary>
+    private static async Task<(MainWindowViewModel, UCBHubViewModel)> OpenHub()
+    {
+        var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        var menu = VM<OperatorMenuViewModel>();
+        menu.ChangeView(menu);
+        menu.ResetAdminAccess();
+        menu.UCBSetupCommand.Execute(null);
+        Assert.True(menu.AdminKeypadVisible);
+        menu.KeypadTextCommand.Execute(App.VentureConfig.AdminPassword);
+        menu.KeypadEnterCommand.Execute(null);
+        menu.ResetAdminAccess();
+        return (main, await Screen<UCBHubViewModel>(main));
+    }
+
+    [AvaloniaFact]
+    public async Task Clock_save_reaches_the_board_clock()
+    {
+        var (main, hub) = await OpenHub();
+        await Until(() => hub.UCBTime != "Pending . . .");
+
+        hub.SetClockCommand.Execute(null);
+        Assert.True(hub.SetClockVisible);
+        hub.SyncClockCommand.Execute(null);
+        hub.SetClockParameterCommand.Execute("YEAR_DOWN");
+        var expected = DateTime.Now.AddYears(-1);
+        hub.SaveClockCommand.Execute(null);
+        Assert.False(hub.SetClockVisible);
+
+        var clock = DateTime.ParseExact(Board("set.ddmmyyyy"), "d/M/yyyy H:m", CultureInfo.InvariantCulture);
+        Assert.True(Math.Abs((clock - expected).TotalMinutes) < 2, clock.ToString(CultureInfo.InvariantCulture));
+
+        // The board's clock back to now, as the next refresh shows it.
+        hub.SetClockCommand.Execute(null);
+        hub.SyncClockCommand.Execute(null);
+        hub.SaveClockCommand.Execute(null);
+        await Until(() => hub.UCBTime.Contains(DateTime.Now.Year.ToString()), 20000);
+    }
+
+    [AvaloniaFact]
+    public async Task Bill_escrow_toggle_reaches_the_board()
+    {
+        var (main, hub) = await OpenHub();
+        await Until(() => hub.UCBTime != "Pending . . .");
+        var before = Board("set.escrow") == "1";
+        Assert.Equal(before, hub.BillEscrowEnabled);
+
+        hub.BillEscrowToggleCommand.Execute(null);
+        await Until(() => Board("set.escrow") == (before ? "0" : "1"));
+
+        hub.BillEscrowToggleCommand.Execute(null);
+        await Until(() => Board("set.escrow") == (before ? "1" : "0"));
+    }
+
+    [AvaloniaFact]
+    public async Task Dex_read_shows_the_board_dex()
+    {
+        var (main, hub) = await OpenHub();
+        hub.DexExportCommand.Execute(null);
+        var dex = await Screen<DexExportViewModel>(main);
+
+        dex.LoadDexCommand.Execute(null);
+        await Until(() => dex.DexData.Contains("DXE*1*1") && !dex.LoadingVisible && dex.ButtonsEnabled, 30000);
+
+        // The audit's time stamp (EA3) may have moved on by a minute.
+        static IEnumerable<string> Lines(string text) =>
+            text.Split('\n').Select(l => l.Trim('\r')).Where(l => l.Length > 0 && !l.StartsWith("EA3*"));
+        Assert.Equal(Lines(App.UCBMonitorService.GetDex()), Lines(dex.DexData));
+
+        dex.ClearDexCommand.Execute(null);
+        Assert.Empty(dex.DexData);
+        dex.CancelCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Drop_sensor_mode_for_a_row_is_saved_to_the_board_and_read_back()
+    {
+        var (main, hub) = await OpenHub();
+        hub.DropSensorsCommand.Execute(null);
+        var ds = await Screen<DropSensorViewModel>(main);
+        await Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30000);
+
+        ds.DropSensors.First(x => x.Selection == "201").ChangeModeCommand.Execute(null);
+        Assert.True(ds.SelectModeVisible);
+        ds.ModeSelectCommand.Execute("4");
+        ds.ApplyToModeSelectCommand.Execute("2");
+        ds.SaveCommand.Execute(null);
+        await Until(() => !ds.SelectModeVisible && ds.DropSensors.Where(x => x.Selection.StartsWith('2')).All(x => x.DropSensorMode == 4));
+        Assert.All(ds.DropSensors.Where(x => x.Selection.StartsWith('1')), x => Assert.Equal(0, x.DropSensorMode));
+
+        ds.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("4", Board("ds.205"));
+
+        hub.DropSensorsCommand.Execute(null);
+        ds = await Screen<DropSensorViewModel>(main);
+        await Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30000);
+        Assert.Equal(10, ds.Mode4Count);
+        Assert.Equal(10, ds.Mode0Count);
+        ds.CancelMainCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Machine_lockout_is_saved_to_the_board_read_back_and_deleted()
+    {
+        var (main, hub) = await OpenHub();
+        hub.LockoutManagerCommand.Execute(null);
+        var lm = await Screen<LockoutManagerViewModel>(main);
+        await Until(() => !main.DialogVisible);
+        Assert.Empty(lm.Lockouts);
+
+        // Tuesdays 3:00 AM to Thursdays 3:00 PM.
+        lm.AddNewCommand.Execute(null);
+        lm.SelectTypeCommand.Execute("MACHINE");
+        lm.NextCommand.Execute("TYPE");
+        Assert.True(lm.DateTimePickerVisible);
+        lm.StartDayCommand.Execute("2");
+        lm.EndDayCommand.Execute("4");
+        for (int i = 0; i < 3; i++)
+        {
+            lm.IncrementCommand.Execute("startHour");
+            lm.IncrementCommand.Execute("endHour");
+        }
+        lm.IncrementCommand.Execute("endAmPm");
+        lm.SaveDateTimeCommand.Execute(null);
+        await Until(() => !lm.DateTimePickerVisible && lm.Lockouts.Count == 1);
+
+        lm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("2,3,0,0", Board("td.disable.0"));
+        Assert.Equal("4,15,0,12", Board("td.enable.0"));
+
+        hub.LockoutManagerCommand.Execute(null);
+        lm = await Screen<LockoutManagerViewModel>(main);
+        await Until(() => !main.DialogVisible && lm.Lockouts.Count > 0);
+        var lockout = Assert.Single(lm.Lockouts);
+        Assert.Equal((LockoutType.MACHINE, LockoutDay.TUESDAYS, 3, false, LockoutDay.THURSDAYS, 3, true),
+            (lockout.Type, lockout.StartDay, lockout.StartHour, lockout.StartPM, lockout.EndDay, lockout.EndHour, lockout.EndPM));
+
+        lm.DeleteLockoutCommand.Execute(lockout);
+        Assert.Empty(lm.Lockouts);
+        lm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("1,0,0,0", Board("td.disable.0"));
+    }
+
+    [AvaloniaFact]
+    public async Task Selection_lockout_with_nothing_locked_is_refused()
+    {
+        var (main, hub) = await OpenHub();
+        hub.LockoutManagerCommand.Execute(null);
+        var lm = await Screen<LockoutManagerViewModel>(main);
+        await Until(() => !main.DialogVisible);
+
+        lm.AddNewCommand.Execute(null);
+        lm.SelectTypeCommand.Execute("SELECTIONS");
+        lm.NextCommand.Execute("TYPE");
+        Assert.True(lm.SelectionPickerVisible);
+        await Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
+
+        lm.NextCommand.Execute("SELECTIONS");
+        Assert.False(lm.SelectionPickerVisible);
+        Assert.False(lm.DateTimePickerVisible);
+        Assert.StartsWith("No Locked Selections Found!", VM<GeneralDialogViewModel>().Message);
+        Assert.Empty(lm.Lockouts);
+        lm.CancelCommand.Execute("EXIT");
+        await Screen<UCBHubViewModel>(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Temperature_set_point_and_exemption_are_saved_to_the_board_and_read_back()
+    {
+        var (main, hub) = await OpenHub();
+        hub.TemperatureSetupCommand.Execute(null);
+        var tm = await Screen<TemperatureManagerViewModel>(main);
+        await Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
+        Assert.Equal("38°F", tm.ActualTemperature);
+
+        tm.ChangeSetpointCommand.Execute(null);
+        Assert.True(tm.ChangeSetpointVisible);
+        for (int i = 0; i < 4; i++)
+            tm.IncreaseCommand.Execute("MAJOR");
+        for (int i = 0; i < 5; i++)
+            tm.IncreaseCommand.Execute("MINOR");
+        tm.SaveSetpointCommand.Execute(null);
+        await Until(() => Board("set.Temper") == "45");
+
+        tm.SelectExemptionCommand.Execute(tm.Lockouts.First(x => x.Selection == "105"));
+        tm.ToggleExemptionCommand.Execute("ENABLE");
+        tm.ApplyToCommand.Execute("SELECTION");
+        tm.SaveExemptionCommand.Execute(null);
+        Assert.False(tm.ChangeLockoutsVisible);
+        tm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("105", Board("selHealth"));
+
+        hub.TemperatureSetupCommand.Execute(null);
+        tm = await Screen<TemperatureManagerViewModel>(main);
+        await Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
+        Assert.Equal("45°F", tm.CurrentSetpoint);
+        Assert.Equal(new[] { "105" }, tm.Lockouts.Where(x => x.ExemptionEnabled).Select(x => x.Selection));
+        tm.ExitCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Console_keys_change_the_board_display()
+    {
+        var (main, hub) = await OpenHub();
+        hub.KeypadEmulatorCommand.Execute(null);
+        var console = await Screen<UCBConsoleViewModel>(main);
+
+        console.ConsoleCommand.Execute("7");
+        await Until(() => console.UcbDisplay == "SELECT 7__");
+        console.ConsoleCommand.Execute("star");
+        await Until(() => console.UcbDisplay == "SELECT ___");
+
+        console.ToggleMenuCommand.Execute(null);
+        await Until(() => console.UcbDisplay == "PROGRAM MODE");
+        console.ToggleMenuCommand.Execute(null);
+        await Until(() => console.UcbDisplay == "SELECT ___");
+
+        console.ExitConsoleCommand.Execute(null);
+        await Screen<OperatorMenuViewModel>(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Events_dialog_lists_board_events_with_text_and_parameter()
+    {
+        var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        Assert.Equal("OK", KioskApp.Board.Send("coin 5"));
+        await KioskApp.Wait(2500);
+
+        VM<OperatorMenuViewModel>().ShowUCBEvents();
+        var events = Assert.IsType<UCBEventsViewModel>(main.DialogView);
+        var coin = events.UCBEventList.First(x => x.Detail.EndsWith("Coin In Tube"));
+        Assert.Contains("0.05", coin.Value);
+        events.ExitCommand.Execute(null);
+        await Until(() => !main.DialogVisible);
+        App.UCBMonitorService.Escrow();
+    }
+}
