@@ -1,13 +1,16 @@
 // Shared bootstrap of the kiosk tests: one headless Avalonia session for the whole test run, whose
 // application is the kiosk's own App. Before App starts, the program folder (the test output, where
 // Database/Migrations, Images/ and NLog.config are copied) becomes the working directory, the
-// database beside the program is deleted so App.Init creates a fresh one, and the board simulator
-// is started behind socat with UCB_PORT pointing at it. App.OnFrameworkInitializationCompleted then
+// database beside the program is deleted so App.Init starts from a fresh one (created here first,
+// with hour-long screen saver and session time-outs), and the board simulator is started behind
+// socat with UCB_PORT pointing at it. App.OnFrameworkInitializationCompleted then
 // runs App.Init as the program does; Started() waits for it to show the main window.
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using Bririlix;
+using Bririlix.Configuration;
+using Bririlix.Database;
 using Bririlix.ViewModels;
 using Bririlix.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,6 +35,14 @@ public static class KioskApp
             foreach (var file in Directory.GetFiles(database, "VentureDB.sqlite*"))
                 File.Delete(file);
         }
+
+        // The screen saver and session time-outs (180 s, 120 s by default) would fire between
+        // tests of a long run; an hour keeps the screens where the tests put them.
+        using (var db = new EFDBContext())
+            db.RunInitializer();
+        var config = new BririlixConfiguration().LoadFromDB();
+        config.UpdateOrAddSetting("ScreenSaverTimeout", "3600");
+        config.UpdateOrAddSetting("SessionTimeout", "3600");
 
         Board = new Simulator();
         Environment.SetEnvironmentVariable("UCB_PORT", Board.Port);

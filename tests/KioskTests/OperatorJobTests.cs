@@ -108,6 +108,7 @@ public class OperatorJobTests
     {
         var menu = await OpenMenu();
         int fee = App.VentureConfig.TieredPricingFee;
+        string name = App.VentureConfig.Name;
         menu.ShowSettingsCommand.Execute(null);
         Enter(menu, ADMIN);
         var settings = Assert.IsType<SettingsDialogViewModel>(Main.DialogView);
@@ -131,6 +132,7 @@ public class OperatorJobTests
         Assert.Equal(ADMIN, new BririlixConfiguration().LoadFromDB().AdminPassword);
 
         App.VentureConfig.UpdateOrAddSetting("TieredPricingFee", fee.ToString());
+        App.VentureConfig.UpdateOrAddSetting("Name", name);
         await KioskApp.Wait(1500);
         await Leave();
     }
@@ -157,7 +159,8 @@ public class OperatorJobTests
         Assert.Equal(1.75m, App.UCBMonitorService.GetPrice("201").Amount);
         Assert.Equal(before, App.UCBMonitorService.GetPrice("101").Amount);
 
-        await Until(() => planogram.Selections.Any(s => s.CurrentSelection?.SlotNum == 101), 60);
+        await Until(() => planogram.UcbLoadCompleted && !planogram.LoadingDisplay, 60,
+            () => $"{planogram.PaginationText} / {planogram.LoadStatusText} / {(Main.DialogView as GeneralDialogViewModel)?.Message ?? Main.DialogView?.GetType().Name}");
         for (int slot = 201; slot <= 209; slot++)
             KioskApp.Board.Send($"price {slot} 150");
         planogram.ResetUCBPricing(false, true);

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Bririlix;
@@ -88,6 +90,53 @@ public class StartupTests
         Assert.False(mainVM.DialogVisible);
         Assert.Null(mainVM.DialogView);
         Assert.Empty(window.GetVisualDescendants().OfType<GeneralDialogView>());
+        Assert.Same(menuVM, mainVM.CurrentView);
+    }
+
+    [AvaloniaFact]
+    public async Task A_dialog_time_out_below_two_seconds_is_raised_to_two_seconds()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+
+        App.Current.IoC.GetService<MainMenuViewModel>().ShowDialog("Short", 500);
+        await KioskApp.Wait(1200);
+        Assert.True(mainVM.DialogVisible);
+
+        await KioskApp.Wait(1300);
+        await KioskApp.Wait(100);
+        Assert.False(mainVM.DialogVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Window_hotkeys_open_screens_and_toggle_cursor_and_topmost()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        var menuVM = App.Current.IoC.GetService<MainMenuViewModel>();
+
+        window.KeyReleaseQwerty(PhysicalKey.F10, RawInputModifiers.None);
+        await KioskApp.Wait(300);
+        Assert.IsType<OperatorMenuViewModel>(mainVM.CurrentView);
+
+        window.KeyReleaseQwerty(PhysicalKey.F9, RawInputModifiers.None);
+        await KioskApp.Wait(300);
+        Assert.IsType<ScreenSaverViewModel>(mainVM.CurrentView);
+
+        var cursor = mainVM.MainCursor;
+        window.KeyReleaseQwerty(PhysicalKey.F7, RawInputModifiers.None);
+        Assert.NotSame(cursor, mainVM.MainCursor);
+        window.KeyReleaseQwerty(PhysicalKey.F7, RawInputModifiers.None);
+        Assert.Same(cursor, mainVM.MainCursor);
+
+        bool topmost = mainVM.MainTopMost;
+        window.KeyReleaseQwerty(PhysicalKey.F11, RawInputModifiers.None);
+        Assert.Equal(!topmost, window.Topmost);
+        window.KeyReleaseQwerty(PhysicalKey.F11, RawInputModifiers.None);
+        Assert.Equal(topmost, window.Topmost);
+
+        menuVM.ChangeView(menuVM);
+        await KioskApp.Wait(300);
         Assert.Same(menuVM, mainVM.CurrentView);
     }
 }

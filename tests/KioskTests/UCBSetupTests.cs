@@ -34,6 +34,16 @@ public class UCBSetupTests
     }
 
     /// <summary>
+    /// Back to the main menu, where the other test classes expect the kiosk.
+    /// </summary>
+    private static async Task Home(MainWindowViewModel main)
+    {
+        var menu = VM<MainMenuViewModel>();
+        menu.ChangeView(menu);
+        await Screen<MainMenuViewModel>(main);
+    }
+
+    /// <summary>
     /// Opens the hub as the operator does: operator menu, UCB SETUP, admin password on its keypad.
     /// </summary>
     private static async Task<(MainWindowViewModel, UCBHubViewModel)> OpenHub()
@@ -72,6 +82,7 @@ public class UCBSetupTests
         hub.SyncClockCommand.Execute(null);
         hub.SaveClockCommand.Execute(null);
         await Until(() => hub.UCBTime.Contains(DateTime.Now.Year.ToString()), 20000);
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -87,6 +98,7 @@ public class UCBSetupTests
 
         hub.BillEscrowToggleCommand.Execute(null);
         await Until(() => Board("set.escrow") == (before ? "1" : "0"));
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -108,6 +120,7 @@ public class UCBSetupTests
         Assert.Empty(dex.DexData);
         dex.CancelCommand.Execute(null);
         await Screen<UCBHubViewModel>(main);
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -137,6 +150,7 @@ public class UCBSetupTests
         Assert.Equal(10, ds.Mode0Count);
         ds.CancelMainCommand.Execute(null);
         await Screen<UCBHubViewModel>(main);
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -181,6 +195,7 @@ public class UCBSetupTests
         lm.SaveChangesCommand.Execute(null);
         await Screen<UCBHubViewModel>(main);
         Assert.Equal("1,0,0,0", Board("td.disable.0"));
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -204,6 +219,7 @@ public class UCBSetupTests
         Assert.Empty(lm.Lockouts);
         lm.CancelCommand.Execute("EXIT");
         await Screen<UCBHubViewModel>(main);
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -240,6 +256,7 @@ public class UCBSetupTests
         Assert.Equal(new[] { "105" }, tm.Lockouts.Where(x => x.ExemptionEnabled).Select(x => x.Selection));
         tm.ExitCommand.Execute(null);
         await Screen<UCBHubViewModel>(main);
+        await Home(main);
     }
 
     [AvaloniaFact]
@@ -261,6 +278,7 @@ public class UCBSetupTests
 
         console.ExitConsoleCommand.Execute(null);
         await Screen<OperatorMenuViewModel>(main);
+        await Home(main);
     }
 
     [AvaloniaFact]

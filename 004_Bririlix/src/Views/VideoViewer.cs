@@ -4,7 +4,6 @@ using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using System;
-using Avalonia.VisualTree;
 using Bririlix.ViewModels;
 
 namespace Bririlix.Views;
@@ -29,6 +28,9 @@ public partial class VideoViewer : Window
         vlcLib = new (Array.Empty<string>());
         mediaPlayer = new (vlcLib);
         videoView.MediaPlayer = mediaPlayer;
+        // The view hands its surface to the player only when the player is set, and the surface
+        // exists once the window is shown, so the player is set again on each opening.
+        Opened += (s, e) => { videoView.MediaPlayer = null; videoView.MediaPlayer = mediaPlayer; };
 
         ssvm = App.Current.IoC.GetService<ScreenSaverViewModel>();
     }
@@ -58,7 +60,6 @@ public partial class VideoViewer : Window
         // as it is.
         if (!videoView.MediaPlayer.IsPlaying)
         {
-            Console.WriteLine($"DEBUGXW {videoView.MediaPlayer.XWindow} {videoView.GetVisualRoot() != null} {videoView.Bounds}");
             videoView.MediaPlayer.Play();
         }
     }
