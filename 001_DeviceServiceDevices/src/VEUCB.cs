@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading.Tasks;
 using DeviceService.DataClasses;
 
 namespace DeviceService.Devices
@@ -53,16 +54,12 @@ namespace DeviceService.Devices
         {
             lock (commandLock)
             {
-                try
-                {
-                    port?.Close();
-                }
-                catch (Exception ex)
-                {
-                    logger.Warn("Unable to close UCB port " + portName + " - " + ex.Message);
-                }
+                var closing = port;
                 port = null;
                 Available = false;
+                // Closing a port whose device went away can block, so it is given 2 s.
+                if (closing != null && !Task.Run(closing.Close).Wait(2000))
+                    logger.Warn("UCB port " + portName + " did not close");
             }
         }
 

@@ -221,6 +221,54 @@ public class OperatorJobTests
         await Leave();
     }
 
+    [AvaloniaFact]
+    public async Task Price_entry_shifts_digits_in_from_the_cents_and_refuses_prices_off_the_five_cent_step()
+    {
+        await KioskApp.Started();
+        var tile = new Bririlix.Models.SelectionModel(App.LanguageService) { CurrentSelection = new PlanogramSlot { SlotNum = 123 }, CurrentProduct = new Product { Price = 2m } };
+        tile.PriceChangeCommand.Execute(null);
+        var dialog = Assert.IsType<PriceChangeDialogViewModel>(Main.DialogView);
+        Assert.Equal("ALL OF TRAY 2", dialog.SetTrayText);
+
+        foreach (var key in new[] { "1", "2", "3", "DELETE", "5" })
+            dialog.KeypadEntryCommand.Execute(key);
+        Assert.Equal(1.25m.ToString("c"), dialog.CurrentPrice);
+        foreach (var key in new[] { "9", "9", "9", "9" })
+            dialog.KeypadEntryCommand.Execute(key);
+        Assert.Equal(2599.99m.ToString("c"), dialog.CurrentPrice);
+
+        dialog.SubmitCommand.Execute(null);
+        Assert.Equal("!! PRICE MUST BE WITHIN $0.05 !!", dialog.CurrentPrice);
+        Assert.Same(dialog, Main.DialogView);
+        dialog.KeypadEntryCommand.Execute("CLEAR");
+        Assert.Equal(0m.ToString("c"), dialog.CurrentPrice);
+        dialog.CancelCommand.Execute(null);
+        await KioskApp.Wait(200);
+
+        // A slot number that maps to no machine row gets an error instead of the dialog.
+        new Bririlix.Models.SelectionModel(App.LanguageService) { CurrentSelection = new PlanogramSlot { SlotNum = 99 } }.PriceChangeCommand.Execute(null);
+        Assert.StartsWith("Unable to set price.", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+        App.Current.IoC.GetService<GeneralDialogViewModel>().CloseDialog();
+        await KioskApp.Wait(200);
+    }
+
+    [Fact]
+    public void Unsupported_files_cannot_be_selected_for_import()
+    {
+        var movie = new FileListItem(FileItemType.MOVIE, "clip.mp4", "/media/usbDrive/clip.mp4");
+        var other = new FileListItem(FileItemType.NOT_SUPPORTED, "notes.txt", "/media/usbDrive/notes.txt");
+
+        movie.SelectCommand.Execute(null);
+        other.SelectCommand.Execute(null);
+        Assert.True(movie.Selected);
+        Assert.False(other.Selected);
+
+        other.SetSelected(true);
+        movie.SelectCommand.Execute(null);
+        Assert.False(other.Selected);
+        Assert.False(movie.Selected);
+    }
+
     /// <summary>
     /// F10 opens the operator menu from any screen (admin access reset); the admin password is ADMIN.
     /// </summary>

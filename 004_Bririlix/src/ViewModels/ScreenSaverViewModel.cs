@@ -631,10 +631,10 @@ namespace Bririlix.ViewModels
 
         private void PlayerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            // PlayTimeEnded hands the next display to the UI thread. The index is advanced here,
-            // on the timer thread.
-            this.PlayTimeEnded();
+            // The index is advanced first, on the timer thread; PlayTimeEnded then hands the next
+            // display to the UI thread.
             this.GetNextPromoIndex();
+            this.PlayTimeEnded();
         }
 
         private void DelayTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
