@@ -9,6 +9,7 @@
 // Test inputs, one a line on standard input (each answered "OK" or "ERR ..."):
 //   coin <cents> | bill <cents> | card <cents> | door open|close | temp <°F>|none | health <OK|DOOR|FAIL|DISABLED>
 //   motion <ENABLED|DISABLED> | price <sel> <cents> | display <text> (no text: normal display) | state | quit
+// It ends when its standard input closes (quit or end of input).
 using System.Text;
 using UCBSimulator;
 
@@ -58,6 +59,5 @@ while ((text = Console.ReadLine()) != null)
         return 0;
     Console.WriteLine(board.Input(text.Trim()));
 }
-// Standard input closed (run in the background): keep serving the port.
-serial.Join();
+// Standard input closed: whoever drove the board is gone.
 return 0;

@@ -34,10 +34,8 @@ public sealed class Board : IDisposable
 
     public void Dispose()
     {
-        Console.WriteLine("D1");
         Monitor.Stop();
         Devices.StopAll();
-        Console.WriteLine("D2");
         Sim.Dispose();
     }
 }
@@ -150,14 +148,10 @@ public class BoardLossTests
 
         Assert.Null(board.Monitor.GetPrice("101"));
         Assert.Null(board.Monitor.Sell(101));
-        Console.WriteLine("T1 " + watch.ElapsedMilliseconds);
         Assert.Equal(string.Empty, board.Monitor.GetSettingElement("asset"));
-        Console.WriteLine("T2 " + watch.ElapsedMilliseconds);
         Assert.Empty(board.Monitor.GetAllPrices());
         var ucb = board.Devices.GetDevice<iUCB>();
-        Console.WriteLine("T3 " + watch.ElapsedMilliseconds);
         Assert.False(ucb.Status());
-        Console.WriteLine("T4 " + watch.ElapsedMilliseconds);
         Assert.False(ucb.Available);
         Assert.True(watch.ElapsedMilliseconds < 20000);
     }

@@ -24,17 +24,20 @@ public sealed class Simulator : IDisposable
     public Simulator()
     {
         Folder = Directory.CreateTempSubdirectory("ucbsim-").FullName;
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
         Start();
     }
 
     public void Start()
     {
         var simPath = Path.Combine(Folder, "sim");
+        var dll = Path.Combine(AppContext.BaseDirectory, "UCBSimulator.dll");
+        if (!File.Exists(dll))
+            throw new FileNotFoundException("UCB simulator not built beside the tests", dll);
         socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={simPath}") { UseShellExecute = false });
         for (int i = 0; i < 50 && !(File.Exists(Port) && File.Exists(simPath)); i++)
             Thread.Sleep(100);
 
-        var dll = Path.Combine(AppContext.BaseDirectory, "UCBSimulator.dll");
         simulator = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" \"{simPath}\"")
         {
             UseShellExecute = false,
@@ -42,7 +45,10 @@ public sealed class Simulator : IDisposable
             RedirectStandardOutput = true
         });
         if (ReadLine() != "READY")
-            throw new InvalidOperationException("UCB simulator did not start");
+        {
+            Stop();
+            throw new InvalidOperationException("UCB simulator did not start (" + dll + ")");
+        }
     }
 
     /// <summary>
