@@ -280,7 +280,8 @@ public class CustomerJobTests
         using (var db = new EFDBContext())
         {
             db.DataFiles.Add(new DataFile { Id = "customer-ad", Data = png, Created = DateTime.Now, LastAccessed = DateTime.Now });
-            db.Advertisements.Add(new Advertisement { AdvertisementType = AdvertisementTypes.Screensaver, ScreenSaver = true, Title = "Ad", Description = "Test", DataFileGuid = "customer-ad", LastUpdatedUtc = DateTime.UtcNow });
+            // Id -1 puts it ahead of any advert already stored, so it is the first one shown.
+            db.Advertisements.Add(new Advertisement { Id = -1, AdvertisementType = AdvertisementTypes.Screensaver, ScreenSaver = true, Title = "Ad", Description = "Test", DataFileGuid = "customer-ad", LastUpdatedUtc = DateTime.UtcNow });
             db.SaveChanges();
         }
         try
