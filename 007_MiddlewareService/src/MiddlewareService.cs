@@ -208,17 +208,9 @@ namespace MiddlewareService
                 localAds.Add(local);
             }
 
-            string guid = ad.DataFileGuid.ToString();
             if (filePath != null)
             {
-                DataFile file = db.DataFiles.Find(guid);
-                if (file == null)
-                {
-                    file = new DataFile() { Id = guid, Created = DateTime.Now };
-                    db.DataFiles.Add(file);
-                }
-                file.Data = File.ReadAllBytes(filePath);
-                file.LastAccessed = DateTime.Now;
+                AdvertisementsExtension.ImportDataFile(ad.DataFileGuid, File.ReadAllBytes(filePath));
             }
 
             local.AdvertisementType = (AdvertisementTypes)ad.PlacementType;
@@ -232,7 +224,7 @@ namespace MiddlewareService
             local.ShowTitle = ad.ShowTitle;
             local.LastUpdatedUtc = ad.LastUpdated;
             local.MD5Hash = ad.MD5Hash;
-            local.DataFileGuid = guid;
+            local.DataFileGuid = ad.DataFileGuid.ToString();
         }
 
         private void AddPendingSlot(EFDBContext db, int slotNum, string productCode, int par)

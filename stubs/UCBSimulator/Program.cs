@@ -21,8 +21,6 @@ if (args.Length < 1)
 
 var board = new Board();
 var path = args[0];
-for (int i = 0; i < 100 && !File.Exists(path); i++)
-    Thread.Sleep(100);
 
 var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
 var output = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);

@@ -8,4 +8,5 @@ socat pty,raw,echo=0,link="$DIR/ucb" pty,raw,echo=0,link="$DIR/sim" &
 SOCAT=$!
 trap 'kill $SOCAT' EXIT
 while [ ! -e "$DIR/sim" ]; do sleep 0.1; done
+echo "UCB_PORT=$DIR/ucb"
 dotnet run --project "$(dirname "$0")" ${ARTIFACTS:+--artifacts-path "$ARTIFACTS"} -- "$DIR/sim"

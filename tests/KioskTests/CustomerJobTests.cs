@@ -72,7 +72,10 @@ public class CustomerJobTests
         App.LanguageService.ChangeLanguage(Bririlix.Services.ISOLanguage.ENGLISH);
         Menu.ChangeView(Menu);
         Menu.CloseDialog();
-        await KioskApp.Wait(2000);
+        // The returned credit shows at the monitor's next poll of the board (every second).
+        for (int i = 0; i < 50 && App.UCBMonitorService.Credit != 0; i++)
+            await KioskApp.Wait(100);
+        await KioskApp.Wait(100);
         Assert.Same(Menu, mainVM.CurrentView);
     }
 

@@ -1,7 +1,5 @@
 // Operator jobs (issue 8) through the view models as App wires them, on the shared headless kiosk
 // (KioskApp: fresh database, board simulator); the sync test adds the portal stand-in on loopback.
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -70,9 +68,10 @@ public class OperatorJobTests
         Write(store, "planogram.json", new PlanogramDTO { Created = DateTime.UtcNow, LastUpdated = DateTime.UtcNow, Slots = [new PlanogramSlotDTO { SlotNum = 210, ProductCode = "SYNC-1", Par = 4 }] });
         Write(store, "advertisements.json", new[] { new AdvertisementDTO { Id = 901, PlacementType = (int)AdvertisementTypes.CarouselVideo, Title = "Synced ad", DataFileGuid = video, Filename = $"{video}.mp4", MimeType = "video/mp4", LastUpdated = DateTime.UtcNow } });
 
-        var uri = $"http://127.0.0.1:{Enumerable.Range(5111, 9).First(Free)}";
-        var portal = PortalStandIn.Program.Build(["--urls", uri, "--store", store, "--api-key", "operator-key", "--Logging:LogLevel:Default=Warning"]);
+        // Port 0: the system picks a free loopback port, which Urls gives back once started.
+        var portal = PortalStandIn.Program.Build(["--urls", "http://127.0.0.1:0", "--store", store, "--api-key", "operator-key", "--Logging:LogLevel:Default=Warning"]);
         await portal.StartAsync();
+        var uri = portal.Urls.Single();
         try
         {
             var menu = await OpenMenu();
@@ -358,19 +357,4 @@ public class OperatorJobTests
 
     private static void Write(string store, string name, object value) =>
         File.WriteAllText(Path.Combine(store, name), JsonConvert.SerializeObject(value));
-
-    private static bool Free(int port)
-    {
-        try
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            listener.Stop();
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
 }

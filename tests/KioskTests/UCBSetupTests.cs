@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Bririlix;
 using Bririlix.Extensions;
 using Bririlix.ViewModels;
+using DeviceService.Devices;
 using Microsoft.Extensions.DependencyInjection;
 
 // The UCB setup jobs (issue 9), one test each, through the view models as App wires them, against the
@@ -77,11 +78,11 @@ public class UCBSetupTests
         var clock = DateTime.ParseExact(Board("set.ddmmyyyy"), "d/M/yyyy H:m", CultureInfo.InvariantCulture);
         Assert.True(Math.Abs((clock - expected).TotalMinutes) < 2, clock.ToString(CultureInfo.InvariantCulture));
 
-        // The board's clock back to now, as the next refresh shows it.
+        // The board's clock back to now.
         hub.SetClockCommand.Execute(null);
         hub.SyncClockCommand.Execute(null);
         hub.SaveClockCommand.Execute(null);
-        await Until(() => hub.UCBTime.Contains(DateTime.Now.Year.ToString()), 20000);
+        Assert.EndsWith(DateTime.Now.Year.ToString(), Board("set.ddmmyyyy").Split(' ')[0]);
         await Home(main);
     }
 
@@ -285,8 +286,10 @@ public class UCBSetupTests
     public async Task Events_dialog_lists_board_events_with_text_and_parameter()
     {
         var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        int coins() => App.UCBMonitorService.EventsQueue.ToArray().Count(x => x.Event == UCBEventTypes.EVENT_COIN_IN_TUBE);
+        int before = coins();
         Assert.Equal("OK", KioskApp.Board.Send("coin 5"));
-        await KioskApp.Wait(2500);
+        await Until(() => coins() > before);
 
         VM<OperatorMenuViewModel>().ShowUCBEvents();
         var events = Assert.IsType<UCBEventsViewModel>(main.DialogView);

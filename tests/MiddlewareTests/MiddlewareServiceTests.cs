@@ -7,13 +7,12 @@ using MiddlewareService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net;
-using System.Net.Sockets;
 
 namespace MiddlewareTests;
 
 /// <summary>
 /// MiddlewareService as the kiosk builds it, against the portal stand-in on a free loopback port
-/// (5101-5109) and the kiosk's SQLite database made by initial.sql.
+/// and the kiosk's SQLite database made by initial.sql.
 /// </summary>
 public class MiddlewareServiceTests : IAsyncLifetime
 {
@@ -27,9 +26,9 @@ public class MiddlewareServiceTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(Path.Combine(store, "Media"));
-        uri = $"http://127.0.0.1:{Enumerable.Range(5101, 9).First(Free)}";
-        portal = PortalStandIn.Program.Build(["--urls", uri, "--store", store, "--api-key", KEY, "--Logging:LogLevel:Default=Warning"]);
+        portal = PortalStandIn.Program.Build(["--urls", "http://127.0.0.1:0", "--store", store, "--api-key", KEY, "--Logging:LogLevel:Default=Warning"]);
         await portal.StartAsync();
+        uri = portal.Urls.Single();
 
         SqliteConnection.ClearAllPools();
         File.Delete(Path.Combine(AppContext.BaseDirectory, "Database", "VentureDB.sqlite"));
@@ -246,21 +245,6 @@ public class MiddlewareServiceTests : IAsyncLifetime
         {
             Assert.True(DateTime.UtcNow < until, "timed out");
             Thread.Sleep(100);
-        }
-    }
-
-    private static bool Free(int port)
-    {
-        try
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            listener.Stop();
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
         }
     }
 }

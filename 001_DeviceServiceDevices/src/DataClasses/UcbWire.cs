@@ -23,8 +23,7 @@ namespace DeviceService.DataClasses
         /// </summary>
         public static string ToCents(string amount)
         {
-            if (decimal.TryParse(amount, NumberStyles.Number, CultureInfo.CurrentCulture, out var value) ||
-                decimal.TryParse(amount, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(amount, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
                 return ((int)Math.Round(value)).ToString(CultureInfo.InvariantCulture);
             return amount;
         }
