@@ -76,4 +76,14 @@ public static class KioskApp
         await Task.Delay(milliseconds);
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>
+    /// Waits, letting the UI thread run, until the condition holds; fails after the given seconds.
+    /// </summary>
+    public static async Task Until(Func<bool> condition, int seconds = 20, Func<string> state = null)
+    {
+        for (int i = 0; i < seconds * 10 && !condition(); i++)
+            await Wait(100);
+        Assert.True(condition(), state?.Invoke());
+    }
 }

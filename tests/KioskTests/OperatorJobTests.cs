@@ -23,15 +23,15 @@ public class OperatorJobTests
     public async Task Door_open_shows_the_operator_menu_and_door_close_leaves_it()
     {
         var window = await KioskApp.Started();
-        await Until(() => App.UCBMonitorService.DoorStateEnable && App.UCBMonitorService.DoorStateReady, 60);
+        await KioskApp.Until(() => App.UCBMonitorService.DoorStateEnable && App.UCBMonitorService.DoorStateReady, 60);
 
         KioskApp.Board.Send("door open");
-        await Until(() => Main.CurrentView is OperatorMenuViewModel);
+        await KioskApp.Until(() => Main.CurrentView is OperatorMenuViewModel);
         await KioskApp.Wait(200);
         Assert.Single(window.GetVisualDescendants().OfType<OperatorMenuView>());
 
         KioskApp.Board.Send("door close");
-        await Until(() => Main.CurrentView is MainMenuViewModel);
+        await KioskApp.Until(() => Main.CurrentView is MainMenuViewModel);
     }
 
     [AvaloniaFact]
@@ -53,7 +53,7 @@ public class OperatorJobTests
         menu.CloseDialog();
         menu.ManagePOGCommand.Execute(null);
         Assert.False(menu.AdminKeypadVisible);
-        await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+        await KioskApp.Until(() => Main.CurrentView is ManagePlanogramViewModel);
         await Leave();
     }
 
@@ -78,11 +78,11 @@ public class OperatorJobTests
             App.VentureConfig.UpdateOrAddSetting("MiddlewareUri", uri);
             App.VentureConfig.UpdateOrAddSetting("MiddlewareAPIKey", "operator-key");
             App.MiddlewareService.Start();
-            await Until(() => App.MiddlewareService.Online && menu.GetProductsText == "SYNC" + Environment.NewLine + "CONTENT");
+            await KioskApp.Until(() => App.MiddlewareService.Online && menu.GetProductsText == "SYNC" + Environment.NewLine + "CONTENT");
 
             menu.GetMediaAndProductsCommand.Execute(null);
             Assert.False(menu.AdminKeypadVisible);
-            await Until(() =>
+            await KioskApp.Until(() =>
             {
                 using var db = new EFDBContext();
                 return db.Products.Where(p => p.Code == "SYNC-1").AsEnumerable().Any(p => p.Price == 1.75m)
@@ -126,7 +126,7 @@ public class OperatorJobTests
         settings.EquipmentName = "OPERATOR-TEST";
         settings.CreditPricing = "25";
         settings.SaveCommand.Execute(null);
-        await Until(() => new BririlixConfiguration().LoadFromDB().Name == "OPERATOR-TEST");
+        await KioskApp.Until(() => new BririlixConfiguration().LoadFromDB().Name == "OPERATOR-TEST");
         Assert.Equal(25, new BririlixConfiguration().LoadFromDB().TieredPricingFee);
         Assert.Equal(ADMIN, new BririlixConfiguration().LoadFromDB().AdminPassword);
 
@@ -154,11 +154,11 @@ public class OperatorJobTests
         Assert.Equal(1, planogram.PricesChanged);
 
         planogram.SavePricesCommand.Execute(null);
-        await Until(() => App.UCBMonitorService.GetPrice("209")?.Amount == 1.75m, 30);
+        await KioskApp.Until(() => App.UCBMonitorService.GetPrice("209")?.Amount == 1.75m, 30);
         Assert.Equal(1.75m, App.UCBMonitorService.GetPrice("201").Amount);
         Assert.Equal(before, App.UCBMonitorService.GetPrice("101").Amount);
 
-        await Until(() => planogram.UcbLoadCompleted && !planogram.LoadingDisplay, 60,
+        await KioskApp.Until(() => planogram.UcbLoadCompleted && !planogram.LoadingDisplay, 60,
             () => $"{planogram.PaginationText} / {planogram.LoadStatusText} / {(Main.DialogView as GeneralDialogViewModel)?.Message ?? Main.DialogView?.GetType().Name}");
         for (int slot = 201; slot <= 209; slot++)
             KioskApp.Board.Send($"price {slot} 150");
@@ -176,10 +176,10 @@ public class OperatorJobTests
             Assert.True(planogram.ApplyPogVisibility);
 
             planogram.ApplyPOGCommand.Execute(null);
-            await Until(() => Slots(205).Count == 1 && Slots(205)[0].ProductCode == "POG-APPLY");
+            await KioskApp.Until(() => Slots(205).Count == 1 && Slots(205)[0].ProductCode == "POG-APPLY");
             Assert.True(Slots(205)[0].Active);
             Assert.Equal(6, Slots(205)[0].Par);
-            await Until(() => planogram.ApplyPOGEnable && !planogram.ApplyPogVisibility, 30);
+            await KioskApp.Until(() => planogram.ApplyPOGEnable && !planogram.ApplyPogVisibility, 30);
         }
         finally
         {
@@ -197,7 +197,7 @@ public class OperatorJobTests
             var planogram = await OpenPlanogram();
             Assert.True(planogram.ConflictsVisibility);
             planogram.ViewPOGConflictsCommand.Execute(null);
-            await Until(() => Main.CurrentView is ResolveConflictsViewModel);
+            await KioskApp.Until(() => Main.CurrentView is ResolveConflictsViewModel);
             var conflicts = (ResolveConflictsViewModel)Main.CurrentView;
 
             Assert.Equal("PAGE 1 OF 2", conflicts.PaginationText);
@@ -207,7 +207,7 @@ public class OperatorJobTests
             conflicts.RejectCommand.Execute(null);
 
             // The last decision saves the changes and goes back to manage planogram.
-            await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+            await KioskApp.Until(() => Main.CurrentView is ManagePlanogramViewModel);
             Assert.Equal("POG-ACCEPT", Assert.Single(Slots(206)).ProductCode);
             Assert.Equal(3, Slots(206)[0].Par);
             Assert.Equal("SELECTION_207", Assert.Single(Slots(207)).ProductCode);
@@ -276,7 +276,7 @@ public class OperatorJobTests
         await KioskApp.Started();
         App.VentureConfig.UpdateOrAddSetting("AdminPassword", ADMIN);
         Main.KeyUpHandler(Key.F10);
-        await Until(() => Main.CurrentView is OperatorMenuViewModel);
+        await KioskApp.Until(() => Main.CurrentView is OperatorMenuViewModel);
         return (OperatorMenuViewModel)Main.CurrentView;
     }
 
@@ -285,9 +285,9 @@ public class OperatorJobTests
         var menu = await OpenMenu();
         menu.ManagePOGCommand.Execute(null);
         Enter(menu, ADMIN);
-        await Until(() => Main.CurrentView is ManagePlanogramViewModel);
+        await KioskApp.Until(() => Main.CurrentView is ManagePlanogramViewModel);
         var planogram = (ManagePlanogramViewModel)Main.CurrentView;
-        await Until(() => planogram.PaginationText?.StartsWith("ROW") == true, 60,
+        await KioskApp.Until(() => planogram.PaginationText?.StartsWith("ROW") == true, 60,
             () => $"{planogram.PaginationText} / {planogram.LoadStatusText} / {(Main.DialogView as GeneralDialogViewModel)?.Message ?? Main.DialogView?.GetType().Name}");
         return planogram;
     }
@@ -305,14 +305,7 @@ public class OperatorJobTests
         var menu = App.Current.IoC.GetService<OperatorMenuViewModel>();
         menu.CloseDialog();
         menu.ExitMenu();
-        await Until(() => Main.CurrentView is MainMenuViewModel);
-    }
-
-    private static async Task Until(Func<bool> condition, int seconds = 20, Func<string> state = null)
-    {
-        for (int i = 0; i < seconds * 10 && !condition(); i++)
-            await KioskApp.Wait(100);
-        Assert.True(condition(), state?.Invoke());
+        await KioskApp.Until(() => Main.CurrentView is MainMenuViewModel);
     }
 
     /// <summary>
@@ -321,7 +314,7 @@ public class OperatorJobTests
     private static async Task AddPending(params (int Slot, string Code, int Par)[] slots)
     {
         await KioskApp.Started();
-        await Until(() => slots.All(s => Slots(s.Slot).Any(x => x.Active)), 60);
+        await KioskApp.Until(() => slots.All(s => Slots(s.Slot).Any(x => x.Active)), 60);
         App.VentureConfig.UpdateOrAddSetting("AutoAcceptPlanogramChanges", "False");
         ClearPending();
         using var db = new EFDBContext();

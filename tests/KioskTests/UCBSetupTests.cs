@@ -21,16 +21,9 @@ public class UCBSetupTests
         return reply.Substring(reply.LastIndexOf(';') + 1);
     }
 
-    private static async Task Until(Func<bool> done, int milliseconds = 20000)
-    {
-        for (int waited = 0; waited < milliseconds && !done(); waited += 100)
-            await KioskApp.Wait(100);
-        Assert.True(done());
-    }
-
     private static async Task<T> Screen<T>(MainWindowViewModel main)
     {
-        await Until(() => main.CurrentView is T);
+        await KioskApp.Until(() => main.CurrentView is T);
         return (T)(object)main.CurrentView;
     }
 
@@ -65,7 +58,7 @@ public class UCBSetupTests
     public async Task Clock_save_reaches_the_board_clock()
     {
         var (main, hub) = await OpenHub();
-        await Until(() => hub.UCBTime != "Pending . . .");
+        await KioskApp.Until(() => hub.UCBTime != "Pending . . .");
 
         hub.SetClockCommand.Execute(null);
         Assert.True(hub.SetClockVisible);
@@ -90,15 +83,15 @@ public class UCBSetupTests
     public async Task Bill_escrow_toggle_reaches_the_board()
     {
         var (main, hub) = await OpenHub();
-        await Until(() => hub.UCBTime != "Pending . . .");
+        await KioskApp.Until(() => hub.UCBTime != "Pending . . .");
         var before = Board("set.escrow") == "1";
         Assert.Equal(before, hub.BillEscrowEnabled);
 
         hub.BillEscrowToggleCommand.Execute(null);
-        await Until(() => Board("set.escrow") == (before ? "0" : "1"));
+        await KioskApp.Until(() => Board("set.escrow") == (before ? "0" : "1"));
 
         hub.BillEscrowToggleCommand.Execute(null);
-        await Until(() => Board("set.escrow") == (before ? "1" : "0"));
+        await KioskApp.Until(() => Board("set.escrow") == (before ? "1" : "0"));
         await Home(main);
     }
 
@@ -110,7 +103,7 @@ public class UCBSetupTests
         var dex = await Screen<DexExportViewModel>(main);
 
         dex.LoadDexCommand.Execute(null);
-        await Until(() => dex.DexData.Contains("DXE*1*1") && !dex.LoadingVisible && dex.ButtonsEnabled, 30000);
+        await KioskApp.Until(() => dex.DexData.Contains("DXE*1*1") && !dex.LoadingVisible && dex.ButtonsEnabled, 30);
 
         // The audit's time stamp (EA3) may have moved on by a minute.
         static IEnumerable<string> Lines(string text) =>
@@ -130,14 +123,14 @@ public class UCBSetupTests
         var (main, hub) = await OpenHub();
         hub.DropSensorsCommand.Execute(null);
         var ds = await Screen<DropSensorViewModel>(main);
-        await Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30000);
+        await KioskApp.Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30);
 
         ds.DropSensors.First(x => x.Selection == "201").ChangeModeCommand.Execute(null);
         Assert.True(ds.SelectModeVisible);
         ds.ModeSelectCommand.Execute("4");
         ds.ApplyToModeSelectCommand.Execute("2");
         ds.SaveCommand.Execute(null);
-        await Until(() => !ds.SelectModeVisible && ds.DropSensors.Where(x => x.Selection.StartsWith('2')).All(x => x.DropSensorMode == 4));
+        await KioskApp.Until(() => !ds.SelectModeVisible && ds.DropSensors.Where(x => x.Selection.StartsWith('2')).All(x => x.DropSensorMode == 4));
         Assert.All(ds.DropSensors.Where(x => x.Selection.StartsWith('1')), x => Assert.Equal(0, x.DropSensorMode));
 
         ds.SaveChangesCommand.Execute(null);
@@ -146,7 +139,7 @@ public class UCBSetupTests
 
         hub.DropSensorsCommand.Execute(null);
         ds = await Screen<DropSensorViewModel>(main);
-        await Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30000);
+        await KioskApp.Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30);
         Assert.Equal(10, ds.Mode4Count);
         Assert.Equal(10, ds.Mode0Count);
         ds.CancelMainCommand.Execute(null);
@@ -160,7 +153,7 @@ public class UCBSetupTests
         var (main, hub) = await OpenHub();
         hub.LockoutManagerCommand.Execute(null);
         var lm = await Screen<LockoutManagerViewModel>(main);
-        await Until(() => !main.DialogVisible);
+        await KioskApp.Until(() => !main.DialogVisible);
         Assert.Empty(lm.Lockouts);
 
         // Tuesdays 3:00 AM to Thursdays 3:00 PM.
@@ -177,7 +170,7 @@ public class UCBSetupTests
         }
         lm.IncrementCommand.Execute("endAmPm");
         lm.SaveDateTimeCommand.Execute(null);
-        await Until(() => !lm.DateTimePickerVisible && lm.Lockouts.Count == 1);
+        await KioskApp.Until(() => !lm.DateTimePickerVisible && lm.Lockouts.Count == 1);
 
         lm.SaveChangesCommand.Execute(null);
         await Screen<UCBHubViewModel>(main);
@@ -186,7 +179,7 @@ public class UCBSetupTests
 
         hub.LockoutManagerCommand.Execute(null);
         lm = await Screen<LockoutManagerViewModel>(main);
-        await Until(() => !main.DialogVisible && lm.Lockouts.Count > 0);
+        await KioskApp.Until(() => !main.DialogVisible && lm.Lockouts.Count > 0);
         var lockout = Assert.Single(lm.Lockouts);
         Assert.Equal((LockoutType.MACHINE, LockoutDay.TUESDAYS, 3, false, LockoutDay.THURSDAYS, 3, true),
             (lockout.Type, lockout.StartDay, lockout.StartHour, lockout.StartPM, lockout.EndDay, lockout.EndHour, lockout.EndPM));
@@ -205,13 +198,13 @@ public class UCBSetupTests
         var (main, hub) = await OpenHub();
         hub.LockoutManagerCommand.Execute(null);
         var lm = await Screen<LockoutManagerViewModel>(main);
-        await Until(() => !main.DialogVisible);
+        await KioskApp.Until(() => !main.DialogVisible);
 
         lm.AddNewCommand.Execute(null);
         lm.SelectTypeCommand.Execute("SELECTIONS");
         lm.NextCommand.Execute("TYPE");
         Assert.True(lm.SelectionPickerVisible);
-        await Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
+        await KioskApp.Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
 
         lm.NextCommand.Execute("SELECTIONS");
         Assert.False(lm.SelectionPickerVisible);
@@ -229,7 +222,7 @@ public class UCBSetupTests
         var (main, hub) = await OpenHub();
         hub.TemperatureSetupCommand.Execute(null);
         var tm = await Screen<TemperatureManagerViewModel>(main);
-        await Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
+        await KioskApp.Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
         Assert.Equal("38°F", tm.ActualTemperature);
 
         tm.ChangeSetpointCommand.Execute(null);
@@ -239,7 +232,7 @@ public class UCBSetupTests
         for (int i = 0; i < 5; i++)
             tm.IncreaseCommand.Execute("MINOR");
         tm.SaveSetpointCommand.Execute(null);
-        await Until(() => Board("set.Temper") == "45");
+        await KioskApp.Until(() => Board("set.Temper") == "45");
 
         tm.SelectExemptionCommand.Execute(tm.Lockouts.First(x => x.Selection == "105"));
         tm.ToggleExemptionCommand.Execute("ENABLE");
@@ -252,7 +245,7 @@ public class UCBSetupTests
 
         hub.TemperatureSetupCommand.Execute(null);
         tm = await Screen<TemperatureManagerViewModel>(main);
-        await Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
+        await KioskApp.Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
         Assert.Equal("45°F", tm.CurrentSetpoint);
         Assert.Equal(new[] { "105" }, tm.Lockouts.Where(x => x.ExemptionEnabled).Select(x => x.Selection));
         tm.ExitCommand.Execute(null);
@@ -268,14 +261,14 @@ public class UCBSetupTests
         var console = await Screen<UCBConsoleViewModel>(main);
 
         console.ConsoleCommand.Execute("7");
-        await Until(() => console.UcbDisplay == "SELECT 7__");
+        await KioskApp.Until(() => console.UcbDisplay == "SELECT 7__");
         console.ConsoleCommand.Execute("star");
-        await Until(() => console.UcbDisplay == "SELECT ___");
+        await KioskApp.Until(() => console.UcbDisplay == "SELECT ___");
 
         console.ToggleMenuCommand.Execute(null);
-        await Until(() => console.UcbDisplay == "PROGRAM MODE");
+        await KioskApp.Until(() => console.UcbDisplay == "PROGRAM MODE");
         console.ToggleMenuCommand.Execute(null);
-        await Until(() => console.UcbDisplay == "SELECT ___");
+        await KioskApp.Until(() => console.UcbDisplay == "SELECT ___");
 
         console.ExitConsoleCommand.Execute(null);
         await Screen<OperatorMenuViewModel>(main);
@@ -289,14 +282,14 @@ public class UCBSetupTests
         int coins() => App.UCBMonitorService.EventsQueue.ToArray().Count(x => x.Event == UCBEventTypes.EVENT_COIN_IN_TUBE);
         int before = coins();
         Assert.Equal("OK", KioskApp.Board.Send("coin 5"));
-        await Until(() => coins() > before);
+        await KioskApp.Until(() => coins() > before);
 
         VM<OperatorMenuViewModel>().ShowUCBEvents();
         var events = Assert.IsType<UCBEventsViewModel>(main.DialogView);
         var coin = events.UCBEventList.First(x => x.Detail.EndsWith("Coin In Tube"));
         Assert.Contains("0.05", coin.Value);
         events.ExitCommand.Execute(null);
-        await Until(() => !main.DialogVisible);
+        await KioskApp.Until(() => !main.DialogVisible);
         App.UCBMonitorService.Escrow();
     }
 }
