@@ -194,12 +194,13 @@ public class Board
     }
 
     /// <summary>
-    /// Locked by a health lock (selHealth.0 while health is FAIL), a machine lockout (td slots 0-4)
-    /// or a selection lockout (selLockout.N during td slot N+5) whose time window is now.
+    /// Locked by a health lock (any selection not exempted in selHealth.0 while health is FAIL), a
+    /// machine lockout (td slots 0-4) or a selection lockout (selLockout.N during td slot N+5) whose
+    /// time window is now.
     /// </summary>
     private bool IsLocked(string sel)
     {
-        if (health == "FAIL" && settings["selHealth.0"].Split(';').Contains(sel))
+        if (health == "FAIL" && !settings["selHealth.0"].Split(';').Contains(sel))
             return true;
         for (int n = 0; n < 10; n++)
         {

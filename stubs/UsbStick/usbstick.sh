@@ -27,6 +27,9 @@ case "$1" in
 insert)
     [ -d "$2" ] || { echo "usage: $0 insert <folder> [sda1|sdb1|sdc1]" >&2; exit 2; }
     NAME=${3:-sda1}
+    if [ -e "/dev/$NAME" ] && ! grep -qs " $NAME\$" "$STATE"; then
+        echo "/dev/$NAME exists and is not the stick: pick sdb1 or sdc1" >&2; exit 1
+    fi
     remove
     SIZE=$(( $(du -sm "$2" | cut -f1) * 2 + 32 ))
     rm -f "$IMG"
