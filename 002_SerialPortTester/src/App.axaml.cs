@@ -78,18 +78,11 @@ public class App : Application
         {
             mainWindowViewModel = Current.IoC.GetService<MainWindowViewModel>();
             mainWindowViewModel.LoadContent();
-            var w = new MainWindow
+            // A single view hosts no window, so the view shows the window's content itself.
+            singleViewLifetime.MainView = new Avalonia.Controls.ContentControl
             {
-                DataContext = mainWindowViewModel,
-                WindowState = Avalonia.Controls.WindowState.Normal,
-                WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen,
-                SystemDecorations = Avalonia.Controls.SystemDecorations.Full,
-                Width = 800,
-                Height = 800,
+                Content = mainWindowViewModel.CurrentView,
             };
-            singleViewLifetime.MainView = w;
-            Program.MainWin = w;
-            w.Show();
         }
 
         // Called last so the framework sees the lifetime's MainWindow or MainView already set.

@@ -325,6 +325,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                             // Updated only on a non-null status; the 60-second staleness check
                             // below relies on this.
                             LastGoodRead = DateTime.Now;
+                            retryAttempts = 0;
                         }
 
                         // Request the display
@@ -365,7 +366,6 @@ public class UCBMonitorService : iUCBMonitorService, iService
                         }
                         else
                         {
-                            retryAttempts = 0;
                             Available = true;
                             Stopped = false;
                         }
@@ -395,7 +395,8 @@ public class UCBMonitorService : iUCBMonitorService, iService
                     }
                     catch (Exception ex)
                     {
-                        logger.Error(ex, "UCB Monitoring Service - Error when attempting to poll UCB - exiting poller");
+                        logger.Error(ex, "UCB Monitoring Service - Error when attempting to poll UCB");
+                        cts.Token.WaitHandle.WaitOne(pollingInterval);
                     }
                 }
                 else
@@ -421,9 +422,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     {
         try
         {
-            // Count is reset per batch; any RPC event in the batch makes rpcEvents exceed the
-            // previous zero-based count.
-            var rpcCount = rpcEvents;
+            // Count is reset per batch; any remote price-change event in the batch raises the event.
             rpcEvents = 0;
 
             if (result?.Events != null && result?.Events.Count > 0)
@@ -447,7 +446,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                     while (EventsQueue?.Count > MAX_EVENT_COUNT)
                         EventsQueue?.Dequeue();
 
-                    if (rpcEvents > rpcCount)
+                    if (rpcEvents > 0)
                     {
                         PriceChangeReady = true;
                         UCBPricesChanged?.Invoke(this, EventArgs.Empty);
@@ -553,7 +552,6 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public void Stop()
     {
         cts?.Cancel();
-        retryAttempts = 0;
         Available = false;
     }
 

@@ -100,9 +100,9 @@ namespace Bririlix.Database
                     //Create New DB
                     if (localUserVersion == 0)
                     {
-                        // This path is relative to the working directory, unlike the database
-                        // file, which is placed beside the assembly.
-                        commands = File.ReadAllText("Database/Migrations/initial.sql")?.Split(';');
+                        // The scripts sit in the Database folder beside the assembly, as the
+                        // database file does.
+                        commands = File.ReadAllText(dbDirectory + "/Migrations/initial.sql")?.Split(';');
 
                         if (commands != null && commands.Length > 0)
                         {
@@ -119,8 +119,9 @@ namespace Bririlix.Database
                         }
                     }
 
-                    //Check for newer version, if exists, update database
-                    foreach (var file in Directory.GetFiles("Database/Migrations/", "*.sql"))
+                    //Check for newer version, if exists, update database, in version order
+                    foreach (var file in Directory.GetFiles(dbDirectory + "/Migrations/", "*.sql")
+                        .OrderBy(f => long.TryParse(Path.GetFileName(f).Split('.').First(), out long n) ? n : 0))
                     {
                         // Only files whose name starts with a number before the first dot are
                         // applied; for example "3.sql" gives version 3, while "initial.sql" is

@@ -8,8 +8,8 @@ using Microsoft.EntityFrameworkCore;
 namespace DataTests;
 
 /// <summary>
-/// The database file lives beside BririlixDatabase.dll and initial.sql is read from the working
-/// directory, as when the kiosk runs from its own folder: each test starts from a fresh file.
+/// The database file and its Migrations folder live beside BririlixDatabase.dll, as when the kiosk
+/// runs from its own folder: each test starts from a fresh file.
 /// </summary>
 public abstract class FreshDatabase
 {
@@ -155,6 +155,34 @@ public class DatabaseTests : FreshDatabase
             db.SaveChanges();
             Assert.Equal(0, db.SaleItems.Count());
             Assert.Equal(0, db.DisplayogramSelections.Count());
+        }
+    }
+
+    [Fact]
+    public void RunInitializer_FindsItsScriptsFromAnotherWorkingDirectory_AndRunsThemInVersionOrder()
+    {
+        string migrations = Path.Combine(AppContext.BaseDirectory, "Database", "Migrations");
+        try
+        {
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            SqliteConnection.ClearAllPools();
+            File.Delete(DbFile);
+            using (EFDBContext db = new EFDBContext())
+                db.RunInitializer();
+            Assert.Equal(1, Scalar("PRAGMA user_version"));
+
+            File.WriteAllText(Path.Combine(migrations, "2.sql"), "CREATE TABLE Upgrade (Id INTEGER); PRAGMA user_version = 2");
+            File.WriteAllText(Path.Combine(migrations, "10.sql"), "ALTER TABLE Upgrade ADD COLUMN Note TEXT; PRAGMA user_version = 10");
+            using (EFDBContext db = new EFDBContext())
+                db.RunInitializer();
+            Assert.Equal(10, Scalar("PRAGMA user_version"));
+            Assert.Equal(1, Scalar("SELECT COUNT(*) FROM pragma_table_info('Upgrade') WHERE name = 'Note'"));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(migrations, "2.sql"));
+            File.Delete(Path.Combine(migrations, "10.sql"));
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         }
     }
 }

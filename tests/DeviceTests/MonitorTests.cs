@@ -134,6 +134,50 @@ public class MonitorTests : IClassFixture<Board>
         Assert.Equal("OK", board.Sim.Send("price 104 180"));
         Assert.True(Board.WaitFor(() => changed == 1 && Monitor.PriceChangeReady));
         Assert.Equal(1.80M, Monitor.GetAllPrices()["104"]);
+
+        // A batch with fewer price changes than the batch before it still raises the event.
+        Monitor.DisableMonitor();
+        Thread.Sleep(1500);
+        board.Sim.Send("price 105 190");
+        board.Sim.Send("price 106 200");
+        Monitor.EnableMonitor();
+        Assert.True(Board.WaitFor(() => changed == 2));
+        board.Sim.Send("price 104 185");
+        Assert.True(Board.WaitFor(() => changed == 3));
+    }
+}
+
+public class PollErrorTests
+{
+    /// <summary>
+    /// A board whose status read fails with an error on every poll.
+    /// </summary>
+    private sealed class FailingUCB : VEUCB, iUCB
+    {
+        public int Polls;
+
+        public FailingUCB(string port) : base(port) { }
+
+        public new iUCBResponse SubmitCommand(iUCBCommand command) =>
+            command is DeviceService.Devices.Status ? throw new InvalidOperationException("poll " + ++Polls) : base.SubmitCommand(command);
+    }
+
+    [Fact]
+    public void APollThatThrowsStillWaitsThePollingInterval()
+    {
+        using var sim = new Simulator();
+        var devices = new DeviceService.DeviceService();
+        var ucb = new FailingUCB(sim.Port);
+        devices.AddDevice(ucb);
+        devices.StartAll();
+        var monitor = new UCBMonitorService.UCBMonitorService(devices, new BririlixConfiguration());
+        monitor.Start();
+
+        Assert.True(Board.WaitFor(() => ucb.Polls > 0, 20000));
+        Thread.Sleep(2000);
+        monitor.Stop();
+        devices.StopAll();
+        Assert.InRange(ucb.Polls, 1, 5);
     }
 }
 
