@@ -146,6 +146,120 @@ public class CustomerJobTests
         }
     }
 
+    /// <summary>
+    /// Opens the all-products screen and waits until its tiles are loaded.
+    /// </summary>
+    private static async Task<AllProductsViewModel> AllProducts(MainWindowViewModel mainVM)
+    {
+        var allVM = App.Current.IoC.GetService<AllProductsViewModel>();
+        Menu.AllProductsCommand.Execute(null);
+        await KioskApp.Until(() => mainVM.CurrentView == allVM && !allVM.LoadingVisible && allVM.GridProducts.Any());
+        return allVM;
+    }
+
+    [AvaloniaFact]
+    public async Task Payment_dialog_closed_unpaid_starts_no_vend_when_credit_follows()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        App.VentureConfig.ShoppingCartEnable = false;
+        try
+        {
+            var lastId = LastSaleId();
+            await Key("202");
+            Assert.IsType<PaymentDialogViewModel>(mainVM.DialogView).CancelCommand.Execute(null);
+            await KioskApp.Wait(500);
+            Assert.False(mainVM.DialogVisible);
+
+            // The same on the all-products screen.
+            var allVM = await AllProducts(mainVM);
+            allVM.SelectProductCommand.Execute(allVM.GridProducts.First(x => x.Product.Selection == "102"));
+            Assert.IsType<PaymentDialogViewModel>(mainVM.DialogView).CancelCommand.Execute(null);
+            await KioskApp.Wait(500);
+
+            // The next customer's money is credit only: no earlier selection vends.
+            await PutCredit("bill 500", 5.00m);
+            Assert.Null(await NextSale(lastId, 8));
+            Assert.Equal(5.00m, BoardCredit());
+        }
+        finally
+        {
+            App.VentureConfig.ShoppingCartEnable = true;
+            await Home(mainVM);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Vend_the_board_refuses_records_no_sale()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        App.VentureConfig.ShoppingCartEnable = false;
+        // A health failure locks every selection on the board: sells answer "locked".
+        KioskApp.Board.Send("health FAIL");
+        try
+        {
+            var lastId = LastSaleId();
+            await PutCredit("bill 500", 5.00m);
+            await Key("102");
+            Assert.IsType<ProcessingDialogViewModel>(mainVM.DialogView);
+            await KioskApp.Until(() => !mainVM.DialogVisible);
+
+            var allVM = await AllProducts(mainVM);
+            allVM.SelectProductCommand.Execute(allVM.GridProducts.First(x => x.Product.Selection == "103"));
+            Assert.IsType<ProcessingDialogViewModel>(mainVM.DialogView);
+            await KioskApp.Until(() => mainVM.CurrentView == Menu && !mainVM.DialogVisible);
+
+            Assert.Null(await NextSale(lastId, 1));
+            Assert.Equal(5.00m, BoardCredit());
+        }
+        finally
+        {
+            KioskApp.Board.Send("health OK");
+            App.VentureConfig.ShoppingCartEnable = true;
+            await Home(mainVM);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task All_products_tile_of_a_slot_whose_product_is_missing_vends_that_slot()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        App.VentureConfig.ShoppingCartEnable = false;
+        using (var db = new EFDBContext())
+        {
+            db.PlanogramSlots.Single(x => x.SlotNum == 105).ProductCode = "NOT_IN_PRODUCTS";
+            db.SaveChanges();
+        }
+        try
+        {
+            var price = App.Current.IoC.GetService<ManagePlanogramViewModel>().GetSavedPrice("105");
+            var lastId = LastSaleId();
+            await PutCredit("bill 500", 5.00m);
+
+            var allVM = await AllProducts(mainVM);
+            var tile = allVM.GridProducts.First(x => x.Product.Selection == "105");
+            Assert.Equal(105, Assert.Single(tile.SlotNumbers).SlotNum);
+            allVM.SelectProductCommand.Execute(tile);
+
+            var sale = await NextSale(lastId);
+            Assert.NotNull(sale);
+            Assert.Equal(price, sale.GrandTotal);
+            Assert.Equal(5.00m - price, BoardCredit());
+        }
+        finally
+        {
+            using (var db = new EFDBContext())
+            {
+                db.PlanogramSlots.Single(x => x.SlotNum == 105).ProductCode = "SELECTION_105";
+                db.SaveChanges();
+            }
+            App.VentureConfig.ShoppingCartEnable = true;
+            await Home(mainVM);
+        }
+    }
+
     [AvaloniaFact]
     public async Task Cart_checkout_vends_each_unit_and_records_one_sale()
     {

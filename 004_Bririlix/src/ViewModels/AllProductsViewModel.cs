@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Bririlix.Database;
+using Microsoft.EntityFrameworkCore;
 using Bririlix.Services;
 using Bririlix.Models;
 using Bririlix.Extensions;
@@ -126,11 +127,12 @@ namespace Bririlix.ViewModels
                     Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         funds = e;
-                        if (this.PaymentDialogVisible && paymentVM != null && selectedProduct != null)
+                        if (this.PaymentDialogVisible && paymentVM != null && selectedProduct != null && App.Current.IoC.GetService<MainWindowViewModel>().DialogView == paymentVM)
                         {
                             // This compares against the monitor's current credit rather than the
                             // event value. The dialog only shows the new amount while the price is
-                            // still not covered.
+                            // still not covered. A payment dialog closed by its time-out or Cancel
+                            // starts no vend.
                             if (selectedProduct.Price > UCBMonitorService.Credit)
                             {
                                 paymentVM.UpdateCredit(e);
@@ -243,10 +245,9 @@ namespace Bririlix.ViewModels
                             {
                                 cost = App.Current.IoC.GetService<ManagePlanogramViewModel>().GetSavedPrice(ps.SlotNum.ToString());
                             }
-                            // This is a tracking query, so a product stocked in several slots
-                            // comes back as the same instance. The last slot's saved price is the
-                            // one all its tiles show.
-                            Product? product = db.Products.Where(x => x.Code == ps.ProductCode).FirstOrDefault();
+                            // This is a no-tracking query, so a product stocked in several slots
+                            // comes back as one instance per slot, each with its own saved price.
+                            Product? product = db.Products.AsNoTracking().Where(x => x.Code == ps.ProductCode).FirstOrDefault();
                             if (product is null)    //make a new product for this unoccupied slot
                             {
                                 product = new Product { Name = name, Code = code, Price = cost, Selection = ps.SlotNum.ToString() };
@@ -267,9 +268,10 @@ namespace Bririlix.ViewModels
                         count = products.Count;
                         foreach (var p in products)
                         {
-                            // Each tile receives every slot that holds this product code.
+                            // Each tile receives every slot that holds this product code; a
+                            // placeholder tile (Id 0) receives its own slot.
                             // SelectProduct turns that list into its selections.
-                            slots = db.PlanogramSlots.Where(ps => ps.ProductCode == p.Code).ToList();
+                            slots = p.Id == 0 ? activeSlots.Where(ps => ps.SlotNum.ToString() == p.Selection).ToList() : db.PlanogramSlots.Where(ps => ps.ProductCode == p.Code).ToList();
                             gridItems.Add(new GridProductViewModel(p, slots));
 
                         }
@@ -485,7 +487,7 @@ namespace Bririlix.ViewModels
                             logger.Warn($"Unable to vend {selection}, UCB returned {resultOfSale.Status}");
                         }
 
-                        // The sale is recorded for failed statuses too, not only for VendOK.
+                        // The sale is recorded only for a successful vend.
                         SaleItem newitem = new SaleItem();
                         newitem.Price = product.Price;
                         newitem.ProductCode = product.Code;
@@ -498,11 +500,14 @@ namespace Bririlix.ViewModels
                         // The item keeps the base price, while the total uses vendedPrice, which
                         // includes any card fee.
                         sale.GrandTotal = vendedPrice;
-                        db.Sales.Add(sale);
-                        db.SaveChanges();
+                        if (resultOfSale.Status == UCBMachineStatus.SELECTION_OK)
+                        {
+                            db.Sales.Add(sale);
+                            db.SaveChanges();
+                        }
                         this.CloseDialog();
                         mainMenuVM = App.Current.IoC.GetService<MainMenuViewModel>();
-                        // Language and ADA mode are reset after every recorded attempt, before
+                        // Language and ADA mode are reset after every vend attempt, before
                         // returning to the main menu.
                         mainMenuVM.ResetLanguageAndADA();
                         GoHome();

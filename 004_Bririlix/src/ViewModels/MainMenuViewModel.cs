@@ -1148,11 +1148,13 @@ namespace Bririlix.ViewModels {
 
                         // GrandTotal takes vendedPrice, which is set just before each vend, while
                         // the item row keeps the base price. A sale row is
-                        // saved for every non-null result, whatever its Status.
+                        // saved only for a successful vend.
                         sale.GrandTotal = vendedPrice;
 
-                        db.Sales.Add(sale);
-                        db.SaveChanges();
+                        if (resultOfSale.Status == UCBMachineStatus.SELECTION_OK) {
+                            db.Sales.Add(sale);
+                            db.SaveChanges();
+                        }
 
                         // Close Dialog
                         this.CloseDialog();
@@ -1263,8 +1265,9 @@ namespace Bririlix.ViewModels {
                         Funds = e;
 
                         // While the payment dialog is open, the vend starts as soon as credit
-                        // reaches the base price. Smaller increases only update the dialog.
-                        if (PaymentDialogVisible && paymentVM is not null && selectedProduct is not null) {
+                        // reaches the base price. Smaller increases only update the dialog. A
+                        // payment dialog closed by its time-out or Cancel starts no vend.
+                        if (PaymentDialogVisible && paymentVM is not null && selectedProduct is not null && App.Current.IoC.GetService<MainWindowViewModel>().DialogView == paymentVM) {
                             if (UCBMonitorService.Credit < selectedProduct.Price) {
                                 paymentVM.UpdateCredit(e);
                             }
@@ -1309,7 +1312,9 @@ namespace Bririlix.ViewModels {
 
                 // Process UCB Messages if ADA Message Window is Active
                 if (MainWindowVM.CurrentView.GetType() == typeof(MainMenuViewModel) || MainWindowVM.CurrentView.GetType() == typeof(ScreenSaverViewModel)) {
-                    ProcessUCBKeypress(e);
+                    Dispatcher.UIThread.InvokeAsync(() => {
+                        ProcessUCBKeypress(e);
+                    }, DispatcherPriority.Normal);
                 }
             }
 
@@ -1499,24 +1504,32 @@ namespace Bririlix.ViewModels {
         }
 
         private void BannerTimer_Elapsed(object sender, ElapsedEventArgs e) {
-            EndOfBannerDisplay();
+            Dispatcher.UIThread.InvokeAsync(() => {
+                EndOfBannerDisplay();
+            });
         }
 
         void WaitTimer_Elapsed(object sender, ElapsedEventArgs e) {
-            ClearSelection();
+            Dispatcher.UIThread.InvokeAsync(() => {
+                ClearSelection();
+            });
         }
 
         void MessageTimer_Elapsed(object sender, ElapsedEventArgs e) {
-            ClearSelection();
+            Dispatcher.UIThread.InvokeAsync(() => {
+                ClearSelection();
+            });
         }
 
         private void ADATimer_Elapsed(object sender, ElapsedEventArgs e) {
             ADATimer.Stop();
 
             // Reset to Standard Mode
-            ADAModeEnabled = false;
-            StandardViewVisible = !ADAModeEnabled;
-            ADAViewVisible = ADAModeEnabled;
+            Dispatcher.UIThread.InvokeAsync(() => {
+                ADAModeEnabled = false;
+                StandardViewVisible = !ADAModeEnabled;
+                ADAViewVisible = ADAModeEnabled;
+            });
         }
 
         private void RetainADATimer_Elapsed(object sender, ElapsedEventArgs e) {
