@@ -139,4 +139,57 @@ public class StartupTests
         await KioskApp.Wait(300);
         Assert.Same(menuVM, mainVM.CurrentView);
     }
+
+    [AvaloniaFact]
+    public async Task Screen_saver_shows_flagged_adverts_with_their_text_and_steps_on_a_swipe()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        var screenSaverVM = App.Current.IoC.GetService<ScreenSaverViewModel>();
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
+        using (var db = new EFDBContext())
+        {
+            db.DataFiles.Add(new DataFile { Id = "startup-ad", Data = png, Created = DateTime.Now, LastAccessed = DateTime.Now });
+            // Stored ahead of any other advert; the first is not flagged for the screen saver.
+            foreach (var (id, flagged, title) in new[] { (-3, false, "Hidden"), (-2, true, "First"), (-1, true, "Second") })
+                db.Advertisements.Add(new Advertisement { Id = id, AdvertisementType = AdvertisementTypes.Screensaver, ScreenSaver = flagged, Title = title, Description = "Text", DataFileGuid = "startup-ad", LastUpdatedUtc = DateTime.UtcNow });
+            db.SaveChanges();
+        }
+        try
+        {
+            mainVM.KeyUpHandler(Avalonia.Input.Key.F9);
+            await KioskApp.Until(() => screenSaverVM.AdTitle == "FIRST", 3, () => screenSaverVM.AdTitle);
+            Assert.Equal("TEXT", screenSaverVM.AdDescription);
+
+            // A swipe while the video window exists shows the next advert at once.
+            Program.VideoViewer ??= new VideoViewer();
+            await KioskApp.Wait(300);
+            mainVM.KeyUpHandler(Avalonia.Input.Key.Right);
+            await KioskApp.Until(() => screenSaverVM.AdTitle == "SECOND", 3, () => screenSaverVM.AdTitle);
+        }
+        finally
+        {
+            screenSaverVM.StopCommand.Execute(null);
+            await KioskApp.Wait(500);
+            using (var db = new EFDBContext())
+            {
+                db.Advertisements.RemoveRange(db.Advertisements.Where(x => x.DataFileGuid == "startup-ad"));
+                db.DataFiles.RemoveRange(db.DataFiles.Where(x => x.Id == "startup-ad"));
+                db.SaveChanges();
+            }
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Language_service_reseeds_its_defaults_after_a_stop_and_a_reset()
+    {
+        await KioskApp.Started();
+
+        App.LanguageService.Stop();
+        App.LanguageService.ResetLanguages();
+        App.LanguageService.Start();
+        Assert.Equal("WELCOME!", App.LanguageService.GetValue(LanguageEntry.WELCOME, true));
+        using (var db = new EFDBContext())
+            Assert.NotEmpty(db.Languages.ToList());
+    }
 }

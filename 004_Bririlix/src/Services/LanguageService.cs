@@ -1065,8 +1065,7 @@ namespace Bririlix.Services
         public void Stop()
         {
             // Only the in-memory list is emptied and stored rows stay. Until Start runs again,
-            // GetValue returns an empty string for every key. When properties is the defaults list
-            // itself, the defaults are emptied as well.
+            // GetValue returns an empty string for every key.
             properties.Clear();
         }
 
@@ -1134,10 +1133,9 @@ namespace Bririlix.Services
                     }
                     else
                     {
-                        // This assigns the defaults list itself, not a copy, so from here on
-                        // properties and defaults are one list object and a change to either shows
-                        // in both.
-                        properties = defaults;
+                        // A copy of the defaults, so that Stop emptying properties leaves the
+                        // defaults for a later reseed.
+                        properties = defaults.ToList();
                         // On an empty table every default is inserted, which is 117 rows for 39
                         // keys in three languages.
                         db.Languages.AddRange(properties);
@@ -1146,22 +1144,13 @@ namespace Bririlix.Services
                 }
                 catch(Exception ex)
                 {
-                    // Any failure while loading or seeding throws away every stored row and
-                    // reseeds all defaults, so edits made in the database are lost. An exception
-                    // thrown inside this block is not caught and leaves the method.
+                    // Any failure while loading or seeding leaves the stored rows as they are, so
+                    // edits made in the database survive; the defaults serve GetValue until the
+                    // next start. ResetLanguages is the way to replace the stored rows.
                     Console.WriteLine("Languages instance was reset");
                     Console.WriteLine(ex.Message ?? "");
 
-                    // Rows are loaded first because RemoveRange only marks entities the context
-                    // tracks. The delete is saved on its own so the table is empty before the
-                    // defaults go in.
-                    var lp = db.Languages.Select(x => x).ToList();
-                    db.Languages.RemoveRange(lp);
-                    db.SaveChanges();
-
-                    properties = defaults;
-                    db.Languages.AddRange(properties);
-                    db.SaveChanges();
+                    properties = defaults.ToList();
                 }
             }
         }

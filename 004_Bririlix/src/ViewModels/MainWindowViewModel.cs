@@ -238,15 +238,16 @@ namespace Bririlix.ViewModels
         }
 
         /// <summary>
-        /// Raised on a timer thread, not the UI thread. The operator menu and UCB console are never
-        /// covered by the screen saver; the timers are just restarted there.
+        /// Raised on a timer thread, not the UI thread, so the screen saver is started on the UI
+        /// thread. The operator menu and UCB console are never covered by the screen saver; the
+        /// timers are just restarted there.
         /// </summary>
         private void ScreenSaverTimer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)
         {
             if ((CurrentView.GetType() != typeof(OperatorMenuViewModel)) &&
                 (CurrentView.GetType() != typeof(UCBConsoleViewModel)))
             {
-                StartScreenSaver();
+                Dispatcher.UIThread.InvokeAsync(StartScreenSaver, DispatcherPriority.Normal);
             }
             else
             {
@@ -275,7 +276,7 @@ namespace Bririlix.ViewModels
         /// <summary>
         /// Runs on every fifteen-minute reboot tick, and only on Linux. Low memory is handled in
         /// two strikes: one low reading sets memoryOK false, and if the next tick still reads low,
-        /// the main window is closed.
+        /// the main window is closed; a good reading there sets it back to true.
         /// </summary>
         private void CheckMemoryAndReboot()
         {
@@ -287,7 +288,12 @@ namespace Bririlix.ViewModels
                     if (!CheckMemory()) // memory still bad after multiple tries, so restart
                     {
                         logger.Warn("Shutting down to save memory . . .");
-                        Program.WindowMain.Close();
+                        // The window is closed on the UI thread; this runs on the timer's thread.
+                        Dispatcher.UIThread.InvokeAsync(() => Program.WindowMain.Close(), DispatcherPriority.Normal);
+                    }
+                    else
+                    {
+                        memoryOK = true;
                     }
                 }
                 else // memory was okay at last check
@@ -303,7 +309,7 @@ namespace Bririlix.ViewModels
                                 // uptime -s prints the boot time as a local date and time, which
                                 // DateTime.Parse reads.
                                 var uptimeResult = ShellHelper.Bash("uptime -s");
-                                var startupResult = DateTime.Parse(uptimeResult).ToLocalTime();
+                                var startupResult = DateTime.Parse(uptimeResult);
 
                                 var diffResult = DateTime.Now - startupResult;
                                 var totalHoursResult = diffResult.TotalHours;

@@ -193,7 +193,6 @@ namespace Bririlix.ViewModels
                     .Include("DataFile")
                     .Where(p =>
                            (p.AdvertisementType == AdvertisementTypes.Screensaver && p.ScreenSaver == true) ||
-                           (p.AdvertisementType == AdvertisementTypes.Screensaver) ||
                            ((p.AdvertisementType == AdvertisementTypes.CarouselVideo) && ((p.StartDate == null || p.StartDate < DateTime.UtcNow) && (p.EndDate == null || p.EndDate > DateTime.UtcNow))))
                     .ToList();
             }
@@ -345,15 +344,15 @@ namespace Bririlix.ViewModels
                 {
                     if (currentPromo.AdvertisementType == AdvertisementTypes.Screensaver)
                     {
-                        if (string.IsNullOrEmpty(this.AdTitle) && string.IsNullOrEmpty(this.AdDescription))
+                        if (string.IsNullOrEmpty(currentPromo.Title) && string.IsNullOrEmpty(currentPromo.Description))
                         {
                             this.AdTitle = string.Empty;
                             this.AdDescription = string.Empty;
                         }
                         else
                         {
-                            this.AdTitle = currentPromo.Title.ToUpper();
-                            this.AdDescription = currentPromo.Description.ToUpper();
+                            this.AdTitle = currentPromo.Title?.ToUpper();
+                            this.AdDescription = currentPromo.Description?.ToUpper();
                         }
 
                         if (currentPromo.StartDate != null)
@@ -368,6 +367,10 @@ namespace Bririlix.ViewModels
                         else if (currentPromo.EndDate != null)
                         {
                             this.AdRuntime = string.Format("Offer Valid Through {0}", currentPromo.EndDate.Value.ToShortDateString());
+                        }
+                        else
+                        {
+                            this.AdRuntime = string.Empty;
                         }
 
                         using (var ms = new MemoryStream(currentPromo.DataFile.Data))
@@ -425,9 +428,14 @@ namespace Bririlix.ViewModels
             // image is 400 wide and 576 high.
             this.adjustedHeight = (int)rootWindowBounds.Height / 10;
 
-            this.AdTitle = string.Empty;
-            this.AdDescription = string.Empty;
-            this.AdRuntime = string.Empty;
+            // A promo shown with its text keeps the title, description and runtime that
+            // CreatePromoDisplay set; every other display clears them.
+            if (noText || slideText)
+            {
+                this.AdTitle = string.Empty;
+                this.AdDescription = string.Empty;
+                this.AdRuntime = string.Empty;
+            }
 
             if (fullscreen)
             {
@@ -694,6 +702,11 @@ namespace Bririlix.ViewModels
         /// </summary>
         private async void PlayTimeEnded(bool stop = false)
         {
+            // Stopped before the await below, so a timer that IndexPromo starts meanwhile keeps
+            // running.
+            this.playerTimer.Stop();
+            this.delayTimer.Stop();
+
             if(Program.VideoViewer != null)
             {
                 // The viewer is a window, so it is hidden on the UI thread before the overlays are
@@ -711,9 +724,6 @@ namespace Bririlix.ViewModels
             this.TextOpacity = 0.0;
 
             this.Banner0Visible = this.Banner1Visible = this.Banner2Visible = false;
-
-            this.playerTimer.Stop();
-            this.delayTimer.Stop();
 
             if(!stop)
             {

@@ -428,12 +428,12 @@ public partial class ShowProductViewModel : ObservableObject, iViewModel
 
                 // Closing the dialog, emptying the cart and going home touch view state, so they
                 // run on the UI thread.
-                await Dispatcher.UIThread.InvokeAsync(() =>
+                await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     this.CloseDialog();
                     shoppingCartService.EmptyCart();
                     GoHome();
-                    Task.Delay(250);
+                    await Task.Delay(250);
                     
                     //force escrow of UCB in case still inialised and there is remining credit
                     if (sellResult.Status == UCBMachineStatus.SELECTION_OK && UCBMonitorService.Credit > 0.01M)

@@ -50,8 +50,10 @@ public partial class VideoViewer : Window
 
     public void LoadMedia(string path)
     {
-        // Replaces the player's media, so the next Play starts the new clip.
-        videoView.MediaPlayer.Media = new Media(vlcLib, path, FromType.FromPath, Array.Empty<string>());
+        // Replaces the player's media, so the next Play starts the new clip. The player keeps its
+        // own reference, so this one is released here.
+        using var media = new Media(vlcLib, path, FromType.FromPath, Array.Empty<string>());
+        videoView.MediaPlayer.Media = media;
     }
 
     public void Play()
