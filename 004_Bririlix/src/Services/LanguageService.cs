@@ -1144,13 +1144,22 @@ namespace Bririlix.Services
                 }
                 catch(Exception ex)
                 {
-                    // Any failure while loading or seeding leaves the stored rows as they are, so
-                    // edits made in the database survive; the defaults serve GetValue until the
-                    // next start. ResetLanguages is the way to replace the stored rows.
+                    // Any failure while loading or seeding throws away every stored row and
+                    // reseeds all defaults, so edits made in the database are lost. An exception
+                    // thrown inside this block is not caught and leaves the method.
                     Console.WriteLine("Languages instance was reset");
                     Console.WriteLine(ex.Message ?? "");
 
+                    // Rows are loaded first because RemoveRange only marks entities the context
+                    // tracks. The delete is saved on its own so the table is empty before the
+                    // defaults go in.
+                    var lp = db.Languages.Select(x => x).ToList();
+                    db.Languages.RemoveRange(lp);
+                    db.SaveChanges();
+
                     properties = defaults.ToList();
+                    db.Languages.AddRange(properties);
+                    db.SaveChanges();
                 }
             }
         }
