@@ -268,6 +268,127 @@ public class OperatorJobTests
         Assert.False(movie.Selected);
     }
 
+    [AvaloniaFact]
+    public async Task A_lone_pending_slot_pages_as_one_conflict_and_a_selection_price_skips_it()
+    {
+        await AddPending();
+        using (var db = new EFDBContext())
+        {
+            db.PlanogramSlots.Add(new PlanogramSlot { SlotNum = 211, ProductCode = "POG-NEW", Par = 2, Active = false, Created = DateTime.UtcNow, LastUpdated = DateTime.UtcNow });
+            db.SaveChanges();
+        }
+        try
+        {
+            var planogram = await OpenPlanogram();
+            planogram.SetPrice(1.75m, 201);
+            planogram.ViewPOGConflictsCommand.Execute(null);
+            await KioskApp.Until(() => Main.CurrentView is ResolveConflictsViewModel);
+            var conflicts = (ResolveConflictsViewModel)Main.CurrentView;
+            Assert.Equal("PAGE 1 OF 1", conflicts.PaginationText);
+            Assert.False(conflicts.RightVisibility);
+            conflicts.CancelCommand.Execute(null);
+            await KioskApp.Until(() => Main.CurrentView is ManagePlanogramViewModel);
+        }
+        finally
+        {
+            Restore(211);
+        }
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_refuse_a_letter_general_password_beside_a_numeric_admin_one()
+    {
+        var menu = await OpenMenu();
+        menu.ShowSettingsCommand.Execute(null);
+        Enter(menu, ADMIN);
+        var dialog = Assert.IsType<SettingsDialogViewModel>(Main.DialogView);
+        dialog.GeneralPassword = "abcd";
+        dialog.SaveCommand.Execute(null);
+        await KioskApp.Wait(300);
+        Assert.Equal("Passwords MUST be numbers only!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+        menu.CloseDialog();
+        await KioskApp.Wait(300);
+
+        var settings = App.Current.IoC.GetService<SettingsViewModel>();
+        settings.LoadContent();
+        settings.AdminPassword = ADMIN;
+        settings.GeneralPassword = "abcd";
+        settings.SaveCommand.Execute(null);
+        await KioskApp.Wait(300);
+        Assert.Equal("Passwords MUST be numbers only!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+        Assert.NotEqual("abcd", new BririlixConfiguration().LoadFromDB().Password);
+        await KioskApp.Wait(1500);
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Dex_view_lets_go_of_the_view_model_it_no_longer_shows()
+    {
+        await KioskApp.Started();
+        var dex = App.Current.IoC.GetService<DexExportViewModel>();
+        var view = new DexExportView { DataContext = dex };
+        view.DataContext = null;
+        Assert.Null(typeof(DexExportViewModel).GetField("ScrollDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dex));
+    }
+
+    [AvaloniaFact]
+    public async Task Dex_save_to_a_read_only_stick_reports_the_failure()
+    {
+        var hub = await OpenHub();
+        var files = Directory.CreateTempSubdirectory("stick-").FullName;
+        Stick("insert", files, "sdb1");
+        try
+        {
+            hub.DexExportCommand.Execute(null);
+            await KioskApp.Until(() => Main.CurrentView is DexExportViewModel);
+            var dex = (DexExportViewModel)Main.CurrentView;
+            dex.LoadDexCommand.Execute(null);
+            await KioskApp.Until(() => dex.DexData.Contains("DXE*1*1") && !dex.LoadingVisible && dex.ButtonsEnabled, 30);
+            dex.SaveDexCommand.Execute(null);
+            await KioskApp.Until(() => dex.SaveDexVisible, 30);
+
+            Run("mount", "-o", "remount,ro", "/media/usbDrive");
+            dex.SaveToDriveCommand.Execute(null);
+            await KioskApp.Until(() => !dex.SaveDexVisible && Main.DialogView is GeneralDialogViewModel, 30);
+            Assert.Equal("An error was encountered while trying to save DEX", ((GeneralDialogViewModel)Main.DialogView).Message);
+            dex.CancelCommand.Execute(null);
+            await KioskApp.Until(() => Main.CurrentView is UCBHubViewModel);
+        }
+        finally
+        {
+            Stick("remove");
+            Directory.Delete(files, true);
+        }
+        await Leave();
+    }
+
+    [AvaloniaFact]
+    public async Task Import_from_a_stick_without_media_keeps_its_error_on_screen()
+    {
+        var files = Directory.CreateTempSubdirectory("stick-").FullName;
+        File.WriteAllText(Path.Combine(files, "notes.txt"), "no media");
+        await OpenMenu();
+        Stick("insert", files, "sdb1");
+        try
+        {
+            var import = App.Current.IoC.GetService<ImportContentViewModel>();
+            import.ChangeView(import);
+            await KioskApp.Until(() => Main.CurrentView is ImportContentViewModel);
+            import.LoadFromUSBCommand.Execute(null);
+            await KioskApp.Until(() => Main.DialogVisible && (Main.DialogView as GeneralDialogViewModel)?.Message == "Unable to load media!", 60);
+            await KioskApp.Wait(1000);
+            Assert.True(Main.DialogVisible);
+            Assert.Equal("Unable to load media!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+        }
+        finally
+        {
+            Stick("remove");
+            Directory.Delete(files, true);
+        }
+        await Leave();
+    }
+
     /// <summary>
     /// F10 opens the operator menu from any screen (admin access reset); the admin password is ADMIN.
     /// </summary>
@@ -346,6 +467,37 @@ public class OperatorJobTests
     {
         using var db = new EFDBContext();
         return db.PlanogramSlots.Where(s => s.SlotNum == slot).ToList();
+    }
+
+    private static async Task<UCBHubViewModel> OpenHub()
+    {
+        var menu = await OpenMenu();
+        menu.UCBSetupCommand.Execute(null);
+        Enter(menu, ADMIN);
+        await KioskApp.Until(() => Main.CurrentView is UCBHubViewModel);
+        return (UCBHubViewModel)Main.CurrentView;
+    }
+
+    /// <summary>
+    /// The USB stick stand-in (stubs/UsbStick/usbstick.sh) on an image of these tests' own.
+    /// </summary>
+    private static void Stick(params string[] args)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs/UsbStick/usbstick.sh")))
+            dir = dir.Parent;
+        Environment.SetEnvironmentVariable("USBSTICK_IMG", Path.Combine(Path.GetTempPath(), "operator-tests-stick.img"));
+        Run(new[] { "sh", Path.Combine(dir.FullName, "stubs/UsbStick/usbstick.sh") }.Concat(args).ToArray());
+    }
+
+    private static void Run(params string[] args)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo(args[0]) { UseShellExecute = false };
+        foreach (var arg in args.Skip(1))
+            start.ArgumentList.Add(arg);
+        using var process = System.Diagnostics.Process.Start(start);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
     }
 
     private static void Write(string store, string name, object value) =>

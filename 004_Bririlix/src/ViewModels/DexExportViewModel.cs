@@ -350,8 +350,13 @@ namespace Bririlix.ViewModels
                         // Now copy over the file from its saved location to the USB drive
                         Output($"Copying file from {filePath}{FileName} to {MEDIA_FOLDER}{USB_FOLDER}/");
                         // The mount point was created and mounted with sudo, so the copy onto it
-                        // also goes through sudo.
-                        ShellHelper.Bash($"sudo cp {filePath}{FileName} {MEDIA_FOLDER}{USB_FOLDER}/");
+                        // also goes through sudo. cp and sync print nothing on success; any output
+                        // (a full or read-only drive) ends in the error dialog of the catch.
+                        response = ShellHelper.Bash($"sudo cp {filePath}{FileName} {MEDIA_FOLDER}{USB_FOLDER}/ 2>&1 && sudo sync 2>&1");
+                        if (!string.IsNullOrEmpty(response))
+                        {
+                            throw new IOException(response);
+                        }
 
                         // Finish up and notify user of success
                         SaveDexVisible = false;
@@ -624,11 +629,11 @@ namespace Bririlix.ViewModels
             {
                 ShellHelper.Bash("sudo umount /dev/sdc1");
             }
-            // Unmounting has to happen first. If the drive were still mounted here, the recursive
-            // remove would delete the files on the USB drive itself.
+            // Unmounting has to happen first. rmdir removes only an empty mount point, so a drive
+            // still mounted here keeps its files.
             if (Directory.Exists(MEDIA_FOLDER + "usbDrive/"))
             {
-                ShellHelper.Bash("sudo rm -r /media/usbDrive/");
+                ShellHelper.Bash("sudo rmdir /media/usbDrive/");
             }
             if (Directory.Exists(ROOT_FOLDER + TEMP_FOLDER))
             {

@@ -213,7 +213,7 @@ namespace Bririlix.ViewModels
                 // so each import starts with no leftovers.
                 CleanUp();
                 foundDrive = string.Empty;
-                await Task.Run(() =>
+                await Task.Run(async () =>
                 {
                     //find the drive
                     string x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_A);
@@ -246,9 +246,9 @@ namespace Bririlix.ViewModels
                         {
                             //get files
                             ShowProcessing($"Found USB Drive{System.Environment.NewLine}Loading Compatible Files{System.Environment.NewLine}Please Wait . . .", 3000);
-                            Task.Delay(2000);
+                            await Task.Delay(2000);
                             this.CloseDialog();
-                            Task.Delay(1000);
+                            await Task.Delay(1000);
                             GetFiles("/media/" + USB_FOLDER + "/");
                         }
                         else
@@ -356,16 +356,20 @@ namespace Bririlix.ViewModels
                         // Not awaited; the working indicator clears five seconds later while the
                         // user is already selecting.
                         MediaLoadTime(5000);
+                        this.CloseDialog();
                     }
                     else
                     {
                         FileSelectVisible = false;
                         ButtonsEnabled = true;
+                        // The loading message goes first: the same dialog shown over itself
+                        // would lose its text.
+                        this.CloseDialog();
+                        await Task.Delay(250);
                         gdvm = App.Current.IoC.GetService<GeneralDialogViewModel>();
                         gdvm.SetDialog("Unable to load media!", MessageIcon.Error, null);
                         this.ShowDialog(gdvm);
                     }
-                    this.CloseDialog();
                     await Task.Delay(250);
                 }
                 catch (Exception e)
@@ -1187,9 +1191,9 @@ namespace Bririlix.ViewModels
             {
                 DeviceService.ShellHelper.Bash("sudo umount " + DRIVE_C);
             }
-            // This runs only after the three unmount attempts. If a stick were still mounted here,
-            // rm -r would delete the files on the stick rather than an empty mount point.
-            DeviceService.ShellHelper.Bash("sudo rm -r /media/" + USB_FOLDER+"/");
+            // This runs only after the three unmount attempts. rmdir removes only an empty mount
+            // point, so a stick still mounted here keeps its files.
+            DeviceService.ShellHelper.Bash("sudo rmdir /media/" + USB_FOLDER+"/");
             DeviceService.ShellHelper.Bash($"rm -r {ROOT_FOLDER}{TEMP_FOLDER}");
         }
 

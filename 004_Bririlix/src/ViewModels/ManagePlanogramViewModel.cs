@@ -333,7 +333,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
     private async void ApplyPOG()
     {
-        ResetUCBPricing(false, false);
+        ResetUCBPricing(false, true);
         // The button stays disabled for the whole sequence so a second tap cannot apply the same
         // changes twice.
         ApplyPOGEnable = false;
@@ -440,7 +440,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                         processingVM.SetDialog($"Mounting USB Drive{spc}{spc}to {drivePath}", false, false);
                         // mount prints nothing on success, so any output at all is treated as a
                         // failed mount.
-                        result = (testing ? String.Empty : ShellHelper.Bash("sudo mount " + ShellQuote(drive) + " " + ShellQuote(drivePath)));
+                        result = (testing ? String.Empty : ShellHelper.Bash("sudo mount " + ShellQuote(drive) + " " + ShellQuote(drivePath) + " 2>&1"));
                         await Task.Delay(taskDelay);
                         if (!String.IsNullOrEmpty(result))
                         {
@@ -793,7 +793,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                             Console.WriteLine($"copy path: {zipPath}/{zipFile} {drivePath}");
                                             // cp prints nothing on success; any output is turned
                                             // into an exception and handled just below.
-                                            result = ShellHelper.Bash("sudo cp " + ShellQuote(zipPath + "/" + zipFile) + " " + ShellQuote(drivePath));
+                                            result = ShellHelper.Bash("sudo cp " + ShellQuote(zipPath + "/" + zipFile) + " " + ShellQuote(drivePath) + " 2>&1");
                                             if (!string.IsNullOrEmpty(result))
                                             {
                                                 throw new FileLoadException($"Unable to copy {zipPath}/{zipFile} to {drivePath}");
@@ -833,11 +833,13 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                 await Task.Delay(taskDelay);
                                 // tmp now holds umount's output. Non-empty output leads to the
                                 // reboot advice instead of the success message.
-                                tmp = ShellHelper.Bash("sudo umount " + ShellQuote(drive));
+                                tmp = ShellHelper.Bash("sudo umount " + ShellQuote(drive) + " 2>&1");
                                 processingVM.SetDialog("Cleaning up . . .", 100, false, false);
                                 await Task.Delay(taskDelay);
                                 await Task.Factory.StartNew(() => {
-                                    ShellHelper.Bash("rm -r " + ShellQuote(drivePath));
+                                    // rmdir removes only the empty mount point: a drive that is
+                                    // still mounted keeps its files.
+                                    ShellHelper.Bash("rmdir " + ShellQuote(drivePath));
                                     ShellHelper.Bash("rm -r " + ShellQuote(tempPath));
                                     ShellHelper.Bash("rm -r " + ShellQuote(tempMedia));
                                     ShellHelper.Bash("rm -r " + ShellQuote(zipPath));
@@ -889,11 +891,11 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
     /// path must end with a separator because it is joined to name by concatenation. Errors are
     /// logged and not rethrown.
     /// </summary>
-    private async void SaveDTOToJSON(string path, string data, string name)
+    private void SaveDTOToJSON(string path, string data, string name)
     {
         try
         {
-            await File.WriteAllTextAsync(path + name, data);
+            File.WriteAllText(path + name, data);
         }
         catch (Exception ex)
         {
@@ -906,7 +908,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
     /// re-encodes the image to {name}.png, and any other type re-encodes it to {name}_{type}.png.
     /// Every failure sets CancelCurrentTask, so the export loops stop at their next check.
     /// </summary>
-    private async void SaveBytesToFile(byte[] data, string path, string name, string type)
+    private void SaveBytesToFile(byte[] data, string path, string name, string type)
     {
         if (type == "video")
         {
@@ -914,7 +916,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
             {
                 using (FileStream fs = new FileStream(path + name + ".mp4", FileMode.Create))
                 {
-                    await fs.WriteAsync(data, 0, data.Length);
+                    fs.Write(data, 0, data.Length);
                 }
             }
             catch (Exception ex)
@@ -1000,7 +1002,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                 response = String.Empty;
                 allPrices = null;
                 // The monitor is paused while this method queries the board directly. It is
-                // enabled again near the end of the try.
+                // enabled again near the end of the try, or in the catch.
                 ucbMonitorService.DisableMonitor();
 
                 response = ucbMonitorService.GetSelections();
@@ -1262,6 +1264,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
         {
             ucbLogger.Error(ex, "There was an error loading all selections");
             LoadSuccess = false;
+            ucbMonitorService.EnableMonitor();
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 this.CloseDialog();
@@ -1479,7 +1482,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
         switch (level)
         {
             case SetPriceLevel.SELECTION:
-                PendingSelections.Where(x => x.CurrentSelection.SlotNum == selection).ToList().ForEach(x => x.SetPrice(amount));
+                PendingSelections.Where(x => x.CurrentSelection != null && x.CurrentSelection.SlotNum == selection).ToList().ForEach(x => x.SetPrice(amount));
                 GetSelections();
                 break;
             case SetPriceLevel.TRAY:

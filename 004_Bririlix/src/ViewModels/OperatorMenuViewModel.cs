@@ -522,12 +522,8 @@ namespace Bririlix.ViewModels
                     var versionSegments = updateResponse.version.Split(".");
                     if (versionSegments.Length > 3)
                     {
-                        if (int.TryParse(versionSegments[2], out int value))
-                            if (value > appVersion.Build)
-                                updateAvailable = true;
-
-                        if (int.TryParse(versionSegments[3], out value))
-                            if (value > appVersion.Revision)
+                        if (Version.TryParse(updateResponse.version, out Version value))
+                            if (value > appVersion)
                                 updateAvailable = true;
 
                         if (updateAvailable && !updateResponse.version.Equals(ventureConfig.IgnoredVersion))
@@ -754,7 +750,9 @@ namespace Bririlix.ViewModels
             UcbInfoItems = ucbItems.ToList();
             SystemInfoItems = infoItems.ToList();
 
-            GetUCBInfo();
+            // A menu left while the lookups ran must not start the UCB polling again.
+            if (mainVM.CurrentView == this)
+                GetUCBInfo();
         }
 
         private async void GetUCBInfo()

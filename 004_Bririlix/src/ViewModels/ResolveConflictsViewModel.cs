@@ -215,7 +215,7 @@ namespace Bririlix.ViewModels
                 CurrentConflict = unacceptedSelections.FirstOrDefault();
                 CurrentConflict.Fillable();
                 LeftVisibility = false;
-                RightVisibility = Selections.Count > 1;
+                RightVisibility = unacceptedSelections.Count > 1;
                 LeftProductUnavailable = CurrentConflict.CurrentSelection == null;
                 RightProductUnavailable = string.IsNullOrEmpty(CurrentConflict.PendingSelection.ProductCode);
             }

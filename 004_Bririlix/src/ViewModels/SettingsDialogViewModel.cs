@@ -332,19 +332,10 @@ public partial class SettingsDialogViewModel : ObservableObject, iViewModel
         int value = 0;
         bool validPasswords = false;
 
-        // A later success on the admin password also sets this flag, so saving goes ahead when at
-        // least one of the two passwords parses as an int.
-        validPasswords = int.TryParse(GeneralPassword, out value);
-        if(validPasswords == true)
-        {
-            ventureConfig.Password = value.ToString();
-        }
-
-        if (int.TryParse(AdminPassword, out value))
-        {
-            ventureConfig.AdminPassword = value.ToString();
-            validPasswords = true;
-        }
+        // Saving goes ahead only when both passwords parse as an int or are left as they were
+        // loaded (a fresh database's placeholders).
+        validPasswords = (int.TryParse(GeneralPassword, out value) || GeneralPassword == ventureConfig.Password)
+            && (int.TryParse(AdminPassword, out value) || AdminPassword == ventureConfig.AdminPassword);
 
         if(validPasswords == true)
         {

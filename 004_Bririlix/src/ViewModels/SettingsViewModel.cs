@@ -485,10 +485,11 @@ namespace Bririlix.ViewModels
             // Validate that the Passwords only contain numbers
             var Number = 0;
             var bIsValid = false;
-            // The save goes ahead only when AdminPassword parses as an int. "1234" passes; an
-            // empty field, "12a4" or a value past int.MaxValue fails and shows the numbers-only
-            // dialog.
-            bIsValid = int.TryParse(AdminPassword, out Number);
+            // The save goes ahead only when AdminPassword parses as an int and GeneralPassword
+            // parses as one or is left as it was loaded. "1234" passes; an empty field, "12a4" or
+            // a value past int.MaxValue fails and shows the numbers-only dialog.
+            bIsValid = int.TryParse(AdminPassword, out Number)
+                && (int.TryParse(GeneralPassword, out _) || GeneralPassword == ventureConfig.Password);
 
             if (bIsValid)
             {

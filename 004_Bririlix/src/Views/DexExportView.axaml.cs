@@ -20,14 +20,18 @@ public partial class DexExportView : UserControl
 
     private void DexExportView_DataContextChanged(object sender, EventArgs e)
     {
+        //Detach the handlers from the view model being replaced
+        if (_viewModel != null)
+        {
+            _viewModel.ScrollDown -= _viewModel_ScrollDown;
+            _viewModel.FocusTextBox -= _viewModel_FocusTextBox;
+        }
+
         // A DataContext of any other non-null type throws here; null skips the wiring.
         _viewModel = (DexExportViewModel)DataContext;
 
         if (_viewModel != null)
         {
-            //Detach old event handlers and reattach (in case they've already been attached)
-            _viewModel.ScrollDown -= _viewModel_ScrollDown;
-            _viewModel.FocusTextBox -= _viewModel_FocusTextBox;
             _viewModel.ScrollDown += _viewModel_ScrollDown;
             _viewModel.FocusTextBox += _viewModel_FocusTextBox;
 
