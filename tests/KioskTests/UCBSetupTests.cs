@@ -292,4 +292,127 @@ public class UCBSetupTests
         await KioskApp.Until(() => !main.DialogVisible);
         App.UCBMonitorService.Escrow();
     }
+
+    [AvaloniaFact]
+    public async Task Temperature_shows_the_saved_set_point_no_probe_above_150_and_keeps_exemptions_when_not_loaded()
+    {
+        var (main, hub) = await OpenHub();
+        hub.TemperatureSetupCommand.Execute(null);
+        var tm = await Screen<TemperatureManagerViewModel>(main);
+        await KioskApp.Until(() => !main.DialogVisible && tm.Lockouts?.Count > 0);
+        var setpoint = Board("set.Temper");
+
+        // The saved set point is shown at once; the timer it starts reads 200 as no probe.
+        tm.ChangeSetpointCommand.Execute(null);
+        tm.IncreaseCommand.Execute("MAJOR");
+        tm.SaveSetpointCommand.Execute(null);
+        await KioskApp.Until(() => Board("set.Temper") == "10");
+        await KioskApp.Until(() => tm.CurrentSetpoint == "10°F", 2, () => tm.CurrentSetpoint);
+        Assert.Equal("OK", KioskApp.Board.Send("temp 200"));
+        await KioskApp.Until(() => tm.ActualTemperature != "38°F", 25);
+        Assert.Equal("--°F", tm.ActualTemperature);
+        tm.ExitCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+
+        // Without a probe (200) the health locks are not loaded: Save Changes keeps the board's list.
+        App.UCBMonitorService.ChangeSetting("selHealth.0", "105");
+        hub.TemperatureSetupCommand.Execute(null);
+        tm = await Screen<TemperatureManagerViewModel>(main);
+        await KioskApp.Until(() => VM<GeneralDialogViewModel>().Message == "No Temperature Probe Installed");
+        tm.ClearExemptionsCommand.Execute(null);
+        tm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("105", Board("selHealth"));
+
+        Assert.Equal("OK", KioskApp.Board.Send("temp 38"));
+        App.UCBMonitorService.ChangeSetting("set.Temperatura", setpoint);
+        App.UCBMonitorService.ChangeSetting("selHealth.0", string.Empty);
+        await KioskApp.Until(() => App.UCBMonitorService.GetTemperature() == "38");
+        await Home(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Selection_lockout_of_one_selection_is_read_back_locked_and_cleared_on_delete()
+    {
+        var (main, hub) = await OpenHub();
+        hub.LockoutManagerCommand.Execute(null);
+        var lm = await Screen<LockoutManagerViewModel>(main);
+        await KioskApp.Until(() => !main.DialogVisible);
+
+        // Tuesdays 1:00 AM to 2:00 AM, 101 only.
+        lm.AddNewCommand.Execute(null);
+        lm.SelectTypeCommand.Execute("SELECTIONS");
+        lm.NextCommand.Execute("TYPE");
+        await KioskApp.Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
+        lm.SelectLockCommand.Execute(lm.LockoutSelections.First(x => x.Selection == "101"));
+        lm.SetLockStateCommand.Execute("1");
+        lm.SetApplicationStateCommand.Execute("1");
+        lm.SaveLockStateCommand.Execute(null);
+        await KioskApp.Until(() => lm.LockoutSelections.Count(x => x.IsLocked) == 1);
+        lm.NextCommand.Execute("SELECTIONS");
+        Assert.True(lm.DateTimePickerVisible);
+        lm.StartDayCommand.Execute("2");
+        lm.EndDayCommand.Execute("2");
+        lm.IncrementCommand.Execute("startHour");
+        lm.IncrementCommand.Execute("endHour");
+        lm.IncrementCommand.Execute("endHour");
+        lm.SaveDateTimeCommand.Execute(null);
+        await KioskApp.Until(() => !lm.DateTimePickerVisible && lm.Lockouts.Count == 1);
+        lm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal("101", Board("selLockout.0"));
+
+        hub.LockoutManagerCommand.Execute(null);
+        lm = await Screen<LockoutManagerViewModel>(main);
+        await KioskApp.Until(() => !main.DialogVisible && lm.Lockouts.Count > 0);
+        var lockout = Assert.Single(lm.Lockouts);
+        lm.ModifyLockoutCommand.Execute(lockout);
+        await KioskApp.Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
+        Assert.Equal(new[] { "101" }, lm.LockoutSelections.Where(x => x.IsLocked).Select(x => x.Selection));
+
+        lm.CancelCommand.Execute("HIDE");
+        lm.DeleteLockoutCommand.Execute(lockout);
+        lm.SaveChangesCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        Assert.Equal(string.Empty, Board("selLockout.0"));
+        await Home(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Lockout_added_after_a_delete_is_modified_alone()
+    {
+        var (main, hub) = await OpenHub();
+        hub.LockoutManagerCommand.Execute(null);
+        var lm = await Screen<LockoutManagerViewModel>(main);
+        await KioskApp.Until(() => !main.DialogVisible);
+
+        // Machine lockouts on Tuesdays starting at the given hour, AM.
+        async Task Add(int hour)
+        {
+            var n = lm.Lockouts.Count;
+            lm.AddNewCommand.Execute(null);
+            lm.SelectTypeCommand.Execute("MACHINE");
+            lm.NextCommand.Execute("TYPE");
+            lm.StartDayCommand.Execute("2");
+            lm.EndDayCommand.Execute("2");
+            for (int i = 0; i < hour; i++)
+                lm.IncrementCommand.Execute("startHour");
+            lm.SaveDateTimeCommand.Execute(null);
+            await KioskApp.Until(() => !lm.DateTimePickerVisible && lm.Lockouts.Count == n + 1);
+        }
+        await Add(1);
+        await Add(2);
+        lm.DeleteLockoutCommand.Execute(lm.Lockouts[0]);
+        await Add(3);
+
+        var kept = lm.Lockouts[0];
+        lm.ModifyLockoutCommand.Execute(lm.Lockouts[1]);
+        lm.IncrementCommand.Execute("startHour");
+        lm.SaveDateTimeCommand.Execute(null);
+        await KioskApp.Until(() => !lm.DateTimePickerVisible);
+        Assert.Equal((2, 4), (kept.StartHour, lm.Lockouts[1].StartHour));
+        lm.CancelCommand.Execute("EXIT");
+        await Screen<UCBHubViewModel>(main);
+        await Home(main);
+    }
 }

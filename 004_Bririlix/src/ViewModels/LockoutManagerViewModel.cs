@@ -589,6 +589,15 @@ namespace Bririlix.ViewModels
                         ucbMonitorService.ChangeSetting($"selLockout.{count++}", saveSelections ?? string.Empty);
                     });
                 }
+
+                // The entries left over from deleted selection lockouts are cleared.
+                while (count < 5)
+                {
+                    await Task.Factory.StartNew(() =>
+                    {
+                        ucbMonitorService.ChangeSetting($"selLockout.{count++}", string.Empty);
+                    });
+                }
             }
             catch (Exception ex)
             {
@@ -637,8 +646,9 @@ namespace Bririlix.ViewModels
         {
             if (!string.IsNullOrEmpty(type))
             {
-                // The new lockout's ID is the number of lockouts currently in the list.
-                count = Lockouts.Count();
+                // The new lockout's ID is one above the highest ID in the list, so it matches no
+                // other lockout.
+                count = Lockouts.Any() ? Lockouts.Max(x => x.ID) + 1 : 0;
 
                 // Any type string other than "MACHINE" creates a selection lockout.
                 if (type.Equals("MACHINE"))
@@ -1007,7 +1017,7 @@ namespace Bririlix.ViewModels
                                 if (!string.IsNullOrEmpty(enableLockout))
                                 {
                                     numbers = item.Substring(item.IndexOf(";")).Split(";");
-                                    if (numbers.Length > 2)
+                                    if (numbers.Length > 1)
                                     {
                                         foreach (var num in numbers)
                                         {

@@ -176,7 +176,7 @@ public partial class TemperatureManagerViewModel : ObservableObject, iViewModel
     {
         // Stopping the timer here ends the periodic temperature reads when the screen is left.
         tempTimer.Stop();
-        Lockouts?.Clear();
+        Lockouts = null;
     }
     #endregion
 
@@ -402,10 +402,11 @@ public partial class TemperatureManagerViewModel : ObservableObject, iViewModel
         {
             result = ucbMonitorService.GetTemperature();
         });
-        // An empty reply leaves the shown temperature unchanged. A non-numeric reply shows "--°F".
+        // An empty reply leaves the shown temperature unchanged. A non-numeric reply, or one above
+        // 150 (no probe, as in GetLockouts), shows "--°F".
         if (!string.IsNullOrEmpty(result))
         {
-            if (int.TryParse(result, out temperature))
+            if (int.TryParse(result, out temperature) && temperature <= 150)
             {
                 ActualTemperature = $"{temperature}{FAHRENHEIT}";
             }
@@ -441,14 +442,19 @@ public partial class TemperatureManagerViewModel : ObservableObject, iViewModel
         await Task.Delay(25);
 
         // Only enabled selections are written, joined with ';'. For example, 101 and 105 give
-        // "101;105". With none enabled an empty string is written.
-        loList = Lockouts.Where(x => x.ExemptionEnabled).ToList();
-        result = string.Join(";", loList.Select(x => x.Selection));
-
-        await Task.Factory.StartNew(() =>
+        // "101;105". With none enabled an empty string is written. Nothing is written when the
+        // health locks were not loaded. The list is kept in a local, as the timer's
+        // GetTemperature may overwrite result meanwhile.
+        if (Lockouts != null)
         {
-            ucbMonitorService.ChangeSetting("selHealth.0", result);
-        });
+            loList = Lockouts.Where(x => x.ExemptionEnabled).ToList();
+            var healthLocks = string.Join(";", loList.Select(x => x.Selection));
+
+            await Task.Factory.StartNew(() =>
+            {
+                ucbMonitorService.ChangeSetting("selHealth.0", healthLocks);
+            });
+        }
 
         procVM.SetDialog("Saving Changes" + Environment.NewLine + "Please Wait . . .", 100);
         await Task.Delay(500);
@@ -458,6 +464,10 @@ public partial class TemperatureManagerViewModel : ObservableObject, iViewModel
 
     private void ClearExemptions()
     {
+        if (Lockouts == null)
+        {
+            return;
+        }
         loList = Lockouts.ToList();
         loList.ForEach(x => x.SetExemptionEnable(false));
         Lockouts = new ObservableCollection<HealthLockout>(loList);
@@ -527,6 +537,7 @@ public partial class TemperatureManagerViewModel : ObservableObject, iViewModel
         {
             ucbMonitorService.ChangeSetting("set.Temperatura", loadedSetpoint.ToString());
         });
+        CurrentSetpoint = $"{loadedSetpoint}°F";
         EnableSaveChanges();
     }
 
