@@ -313,4 +313,52 @@ public class CustomerJobTests
             await Home(mainVM);
         }
     }
+
+    [AvaloniaFact]
+    public async Task Cart_sale_whose_last_product_fails_still_counts_for_par_and_resets_the_language()
+    {
+        var window = await KioskApp.Started();
+        var mainVM = (MainWindowViewModel)window.DataContext;
+        App.VentureConfig.ShoppingCartEnable = true;
+        var filled = DateTime.UtcNow;
+        try
+        {
+            var lastId = LastSaleId();
+            await Key("103");
+            await KioskApp.Wait(500);
+            // The board has no selection 999, so the second product fails after the first vends.
+            App.ShoppingCartService.AddItem(new Product { Code = "NO-SLOT", Name = "No slot", Price = 0.50m }, "999", 999);
+            App.LanguageService.ChangeLanguage(Bririlix.Services.ISOLanguage.FRENCH);
+
+            await PutCredit("bill 500", 5.00m);
+            App.Current.IoC.GetService<ShoppingCartViewModel>().CheckoutCommand.Execute(null);
+
+            var sale = await NextSale(lastId, 30);
+            Assert.NotNull(sale);
+            Assert.Equal("SELECTION_103", Assert.Single(sale.SaleItems).ProductCode);
+            await KioskApp.Until(() => App.LanguageService.GetCurrentLanguage().ISO639Code == Bririlix.Services.ISOLanguage.ENGLISH.ISO639Code, 10);
+            Assert.Equal(1, new PlanogramSlot { SlotNum = 103, Par = 5, FillDate = filled }.CheckInventory().ToFillValue);
+        }
+        finally
+        {
+            await Home(mainVM);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Par_counts_only_the_sales_of_its_own_slot()
+    {
+        await KioskApp.Started();
+        var filled = DateTime.UtcNow;
+        using (var db = new EFDBContext())
+        {
+            foreach (var barcode in new[] { "10", "110" })
+                db.Sales.Add(new Sale { TransactionDate = DateTime.Now, SaleItems = [new SaleItem { ScannedBarcode = barcode, Quantity = 1 }] });
+            db.SaveChanges();
+        }
+
+        var status = new PlanogramSlot { SlotNum = 10, Par = 2, FillDate = filled }.CheckInventory();
+        Assert.Equal(1, status.ToFillValue);
+        Assert.False(status.OutOfStock);
+    }
 }

@@ -350,4 +350,77 @@ public class OperatorJobTests
 
     private static void Write(string store, string name, object value) =>
         File.WriteAllText(Path.Combine(store, name), JsonConvert.SerializeObject(value));
+
+    [AvaloniaFact]
+    public async Task Saving_a_slot_whose_pending_row_comes_first_leaves_one_active_row_listed_by_number()
+    {
+        await AddPending();
+        await KioskApp.Until(() => Slots(208).Any(x => x.Active), 60);
+        using (var db = new EFDBContext())
+        {
+            // An id below the active row's, so the pending row is the first row of the slot.
+            db.PlanogramSlots.Add(new PlanogramSlot { Id = -208, SlotNum = 208, ProductCode = "POG-FIRST", Par = 2, Active = false, Created = DateTime.UtcNow, LastUpdated = DateTime.UtcNow });
+            db.SaveChanges();
+        }
+        try
+        {
+            var pending = PlanogramExtension.GetPendingSelections(App.LanguageService);
+            pending.ForEach(x => x.Accept());
+            pending.SavePlanogramChanges();
+
+            var slot = Assert.Single(Slots(208));
+            Assert.True(slot.Active);
+            Assert.Equal("POG-FIRST", slot.ProductCode);
+            Assert.Equal("Selection: 208", Assert.Single(PlanogramExtension.GetSelections(Slots(208), App.LanguageService, App.VentureConfig.MachineMode)).CurrentSelectionID);
+        }
+        finally
+        {
+            Restore(208);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Product_image_import_drops_local_images_the_list_lacks_and_a_missing_image_gets_a_placeholder()
+    {
+        await KioskApp.Started();
+        var guid = Guid.NewGuid().ToString();
+        var folder = Directory.CreateTempSubdirectory("operator-images-").FullName;
+        var file = Path.Combine(folder, $"{guid}.png");
+        File.WriteAllBytes(file, [1, 2, 3]);
+        try
+        {
+            Assert.True(ProductImageExtension.ImportProductImage("stale-image", [9], "image/png", "IMG-STALE", "Thumbnail"));
+            Assert.True(ProductImageExtension.ImportProductImages([new ProductImageDTO { ProductCode = "IMG-NEW", ImageType = "Thumbnail", MimeType = "image/png", DataFileGuid = guid, LastUpdated = DateTime.UtcNow }], [file]));
+            using (var db = new EFDBContext())
+            {
+                Assert.False(db.ProductImages.Any(x => x.ProductCode == "IMG-STALE") || db.DataFiles.Any(x => x.Id == "stale-image"));
+                var image = db.ProductImages.Single(x => x.ProductCode == "IMG-NEW");
+                Assert.Equal([1, 2, 3], db.DataFiles.Single(x => x.Id == image.DataFileId).Data);
+            }
+            Assert.Equal("IMG-NONE", ProductImageExtension.GetProductImage("IMG-NONE", "Thumbnail")?.ProductCode);
+        }
+        finally
+        {
+            using (var db = new EFDBContext())
+            {
+                db.DataFiles.RemoveRange(db.DataFiles.Where(f => db.ProductImages.Any(x => x.DataFileId == f.Id && (x.ProductCode == "IMG-NEW" || x.ProductCode == "IMG-STALE"))));
+                db.ProductImages.RemoveRange(db.ProductImages.Where(x => x.ProductCode == "IMG-NEW" || x.ProductCode == "IMG-STALE"));
+                db.SaveChanges();
+            }
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Price_change_on_a_tile_without_a_selection_or_product_shows_an_error()
+    {
+        await KioskApp.Started();
+        foreach (var tile in new[] { new Bririlix.Models.SelectionModel(App.LanguageService), new Bririlix.Models.SelectionModel(App.LanguageService) { CurrentSelection = new PlanogramSlot { SlotNum = 123 } } })
+        {
+            tile.PriceChangeCommand.Execute(null);
+            Assert.StartsWith("Unable to set price.", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
+            App.Current.IoC.GetService<GeneralDialogViewModel>().CloseDialog();
+            await KioskApp.Wait(200);
+        }
+    }
 }

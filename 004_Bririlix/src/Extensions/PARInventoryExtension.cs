@@ -32,7 +32,8 @@ namespace Bririlix.Extensions
                         status.POGSlotProduct = _context.Products.Where(x => x.Code == pogItem.ProductCode).FirstOrDefault();
 
                         //Factor in previous sales since last fill datetime.
-                        DateTime dt = pogItem.FillDate;
+                        // FillDate is stored in UTC and sales in local time.
+                        DateTime dt = pogItem.FillDate.ToLocalTime();
                         // Loads every sale after FillDate together with its items.
                         var sales = _context.Sales.Include("SaleItems").Where(x => x.TransactionDate > dt).ToList();
                         if(sales.Any())
@@ -41,9 +42,9 @@ namespace Bririlix.Extensions
                             {
                                 foreach(SaleItem sitem in sale.SaleItems)
                                 {
-                                    // Matches any barcode containing the slot number's digits, so
-                                    // slot 1 also counts barcodes containing 12 or 31.
-                                    if(sitem.ScannedBarcode.Contains(pogItem.SlotNum.ToString()))
+                                    // The barcode is a comma-separated list of slot numbers, and
+                                    // only an exact entry counts, so slot 1 does not count 12 or 31.
+                                    if(sitem.ScannedBarcode.Split(',').Contains(pogItem.SlotNum.ToString()))
                                     {
                                         status.ToFillValue += sitem.Quantity;
                                     }

@@ -256,10 +256,9 @@ namespace Bririlix.Extensions
                 // iterate the modified selections/slots
                 foreach (SelectionModel item in modifiedSelections)
                 {
-                    // The query matches on slot number alone, with no Active filter. The first row
-                    // found for that slot, active or pending, is the one updated and marked
-                    // active.
-                    PlanogramSlot currentSlot = item.CurrentSelection == null ? null : db.PlanogramSlots.Where(x => x.SlotNum == item.CurrentSelection.SlotNum).FirstOrDefault();
+                    // Only the slot's active row is updated; its pending row is left for the
+                    // cleanup below to delete.
+                    PlanogramSlot currentSlot = item.CurrentSelection == null ? null : db.PlanogramSlots.Where(x => x.SlotNum == item.CurrentSelection.SlotNum && x.Active).FirstOrDefault();
 
                     if (currentSlot != null)
                     {
@@ -417,7 +416,7 @@ namespace Bririlix.Extensions
                             CurrentSelection = item
                         };
 
-                        model.CurrentSelectionID = string.Format("Selection: {0:Selections}", item.SlotNum);
+                        model.CurrentSelectionID = string.Format("Selection: {0}", item.SlotNum);
 
                         // When the product is not found, the null argument formats as empty,
                         // giving "Price: ".

@@ -18,8 +18,8 @@ namespace Bririlix.Extensions {
         private static readonly Logger logger = LogManager.GetLogger("VENTURE");
 
         /// <summary>
-        /// Returns the first image row for the code and type, or null if loading throws (the
-        /// exception is logged).
+        /// Returns the first image row for the code and type, a row with no data file when none is
+        /// stored, or null if loading throws (the exception is logged).
         /// </summary>
         public static ProductImage GetProductImage(string productCode, string imageType)
         {
@@ -41,8 +41,8 @@ namespace Bririlix.Extensions {
                         ProductImage prodImg = new ProductImage();
                         prodImg.ImageType = imageType;
                         prodImg.MimeType = "image/png";
-                        prodImg.DataFileId = productImg.DataFileId;
-                        prodImg.DataFile = db.DataFiles.Where(x => x.Id == productImg.DataFileId).FirstOrDefault();
+                        prodImg.DataFileId = productImg?.DataFileId;
+                        prodImg.DataFile = db.DataFiles.Where(x => x.Id == prodImg.DataFileId).FirstOrDefault();
                         prodImg.ProductCode = productCode;
                         productImg = prodImg;
                     }
@@ -90,6 +90,7 @@ namespace Bririlix.Extensions {
         /// <summary>
         /// Merges server images into the local store. An empty list does nothing. Each product is
         /// saved on its own, so an exception stops the loop but keeps products already saved.
+        /// Returns true when no exception stops it.
         /// </summary>
         public static bool ImportProductImages(List<ProductImageDTO> productImages, string[] dataFiles)
         {
@@ -101,7 +102,7 @@ namespace Bririlix.Extensions {
                 {
                     using (EFDBContext db = new EFDBContext())
                     {
-                        var exists = db.ProductImages.ToList()
+                        var exists = db.ProductImages.Include("DataFile").ToList()
                                     .GroupJoin(
                                         productImages,
                                         pi => new { pi.ProductCode, pi.ImageType },
@@ -110,13 +111,13 @@ namespace Bririlix.Extensions {
                                     .SelectMany(
                                         d => d.g.DefaultIfEmpty(),
                                         (d, g1) => new { d, g1 })
-                                    .Where(x => x.d.pi == null)
+                                    .Where(x => x.g1 == null)
                                     .Select(x => x.d.pi)
                                     .ToList();
 
                         if (exists.Any())
                         {
-                            db.DataFiles.RemoveRange(exists.Select(x => x.DataFile));
+                            db.DataFiles.RemoveRange(exists.Where(x => x.DataFile != null).Select(x => x.DataFile));
                             db.ProductImages.RemoveRange(exists);
                             db.SaveChanges();
                         }
@@ -196,6 +197,8 @@ namespace Bririlix.Extensions {
                         }
                     }
                 }
+
+                result = true;
             }
             catch (Exception ex)
             {

@@ -198,9 +198,9 @@ namespace Bririlix.Models
 
         private void ChangePrice()
         {
-			// Only slot numbers above 100 can be turned into a machine row, so other slots get an
-			// error message instead of the dialog.
-			if (CurrentSelection.SlotNum > 100)
+			// Only slot numbers above 100 can be turned into a machine row, so other slots, and a
+			// tile with no selection or no product, get an error message instead of the dialog.
+			if (CurrentSelection?.SlotNum > 100 && CurrentProduct != null)
             {
                 MachineRowCol d = GetLocation();
 				pcvm = App.Current.IoC.GetService<PriceChangeDialogViewModel>();
@@ -280,7 +280,7 @@ namespace Bririlix.Models
 				db.SaveChanges();
 			}
 
-            CurrentSelection.FillDate = DateTime.Now;
+            CurrentSelection.FillDate = DateTime.UtcNow;
 			// Sent after the save, so handlers that read the database see the new fill date.
 			WeakReferenceMessenger.Default.Send(new ParRefillMessage());
 		}

@@ -499,20 +499,29 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                             processingVM.SetDialog(languageService.GetValue(LanguageEntry.VENDING, false), false, true);
 
                             //check inventory for OOS
-                            using (var context = new EFDBContext())
+                            // A failed check is only logged, so the unit already dispensed is
+                            // still recorded as sold below.
+                            try
                             {
-                                var dbslot = context.PlanogramSlots.Where(ps => ps.SlotNum == item.SlotNumbers[i]).FirstOrDefault();
-                                // The stock check runs only for slots found in the planogram with
-                                // a Par above zero.
-                                if (dbslot != null && dbslot.Par > 0)
+                                using (var context = new EFDBContext())
                                 {
-                                    var inv = dbslot.CheckInventory(true);
-                                    if (inv.OutOfStock)
+                                    var dbslot = context.PlanogramSlots.Where(ps => ps.SlotNum == item.SlotNumbers[i]).FirstOrDefault();
+                                    // The stock check runs only for slots found in the planogram with
+                                    // a Par above zero.
+                                    if (dbslot != null && dbslot.Par > 0)
                                     {
-                                        message = $"Product {inv.POGSlotProduct?.Name} in slot {item.SlotNumbers[i]} is Out Of Stock";
-                                        this.SendActivityAlert("OutOfStock", message);
+                                        var inv = dbslot.CheckInventory(true);
+                                        if (inv.OutOfStock)
+                                        {
+                                            message = $"Product {inv.POGSlotProduct?.Name} in slot {item.SlotNumbers[i]} is Out Of Stock";
+                                            this.SendActivityAlert("OutOfStock", message);
+                                        }
                                     }
                                 }
+                            }
+                            catch (Exception exc)
+                            {
+                                logger.Error(exc, $"An exception was thrown while attempting to check the inventory of selection {item.SlotNumbers[i]}");
                             }
                             logger.Info($"Vend Result OK, selection {item.SlotNumbers[i]} sold for {item.Product.Price}");
                         }
@@ -547,7 +556,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                         Price = item.Product.Price,
                         ProductCode = item.Product.Code,
                         ProductName = item.Product.Name,
-                        ScannedBarcode = string.Join(',', item.SlotNumbers),
+                        ScannedBarcode = string.Join(',', item.SlotNumbers.Values),
                         Quantity = purchaseQTY
                     });
 
@@ -593,7 +602,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
             {
                 this.CloseDialog();
                 shoppingCartService.EmptyCart();
-                if (purchaseQTY > 0) 
+                if (sale.SaleItems.Any()) 
                 {
                     ShowVideo(false);
                     Task.Delay(1000);
