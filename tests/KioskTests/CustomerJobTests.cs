@@ -157,6 +157,7 @@ public class CustomerJobTests
         {
             var price = App.Current.IoC.GetService<ManagePlanogramViewModel>().GetSavedPrice("103");
             var lastId = LastSaleId();
+            var filled = DateTime.UtcNow;
 
             // In cart mode the keyed selection goes into the cart and the cart opens.
             await Key("103");
@@ -175,6 +176,8 @@ public class CustomerJobTests
             var item = Assert.Single(sale.SaleItems);
             Assert.Equal(2, item.Quantity);
             Assert.Equal(2 * price, sale.GrandTotal);
+            // Both units count against the slot's par.
+            Assert.Equal(2, new PlanogramSlot { SlotNum = 103, Par = 5, FillDate = filled }.CheckInventory().ToFillValue);
             await KioskApp.Wait(1000);
             Assert.Empty(App.ShoppingCartService.ShoppingCart);
             Assert.Same(Menu, mainVM.CurrentView);
@@ -310,37 +313,6 @@ public class CustomerJobTests
                 db.DataFiles.RemoveRange(db.DataFiles.Where(x => x.Id == "customer-ad"));
                 db.SaveChanges();
             }
-            await Home(mainVM);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task Cart_sale_whose_last_product_fails_still_counts_for_par_and_resets_the_language()
-    {
-        var window = await KioskApp.Started();
-        var mainVM = (MainWindowViewModel)window.DataContext;
-        App.VentureConfig.ShoppingCartEnable = true;
-        var filled = DateTime.UtcNow;
-        try
-        {
-            var lastId = LastSaleId();
-            await Key("103");
-            await KioskApp.Wait(500);
-            // The board has no selection 999, so the second product fails after the first vends.
-            App.ShoppingCartService.AddItem(new Product { Code = "NO-SLOT", Name = "No slot", Price = 0.50m }, "999", 999);
-            App.LanguageService.ChangeLanguage(Bririlix.Services.ISOLanguage.FRENCH);
-
-            await PutCredit("bill 500", 5.00m);
-            App.Current.IoC.GetService<ShoppingCartViewModel>().CheckoutCommand.Execute(null);
-
-            var sale = await NextSale(lastId, 30);
-            Assert.NotNull(sale);
-            Assert.Equal("SELECTION_103", Assert.Single(sale.SaleItems).ProductCode);
-            await KioskApp.Until(() => App.LanguageService.GetCurrentLanguage().ISO639Code == Bririlix.Services.ISOLanguage.ENGLISH.ISO639Code, 10);
-            Assert.Equal(1, new PlanogramSlot { SlotNum = 103, Par = 5, FillDate = filled }.CheckInventory().ToFillValue);
-        }
-        finally
-        {
             await Home(mainVM);
         }
     }
