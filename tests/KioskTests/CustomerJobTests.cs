@@ -271,6 +271,7 @@ public class CustomerJobTests
         {
             var price = App.Current.IoC.GetService<ManagePlanogramViewModel>().GetSavedPrice("103");
             var lastId = LastSaleId();
+            var filled = DateTime.UtcNow;
 
             // In cart mode the keyed selection goes into the cart and the cart opens.
             await Key("103");
@@ -289,6 +290,8 @@ public class CustomerJobTests
             var item = Assert.Single(sale.SaleItems);
             Assert.Equal(2, item.Quantity);
             Assert.Equal(2 * price, sale.GrandTotal);
+            // Both units count against the slot's par.
+            Assert.Equal(2, new PlanogramSlot { SlotNum = 103, Par = 5, FillDate = filled }.CheckInventory().ToFillValue);
             await KioskApp.Wait(1000);
             Assert.Empty(App.ShoppingCartService.ShoppingCart);
             Assert.Same(Menu, mainVM.CurrentView);
@@ -426,5 +429,22 @@ public class CustomerJobTests
             }
             await Home(mainVM);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Par_counts_only_the_sales_of_its_own_slot()
+    {
+        await KioskApp.Started();
+        var filled = DateTime.UtcNow;
+        using (var db = new EFDBContext())
+        {
+            foreach (var barcode in new[] { "10", "110" })
+                db.Sales.Add(new Sale { TransactionDate = DateTime.Now, SaleItems = [new SaleItem { ScannedBarcode = barcode, Quantity = 1 }] });
+            db.SaveChanges();
+        }
+
+        var status = new PlanogramSlot { SlotNum = 10, Par = 2, FillDate = filled }.CheckInventory();
+        Assert.Equal(1, status.ToFillValue);
+        Assert.False(status.OutOfStock);
     }
 }
