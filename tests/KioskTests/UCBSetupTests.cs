@@ -292,4 +292,154 @@ public class UCBSetupTests
         await KioskApp.Until(() => !main.DialogVisible);
         App.UCBMonitorService.Escrow();
     }
+
+    // Issue 19, drop sensors, events, hub, motor coupling and up front selections.
+
+    /// <summary>
+    /// A board service whose answers come from a function of the member name.
+    /// </summary>
+    public class FakeBoard : System.Reflection.DispatchProxy
+    {
+        private Func<string, object> answer;
+
+        public static UCBMonitorService.iUCBMonitorService Of(Func<string, object> answer)
+        {
+            var board = Create<UCBMonitorService.iUCBMonitorService, FakeBoard>();
+            ((FakeBoard)(object)board).answer = answer;
+            return board;
+        }
+
+        protected override object Invoke(System.Reflection.MethodInfo method, object[] args) => answer(method.Name);
+    }
+
+    [AvaloniaFact]
+    public async Task Drop_sensor_save_without_a_mode_changes_nothing()
+    {
+        var (main, hub) = await OpenHub();
+        hub.DropSensorsCommand.Execute(null);
+        var ds = await Screen<DropSensorViewModel>(main);
+        await KioskApp.Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 30);
+
+        ds.DropSensors.First(x => x.Selection == "101").ChangeModeCommand.Execute(null);
+        ds.ApplyToModeSelectCommand.Execute("3");
+        ds.SaveCommand.Execute(null);
+        await KioskApp.Wait(500);
+        Assert.True(ds.SelectModeVisible);
+        Assert.All(ds.DropSensors, x => Assert.Equal(x.OriginalState, x.DropSensorMode));
+        ds.CancelModeSelectCommand.Execute(null);
+        ds.CancelMainCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        await Home(main);
+    }
+
+    [AvaloniaFact]
+    public async Task Drop_sensor_load_and_save_failures_close_the_progress_dialog()
+    {
+        var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        string Message() => (main.DialogView as GeneralDialogViewModel)?.Message;
+
+        // A repeated selection and an empty settings reply.
+        var ds = new DropSensorViewModel(FakeBoard.Of(name => name switch
+        {
+            "GetSelections" => "101;102;101;",
+            "ChangeSetting" => throw new TimeoutException(),
+            _ => string.Empty
+        }), App.VentureConfig);
+        ds.LoadContent();
+        await KioskApp.Until(() => ds.DropSensors.Count > 0 && !main.DialogVisible, 15);
+        Assert.Equal(new[] { "101", "102" }, ds.DropSensors.Select(x => x.Selection));
+
+        ds.SetCurrentSelection(ds.DropSensors[0]);
+        ds.ModeSelectCommand.Execute("4");
+        ds.ApplyToModeSelectCommand.Execute("1");
+        ds.SaveCommand.Execute(null);
+        await KioskApp.Until(() => ds.DropSensors[0].DropSensorMode == 4);
+        ds.SaveChangesCommand.Execute(null);
+        await KioskApp.Until(() => Message() == "Drop Sensor Save Failed!");
+        ds.CloseDialog();
+        await KioskApp.Until(() => !main.DialogVisible);
+
+        // No selections, and a failed board call.
+        foreach (var board in new[] { FakeBoard.Of(name => string.Empty), FakeBoard.Of(name => throw new TimeoutException()) })
+        {
+            new DropSensorViewModel(board, App.VentureConfig).LoadContent();
+            await KioskApp.Until(() => Message() == "Drop Sensor Load Failed!");
+            ds.CloseDialog();
+            await KioskApp.Until(() => !main.DialogVisible);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Events_dialog_timer_refreshes_on_the_ui_thread()
+    {
+        var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        VM<OperatorMenuViewModel>().ShowUCBEvents();
+        var events = Assert.IsType<UCBEventsViewModel>(main.DialogView);
+        var onUIThread = new List<bool>();
+        void Changed(object s, System.ComponentModel.PropertyChangedEventArgs e) => onUIThread.Add(Avalonia.Threading.Dispatcher.UIThread.CheckAccess());
+        events.PropertyChanged += Changed;
+        await KioskApp.Until(() => onUIThread.Count > 0, 15);
+        events.PropertyChanged -= Changed;
+        Assert.All(onUIThread, Assert.True);
+        events.ExitCommand.Execute(null);
+        await KioskApp.Until(() => !main.DialogVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Hub_without_a_board_shows_communication_lost_and_stops_polling_when_left()
+    {
+        await KioskApp.Started();
+        var hub = new UCBHubViewModel(FakeBoard.Of(name => name == "get_Available" ? false : null), App.VentureConfig);
+        hub.LoadContent();
+        await KioskApp.Until(() => hub.MachineType != "Pending . . .", 10);
+        Assert.Equal(("COMMUNICATION LOST", "Unavailable"), (hub.MachineType, hub.UCBTime));
+
+        // Left while a refresh waits for the UI thread.
+        hub.LoadContent();
+        Thread.Sleep(3500);
+        hub.UnloadContent();
+        await KioskApp.Until(() => hub.MachineType != "Pending . . .", 10);
+        await KioskApp.Wait(200);
+        var timer = typeof(UCBHubViewModel).GetField("UCBUpdateTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        Assert.False(((System.Timers.Timer)timer.GetValue(hub)).Enabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Motor_coupling_shows_a_coupled_pair_and_uncouples_it()
+    {
+        var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
+        App.UCBMonitorService.ChangeSetting("set.motorCoupled.101", "1");
+        var mc = VM<MotorCouplingViewModel>();
+        VM<MainMenuViewModel>().ChangeView(mc);
+        await Screen<MotorCouplingViewModel>(main);
+        await KioskApp.Until(() => mc.MotorCouplings?.Count > 0 && !main.DialogVisible, 30);
+        App.UCBMonitorService.ChangeSetting("set.motorCoupled.101", "0");
+
+        MotorCouplingModel Tile(string selection) => mc.MotorCouplings.First(x => x.Selection == selection);
+        Assert.Equal((false, true, true, false),
+            (Tile("101").IsLeftConnectVisible, Tile("101").IsRightConnectVisible, Tile("102").IsLeftConnectVisible, Tile("102").IsRightConnectVisible));
+        mc.SelectCouplingCommand.Execute(Tile("101"));
+        Assert.Equal(0, Tile("101").CouplingValue);
+        Assert.False(Tile("101").IsRightConnectVisible || Tile("102").IsLeftConnectVisible);
+
+        mc.ExitCommand.Execute(null);
+        await Screen<UCBHubViewModel>(main);
+        await Home(main);
+    }
+
+    [AvaloniaFact]
+    public void Up_front_commands_bind_and_a_lone_selection_goes_back_to_0_0()
+    {
+        var vm = new UpFrontSelectionsViewModel();
+        var button = new Avalonia.Controls.Button { DataContext = vm };
+        button.Bind(Avalonia.Controls.Button.CommandProperty, new Avalonia.Data.Binding(nameof(vm.AddGroupCommand)));
+        Assert.Same(vm.AddGroupCommand, button.Command);
+
+        var group = vm.SelectionGroups[0];
+        group.AddToList("101");
+        group.AddToList("102");
+        group.RemoveFromList("102");
+        var left = Assert.Single(group.SelectionsAndPositions);
+        Assert.Equal((0, 0), (left.LinePosition, left.ColumnPosition));
+    }
 }

@@ -189,9 +189,8 @@ namespace Bririlix.ViewModels
                         progress = ((double)count++ / (double)total) * 100.0;
                         if (selection.Length >= 3) 
                         {
-                            // Add throws on a duplicate selection. That ends the whole load in the
-                            // catch below, with only the log entry to show for it.
-                            selDict.Add(selection, 0);
+                            // A duplicate selection is listed once.
+                            selDict.TryAdd(selection, 0);
                             procVM.SetDialog("Loading Selections" + Environment.NewLine + "Please Wait . . .", progress, false, false);
                             await Task.Delay(25);
                         }
@@ -234,21 +233,25 @@ namespace Bririlix.ViewModels
                                 }
                             }
                         }
-                        // Items are built only when the settings reply is non-empty, so an empty
-                        // reply leaves the list empty.
-                        ColumnCount = colCount;
-                        foreach (KeyValuePair<string, int> kvp in selDict)
-                        {
-                            DropSensors.Add(new DropSensorItem(kvp.Value, kvp.Key));
-                        }
-                        ShowModes();
-                        this.CloseDialog();
                     }
+                    // An empty settings reply leaves every selection at mode 0.
+                    ColumnCount = colCount;
+                    foreach (KeyValuePair<string, int> kvp in selDict)
+                    {
+                        DropSensors.Add(new DropSensorItem(kvp.Value, kvp.Key));
+                    }
+                    ShowModes();
+                    this.CloseDialog();
                 } 
+                else
+                {
+                    this.ShowDialog("Drop Sensor Load Failed!", 3000, MessageIcon.Error);
+                }
             }
             catch (Exception error)
             {
                 logger.Error(error, "Failed to load drop sensors");
+                this.ShowDialog("Drop Sensor Load Failed!", 3000, MessageIcon.Error);
             }
         }
 
@@ -341,17 +344,27 @@ namespace Bririlix.ViewModels
             // written, even if its mode is unchanged.
             total = DropSensors.Count;
             count = 0;
-            foreach (DropSensorItem item in DropSensors)
+            try
             {
-                progress = ((double)count++ / (double)total) * 100.0;
-                if (item.DropSensorMode != 0 || item.OriginalState != 0)
+                foreach (DropSensorItem item in DropSensors)
                 {
-                    // Settings are sent one at a time, each awaited before the next.
-                    await System.Threading.Tasks.Task.Factory.StartNew(() =>
+                    progress = ((double)count++ / (double)total) * 100.0;
+                    if (item.DropSensorMode != 0 || item.OriginalState != 0)
                     {
-                        ucbMonitorService.ChangeSetting("ds." + item.Selection, item.DropSensorMode.ToString());
-                    });
+                        // Settings are sent one at a time, each awaited before the next.
+                        await System.Threading.Tasks.Task.Factory.StartNew(() =>
+                        {
+                            ucbMonitorService.ChangeSetting("ds." + item.Selection, item.DropSensorMode.ToString());
+                        });
+                    }
                 }
+            }
+            catch (Exception error)
+            {
+                // The screen stays, with the changes, so the operator can save again.
+                logger.Error(error, "Failed to save drop sensors");
+                this.ShowDialog("Drop Sensor Save Failed!", 3000, MessageIcon.Error);
+                return;
             }
             procVM.SetDialog("Saving Changes" + Environment.NewLine + "Please Wait . . .", 100.0, false, false);
             await Task.Delay(1000);
@@ -420,6 +433,11 @@ namespace Bririlix.ViewModels
 
         private async void Save()
         {
+            // Save stays gray, and does nothing, until a mode and a scope are both chosen.
+            if (SelectedMode > 6 || ApplicationMode > 3)
+            {
+                return;
+            }
             SelectModeVisible = false;
             changed = 0;
             // This is the same list as DropSensors, not a copy, so items change in place.

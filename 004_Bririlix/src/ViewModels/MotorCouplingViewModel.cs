@@ -82,6 +82,8 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
     {
         ucbMonitorService = ucb;
         ventureConfig = config;
+        SelectCouplingCommand = new RelayCommand<MotorCouplingModel>(SelectCoupling);
+        ExitCommand = new RelayCommand(() => this.ChangeView(App.Current.IoC.GetService<UCBHubViewModel>()));
     }
 
     public void LoadContent() {
@@ -152,9 +154,8 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
                     // tile but still advance the progress count.
                     if (item.Length >= 3)
                     {
-                        // A duplicate selection makes Add throw, which ends the load in the catch
-                        // block below.
-                        selectionDict.Add(item, 0);
+                        // A duplicate selection gets one tile.
+                        selectionDict.TryAdd(item, 0);
                         procvm.SetDialog("Loading Motor Couplings" + Environment.NewLine + "Please Wait . . .", progress);
                         await Task.Delay(25);
                     }
@@ -205,7 +206,7 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
                             if (connectToNext)
                             {
                                 connectToNext = false;
-                                mcList.Add(new MotorCouplingModel(item.Key,item.Value,false,true));
+                                mcList.Add(new MotorCouplingModel(item.Key,item.Value,true,false));
                             }
                             else if (item.Value == 0)
                             {
@@ -215,13 +216,14 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
                             else if (item.Value == 1)
                             {
                                 connectToNext = true;
-                                mcList.Add(new MotorCouplingModel(item.Key, item.Value, true, false));
+                                mcList.Add(new MotorCouplingModel(item.Key, item.Value, false, true));
                             }
                         }
 
                         // Assigning a new collection raises the property change that rebinds the
                         // grid.
                         MotorCouplings = new ObservableCollection<MotorCouplingModel>(mcList);
+                        this.CloseDialog();
                     }
                     else
                     {
@@ -240,8 +242,8 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
         }
         catch (Exception ex)
         {
-            // Only logged here, so no failure message reaches the screen.
             logger.Error(ex, "Unable to get motor couplings");
+            LoadFailed();
         }
     }
 
@@ -315,10 +317,10 @@ public partial class MotorCouplingViewModel : ObservableObject, iViewModel
                 {
                     //Selected
                     mcList.Where(x => x.Selection.Equals(CurrentMotorCoupling.Selection)).ToList()
-                        .ForEach(x => { x.SetCoupling(modeChange, rightConnect: true); });
+                        .ForEach(x => { x.SetCoupling(modeChange, rightConnect: modeChange == 1); });
                     //Next selection
                     mcList.Where(x => x.Selection.Equals((selection + 1).ToString())).ToList()
-                        .ForEach(x => { x.SetCoupling(modeChange,leftConnect: true); });
+                        .ForEach(x => { x.SetCoupling(modeChange,leftConnect: modeChange == 1); });
 
                     // The same model instances are re-wrapped in a new collection so the view
                     // refreshes.

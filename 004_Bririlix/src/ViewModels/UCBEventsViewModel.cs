@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DeviceService.Devices;
@@ -71,11 +72,12 @@ namespace Bririlix.ViewModels
         }
 
         /// <summary>
-        /// Elapsed is raised on a thread-pool thread, not the UI thread.
+        /// Elapsed is raised on a thread-pool thread, not the UI thread, so Refresh is posted to the
+        /// UI thread, which owns the bound list and runs the Refresh button too.
         /// </summary>
         private void UpdateTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            Refresh();
+            Dispatcher.UIThread.Post(Refresh);
         }
 
         #endregion

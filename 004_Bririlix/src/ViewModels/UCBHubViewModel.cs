@@ -53,6 +53,7 @@ namespace Bririlix.ViewModels
 
         private System.Timers.Timer UCBUpdateTimer;
         private System.Timers.Timer initRequestTimer;
+        private volatile bool loaded;
 
         private static NLog.Logger logger = LogManager.GetLogger("UCB");
 
@@ -170,6 +171,7 @@ namespace Bririlix.ViewModels
 
 
             //  Give the software a chance to retrieve initial parameters from the UCB
+            loaded = true;
             initRequestTimer.Start();
         }
 
@@ -318,11 +320,25 @@ namespace Bririlix.ViewModels
                         //  Merchant Mode
                         MerchantModeEnabled = ventureConfig.MachineMode == UCBMachineMode.MERCHANT;
                     }
+                    else
+                    {
+                        //  No board: show the communication-lost result
+                        MachineType = rev.MachineId;
+                        FirmwareRevision = rev.FirmwareRelease;
+                        UCBBootVersion = UNAVAILABLE;
+                        UCBAssetID = UNAVAILABLE;
+                        DoorState = UNAVAILABLE;
+                        MotorCount = UNAVAILABLE;
+                        UCBTime = UNAVAILABLE;
+                    }
 
                 }, Avalonia.Threading.DispatcherPriority.Background);
 
-                //  Start the timers again
-                UCBUpdateTimer.Start();
+                //  Start the timers again, unless the view was unloaded meanwhile
+                if (loaded)
+                {
+                    UCBUpdateTimer.Start();
+                }
             }
             catch (Exception e)
             {
@@ -350,6 +366,7 @@ namespace Bririlix.ViewModels
 
         public void UnloadContent()
         {
+            loaded = false;
             initRequestTimer.Stop();
             UCBUpdateTimer.Stop();
         }

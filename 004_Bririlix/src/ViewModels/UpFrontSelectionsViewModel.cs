@@ -14,9 +14,9 @@ namespace Bririlix.ViewModels
         [ObservableProperty]
         private List<UpFrontSelectionGroup> selectionGroups;
 
-        public ICommand AddGroupCommand;
-        public ICommand SaveChangesCommand;
-        public ICommand CancelCommand;
+        public ICommand AddGroupCommand { get; private set; }
+        public ICommand SaveChangesCommand { get; private set; }
+        public ICommand CancelCommand { get; private set; }
 
         public UpFrontSelectionsViewModel() 
         { 
@@ -72,8 +72,8 @@ namespace Bririlix.ViewModels
         [ObservableProperty]
         private List<SelectionPosition> selectionsAndPositions;
 
-        public ICommand ModifyCommand;
-        public ICommand RemoveCommand;
+        public ICommand ModifyCommand { get; private set; }
+        public ICommand RemoveCommand { get; private set; }
 
         public UpFrontSelectionGroup(bool enabled, int id)
         {
@@ -116,7 +116,7 @@ namespace Bririlix.ViewModels
             // Removes every entry with this id, using ordinal string equality.
             SelectionsAndPositions.RemoveAll(item => item.SelectionId == selection);
 
-            if (SelectionsAndPositions.Count > 1)
+            if (SelectionsAndPositions.Count > 0)
             {
                 AdjustPositions();
             }
