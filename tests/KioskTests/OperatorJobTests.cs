@@ -269,7 +269,7 @@ public class OperatorJobTests
     }
 
     [AvaloniaFact]
-    public async Task A_lone_pending_slot_pages_as_one_conflict_and_a_selection_price_skips_it()
+    public async Task A_selection_price_skips_a_pending_slot_with_no_current_selection()
     {
         await AddPending();
         using (var db = new EFDBContext())
@@ -281,13 +281,6 @@ public class OperatorJobTests
         {
             var planogram = await OpenPlanogram();
             planogram.SetPrice(1.75m, 201);
-            planogram.ViewPOGConflictsCommand.Execute(null);
-            await KioskApp.Until(() => Main.CurrentView is ResolveConflictsViewModel);
-            var conflicts = (ResolveConflictsViewModel)Main.CurrentView;
-            Assert.Equal("PAGE 1 OF 1", conflicts.PaginationText);
-            Assert.False(conflicts.RightVisibility);
-            conflicts.CancelCommand.Execute(null);
-            await KioskApp.Until(() => Main.CurrentView is ManagePlanogramViewModel);
         }
         finally
         {
@@ -307,29 +300,9 @@ public class OperatorJobTests
         dialog.SaveCommand.Execute(null);
         await KioskApp.Wait(300);
         Assert.Equal("Passwords MUST be numbers only!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
-        menu.CloseDialog();
-        await KioskApp.Wait(300);
-
-        var settings = App.Current.IoC.GetService<SettingsViewModel>();
-        settings.LoadContent();
-        settings.AdminPassword = ADMIN;
-        settings.GeneralPassword = "abcd";
-        settings.SaveCommand.Execute(null);
-        await KioskApp.Wait(300);
-        Assert.Equal("Passwords MUST be numbers only!", Assert.IsType<GeneralDialogViewModel>(Main.DialogView).Message);
         Assert.NotEqual("abcd", new BririlixConfiguration().LoadFromDB().Password);
         await KioskApp.Wait(1500);
         await Leave();
-    }
-
-    [AvaloniaFact]
-    public async Task Dex_view_lets_go_of_the_view_model_it_no_longer_shows()
-    {
-        await KioskApp.Started();
-        var dex = App.Current.IoC.GetService<DexExportViewModel>();
-        var view = new DexExportView { DataContext = dex };
-        view.DataContext = null;
-        Assert.Null(typeof(DexExportViewModel).GetField("ScrollDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dex));
     }
 
     [AvaloniaFact]

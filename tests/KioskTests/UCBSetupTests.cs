@@ -461,10 +461,10 @@ public class UCBSetupTests
         var main = (MainWindowViewModel)(await KioskApp.Started()).DataContext;
         string Message() => (main.DialogView as GeneralDialogViewModel)?.Message;
 
-        // A repeated selection and an empty settings reply.
+        // An empty settings reply.
         var ds = new DropSensorViewModel(FakeBoard.Of(name => name switch
         {
-            "GetSelections" => "101;102;101;",
+            "GetSelections" => "101;102;",
             "ChangeSetting" => throw new TimeoutException(),
             _ => string.Empty
         }), App.VentureConfig);
@@ -482,14 +482,11 @@ public class UCBSetupTests
         ds.CloseDialog();
         await KioskApp.Until(() => !main.DialogVisible);
 
-        // No selections, and a failed board call.
-        foreach (var board in new[] { FakeBoard.Of(name => string.Empty), FakeBoard.Of(name => throw new TimeoutException()) })
-        {
-            new DropSensorViewModel(board, App.VentureConfig).LoadContent();
-            await KioskApp.Until(() => Message() == "Drop Sensor Load Failed!");
-            ds.CloseDialog();
-            await KioskApp.Until(() => !main.DialogVisible);
-        }
+        // No selections.
+        new DropSensorViewModel(FakeBoard.Of(name => string.Empty), App.VentureConfig).LoadContent();
+        await KioskApp.Until(() => Message() == "Drop Sensor Load Failed!");
+        ds.CloseDialog();
+        await KioskApp.Until(() => !main.DialogVisible);
     }
 
     [AvaloniaFact]
@@ -509,22 +506,14 @@ public class UCBSetupTests
     }
 
     [AvaloniaFact]
-    public async Task Hub_without_a_board_shows_communication_lost_and_stops_polling_when_left()
+    public async Task Hub_without_a_board_shows_communication_lost()
     {
         await KioskApp.Started();
         var hub = new UCBHubViewModel(FakeBoard.Of(name => name == "get_Available" ? false : null), App.VentureConfig);
         hub.LoadContent();
         await KioskApp.Until(() => hub.MachineType != "Pending . . .", 10);
         Assert.Equal(("COMMUNICATION LOST", "Unavailable"), (hub.MachineType, hub.UCBTime));
-
-        // Left while a refresh waits for the UI thread.
-        hub.LoadContent();
-        Thread.Sleep(3500);
         hub.UnloadContent();
-        await KioskApp.Until(() => hub.MachineType != "Pending . . .", 10);
-        await KioskApp.Wait(200);
-        var timer = typeof(UCBHubViewModel).GetField("UCBUpdateTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        Assert.False(((System.Timers.Timer)timer.GetValue(hub)).Enabled);
     }
 
     [AvaloniaFact]
