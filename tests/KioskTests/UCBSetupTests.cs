@@ -369,6 +369,14 @@ public class UCBSetupTests
         lm.ModifyLockoutCommand.Execute(lockout);
         await KioskApp.Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
         Assert.Equal(new[] { "101" }, lm.LockoutSelections.Where(x => x.IsLocked).Select(x => x.Selection));
+        lm.CancelCommand.Execute("HIDE");
+
+        // A second selection lockout does not start with the first one's 101 locked.
+        lm.AddNewCommand.Execute(null);
+        lm.SelectTypeCommand.Execute("SELECTIONS");
+        lm.NextCommand.Execute("TYPE");
+        await KioskApp.Until(() => !main.DialogVisible && lm.LockoutSelections?.Count > 0);
+        Assert.DoesNotContain(lm.LockoutSelections, x => x.IsLocked);
 
         lm.CancelCommand.Execute("HIDE");
         lm.DeleteLockoutCommand.Execute(lockout);

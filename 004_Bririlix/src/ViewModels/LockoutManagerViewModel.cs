@@ -931,8 +931,8 @@ namespace Bririlix.ViewModels
 
         /// <summary>
         /// Builds the full selection list from the controller with every entry unlocked. It then
-        /// marks as locked any selection listed in any selLockout entry, not only the current
-        /// lockout's. Callers do not await it, so the picker fills after they return.
+        /// marks as locked the selections of the current lockout that a selLockout entry lists.
+        /// Callers do not await it, so the picker fills after they return.
         /// </summary>
         private async void GetSelections()
         {
@@ -1021,7 +1021,8 @@ namespace Bririlix.ViewModels
                                     {
                                         foreach (var num in numbers)
                                         {
-                                            if (selectionDict.ContainsKey(num))
+                                            // Only the current lockout's own selections show as locked.
+                                            if (selectionDict.ContainsKey(num) && CurrentLockout?.Selections?.Any(x => x.Selection == num && x.IsLocked) == true)
                                             {
                                                 selectionDict[num] = true;                                                
                                             }
