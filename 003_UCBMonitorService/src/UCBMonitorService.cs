@@ -78,11 +78,12 @@ public class UCBMonitorService : iUCBMonitorService, iService
     /// </summary>
     private const int UCB_RETRY_INTERVAL = 900000;
 
-    /// <summary>
-    /// Also used as the price scale factor between decimal prices and board units, e.g. 1.25 is
-    /// sent as 125.
-    /// </summary>
     private const int MAX_EVENT_COUNT = 100;
+
+    /// <summary>
+    /// The price scale factor between decimal prices and board units, e.g. 1.25 is sent as 125.
+    /// </summary>
+    private const int PRICE_SCALE = 100;
 
     /// <summary>
     /// Reset to zero on every good poll, so only three consecutive failed restarts lead to the slow
@@ -595,9 +596,6 @@ public class UCBMonitorService : iUCBMonitorService, iService
     /// <param name="slotNum">Slot #</param>
     public SellResult? Sell(int slotNum, decimal? price)
     {
-        // Get the max event
-        var maxEventCount = MAX_EVENT_COUNT;
-
         var ucb = deviceService.GetDevice<iUCB>();
 
         Sell ucbCommand;
@@ -617,7 +615,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
         {
             // The price is sent in board units: 1.50 becomes 150, the same factor GetAllPrices
             // divides by.
-            ucbCommand = new Sell(slotNum.ToString(), (price * maxEventCount)?.ToString());
+            ucbCommand = new Sell(slotNum.ToString(), (price * PRICE_SCALE)?.ToString());
 
             if (ventureConfig.VerboseLoggingEnable == true)
             {
@@ -856,7 +854,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                         priceParam.Length > 1 &&
                         !priceParam[0].Contains("read"))
                     {
-                        prices.Add(priceParam[0], decimal.Parse(priceParam[1]) / MAX_EVENT_COUNT);
+                        prices.Add(priceParam[0], decimal.Parse(priceParam[1]) / PRICE_SCALE);
                     }
                 }
             }
