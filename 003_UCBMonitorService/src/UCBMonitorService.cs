@@ -330,7 +330,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                         }
 
                         // Request the display
-                        var displayResult = (UCBResponse?)ucb.SubmitCommand(new Key(string.Empty));
+                        var displayResult = ucb.SubmitCommand(new Key(string.Empty));
 
                         // Main display logic
                         if (displayResult != null && Display != displayResult.Response)
@@ -738,7 +738,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public void Escrow()
     {
         var ucb = deviceService.GetDevice<iUCB>();
-        var response = (UCBResponse?)ucb.SubmitCommand(new Escrow());
+        var response = ucb.SubmitCommand(new Escrow());
 
         if (ventureConfig.VerboseLoggingEnable == true)
         {
@@ -911,7 +911,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public string GetAllSettings()
     {
         var ucb = deviceService.GetDevice<iUCB>();
-        return ((UCBResponse?)ucb.SubmitCommand(new Read(null))).Response;
+        return ucb.SubmitCommand(new Read(null)).Response;
     }
 
     /// <summary>
@@ -920,7 +920,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public string GetSettingElement(string parameter)
     {
         var ucb = deviceService.GetDevice<iUCB>();
-        return ((UCBResponse?)ucb.SubmitCommand(new Read(parameter))).Response;
+        return ucb.SubmitCommand(new Read(parameter)).Response;
     }
 
     /// <summary>
@@ -929,7 +929,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     public string GetDex()
     {
         var ucb = deviceService.GetDevice<iUCB>();
-        return ((UCBResponse?)ucb.SubmitCommand(new Dex())).Response;
+        return ucb.SubmitCommand(new Dex()).Response;
     }
 
     /// <summary>
