@@ -91,7 +91,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
     /// </summary>
     private int retryAttempts;
 
-    private int rpcEvents;
+    private int priceChangeEvents;
     
     private string? temperature;
 
@@ -424,7 +424,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
         try
         {
             // Count is reset per batch; any remote price-change event in the batch raises the event.
-            rpcEvents = 0;
+            priceChangeEvents = 0;
 
             if (result?.Events != null && result?.Events.Count > 0)
             {
@@ -439,7 +439,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
 
                         if (item.Event == UCBEventTypes.EVENT_REMOTE_PRICE_CHANGE)
                         {
-                            rpcEvents = rpcEvents + 1;
+                            priceChangeEvents = priceChangeEvents + 1;
                         }
                     }
 
@@ -447,7 +447,7 @@ public class UCBMonitorService : iUCBMonitorService, iService
                     while (EventsQueue?.Count > MAX_EVENT_COUNT)
                         EventsQueue?.Dequeue();
 
-                    if (rpcEvents > 0)
+                    if (priceChangeEvents > 0)
                     {
                         PriceChangeReady = true;
                         UCBPricesChanged?.Invoke(this, EventArgs.Empty);
