@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Bririlix.Configuration;
-using UCBMonitorService;
 using DeviceService.Devices;
 
 namespace UCBMonitorService
