@@ -4,7 +4,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.ReactiveUI;
-using Avalonia.ReactiveUI;
 using DeviceService;
 using DeviceService.Devices;
 using Microsoft.Extensions.DependencyInjection;
