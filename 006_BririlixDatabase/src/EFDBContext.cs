@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using Bririlix.Database;
 
 namespace Bririlix.Database
 {
