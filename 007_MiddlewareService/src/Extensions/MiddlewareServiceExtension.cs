@@ -4,7 +4,7 @@ using System;
 
 namespace Bririlix.Extensions
 {
-    public static class MiddlewareServceExtension
+    public static class MiddlewareServiceExtension
     {
 		/// <summary>
 		/// Builds "?k1=v1&amp;k2=v2" with keys and values percent-escaped. An empty dictionary
