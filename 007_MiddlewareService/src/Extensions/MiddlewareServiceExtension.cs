@@ -10,13 +10,13 @@ namespace Bririlix.Extensions
 		/// Builds "?k1=v1&amp;k2=v2" with keys and values percent-escaped. An empty dictionary
 		/// gives an empty string rather than "?".
 		/// </summary>
-		public static string ToQueryString(this Dictionary<string, string> nvc)
+		public static string ToQueryString(this Dictionary<string, string> parameters)
 		{
 			var build = new StringBuilder();
-			bool notempty = true;
-			foreach (var kvp in nvc)
+			bool first = true;
+			foreach (var kvp in parameters)
 			{
-				if(!notempty)
+				if(!first)
 				{
 					build.Append("&");
 				}
@@ -26,7 +26,7 @@ namespace Bririlix.Extensions
                 }
 
                 build.AppendFormat("{0}={1}", Uri.EscapeDataString(kvp.Key), Uri.EscapeDataString(kvp.Value));
-                notempty = false;
+                first = false;
             }
             return build.ToString();
 		}
