@@ -54,7 +54,7 @@ namespace Bririlix.ViewModels
         private DateTime offlineMessageTimestamp = DateTime.Now;    // Tracks last message time
         private DateTime DTDefault;
 
-        private SystemInfoItemViewModel mdl;
+        private SystemInfoItemViewModel infoItem;
         private MainWindowViewModel mainVM;
         private ProcessingDialogViewModel processingVM;
         private GeneralDialogViewModel generalVM;
@@ -661,7 +661,7 @@ namespace Bririlix.ViewModels
             ip2 = false;
 
             index = 0;
-            mdl = null;
+            infoItem = null;
             IPID1 = Guid.NewGuid().ToString();
             IPID2 = Guid.NewGuid().ToString();
 
@@ -697,8 +697,8 @@ namespace Bririlix.ViewModels
             ucbItems.Add(new SystemInfoItemViewModel() { InfoText = "UCB Firmware Revision", InfoValue = "Loading . . .", ID = Guid.NewGuid().ToString(), WarningVisible = false, WarningMessage = WrongFirmware });
             infoItems.Add(new SystemInfoItemViewModel() { InfoText = "MAC Address", InfoValue = deviceService.GetMacAddress(), ID = Guid.NewGuid().ToString() });
 
-            var t1 = deviceService.GetIPAddress(false);
-            var t2 = deviceService.GetIPAddress(true);
+            var localIpTask = deviceService.GetIPAddress(false);
+            var wanIpTask = deviceService.GetIPAddress(true);
 
             infoItems.Add(new SystemInfoItemViewModel() { InfoText = "Local IP Address", InfoValue = WORKING, ID = IPID1 });
             infoItems.Add(new SystemInfoItemViewModel() { InfoText = "WAN IP Address", InfoValue = WORKING, ID = IPID2 });
@@ -714,26 +714,26 @@ namespace Bririlix.ViewModels
 
             while (DateTime.Now <= end)
             {
-                if (t1.IsCompleted && !ip1)
+                if (localIpTask.IsCompleted && !ip1)
                 {
                     index = infoItems.FindIndex(x => x.ID == IPID1);
 
                     if (index > 0)
                     {
-                        mdl = new SystemInfoItemViewModel() { InfoText = "Local IP Address", InfoValue = t1.Result, ID = IPID1 };
-                        infoItems[index] = mdl;
+                        infoItem = new SystemInfoItemViewModel() { InfoText = "Local IP Address", InfoValue = localIpTask.Result, ID = IPID1 };
+                        infoItems[index] = infoItem;
                     }
                     ip1 = true;
                 }
 
-                if (t2.IsCompleted && !ip2)
+                if (wanIpTask.IsCompleted && !ip2)
                 {
                     index = infoItems.FindIndex(x => x.ID == IPID2);
 
                     if (index > 0)
                     {
-                        mdl = new SystemInfoItemViewModel() { InfoText = "WAN IP Address", InfoValue = t2.Result, ID = IPID2 };
-                        infoItems[index] = mdl;
+                        infoItem = new SystemInfoItemViewModel() { InfoText = "WAN IP Address", InfoValue = wanIpTask.Result, ID = IPID2 };
+                        infoItems[index] = infoItem;
                     }
 
                     ip2 = true;
