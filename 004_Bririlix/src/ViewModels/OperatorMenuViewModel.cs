@@ -273,20 +273,20 @@ namespace Bririlix.ViewModels
             ucbItems = new List<SystemInfoItemViewModel>();
 
             offlineTimer = new System.Timers.Timer();
-            offlineTimer.Interval = (double)5000;	// 5 seconds
+            offlineTimer.Interval = 5000;	// 5 seconds
             offlineTimer.Elapsed += OnlineTimer_Elapsed;
 
             UCBUpdateTimer = new System.Timers.Timer();
-            UCBUpdateTimer.Interval = (double)5000;	// 5 seconds
+            UCBUpdateTimer.Interval = 5000;	// 5 seconds
             UCBUpdateTimer.Elapsed += UCBUpdateTimer_Elapsed;
 
             waitTimer = new System.Timers.Timer();
-            waitTimer.Interval = (double)6000;	// 6 seconds
+            waitTimer.Interval = 6000;	// 6 seconds
             waitTimer.AutoReset = false;
             waitTimer.Elapsed += WaitTimer_Elapsed;
 
             activityBlockTimer = new System.Timers.Timer();
-            activityBlockTimer.Interval = (double)ACTIVITY_DELAY; // 1 second
+            activityBlockTimer.Interval = ACTIVITY_DELAY; // 1 second
             activityBlockTimer.AutoReset = false;
             activityBlockTimer.Elapsed += ActivityBlockTimer_Elapsed;
 
@@ -295,7 +295,7 @@ namespace Bririlix.ViewModels
             resetAdminAccessTimer.Elapsed += ResetAdminAccessTimer_Elapsed;
 
             updateProgressTimer = new System.Timers.Timer();
-            updateProgressTimer.Interval = (double)10;	// .01 second
+            updateProgressTimer.Interval = 10;	// .01 second
             updateProgressTimer.AutoReset = true;
             updateProgressTimer.Elapsed += UpdateProgressTimer_Elapsed;
 
