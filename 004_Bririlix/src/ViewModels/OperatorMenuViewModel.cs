@@ -277,7 +277,7 @@ namespace Bririlix.ViewModels
             offlineTimer.Elapsed += OnlineTimer_Elapsed;
 
             UCBUpdateTimer = new System.Timers.Timer();
-            UCBUpdateTimer.Interval = 5000;	// 5 seconds
+            UCBUpdateTimer.Interval = UPDATE_INTERVAL;	// 5 seconds
             UCBUpdateTimer.Elapsed += UCBUpdateTimer_Elapsed;
 
             waitTimer = new System.Timers.Timer();
