@@ -670,28 +670,28 @@ namespace Bririlix.ViewModels
             sc.ResetShoppingCart();
         }
 
-        private void SwitchView(ChangeViewMessage obj)
+        private void SwitchView(ChangeViewMessage msg)
         {
             ResetTimers();
 
             // The main menu forces the window topmost and the operator menu releases it. Other
             // views leave the setting unchanged.
-            if (obj.ViewModel.GetType() == typeof(MainMenuViewModel))
+            if (msg.ViewModel.GetType() == typeof(MainMenuViewModel))
             {
                 SetTopMost(true);
             }
-            else if (obj.ViewModel.GetType() == typeof(OperatorMenuViewModel))
+            else if (msg.ViewModel.GetType() == typeof(OperatorMenuViewModel))
             {
                 SetTopMost(false);
             }
 
-            if (obj.ViewModel != null)
+            if (msg.ViewModel != null)
             {
                 // A request for the view type already showing is ignored, so it is not unloaded
                 // and reloaded.
-                if (CurrentView.GetType() != obj.ViewModel.GetType())
+                if (CurrentView.GetType() != msg.ViewModel.GetType())
                 {
-                    SwitchView(obj.ViewModel);
+                    SwitchView(msg.ViewModel);
                 }
             }
         }
