@@ -450,10 +450,10 @@ namespace Bririlix.ViewModels
         {
             if (Program.IsRunningInLinux())
             {
-                var mmvm = App.Current.IoC.GetService<MainWindowViewModel>();
+                var mainWindowVM = App.Current.IoC.GetService<MainWindowViewModel>();
                 // Drops the kiosk window's topmost state so the external keyboard and network
                 // editor windows can show above it.
-                mmvm!.SetTopMost(false);
+                mainWindowVM!.SetTopMost(false);
                 if (KeyboardVisible)
                 {
                     // Hide the Onboard Keyboard to allow the nm-app to open
