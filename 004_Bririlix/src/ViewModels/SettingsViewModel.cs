@@ -295,7 +295,7 @@ namespace Bririlix.ViewModels
             if (Program.IsRunningInLinux())
             {
                 // The cast truncates, so a slider value of 47.8 sets the sink to 47%.
-                var monitorInstance = ShellHelper.Bash($"pactl set-sink-volume 0 {(int)SystemVolume}%");
+                ShellHelper.Bash($"pactl set-sink-volume 0 {(int)SystemVolume}%");
             }
         }
 
@@ -315,7 +315,7 @@ namespace Bririlix.ViewModels
                 // thread.
                 await Task.Factory.StartNew(() =>
                 {
-                    var result = ShellHelper.Bash($"ffplay ~/Venture/net8.0/Sounds/CreativeWelcome.wav -autoexit -nodisp");
+                    ShellHelper.Bash($"ffplay ~/Venture/net8.0/Sounds/CreativeWelcome.wav -autoexit -nodisp");
                 });
             }
         }
@@ -404,7 +404,7 @@ namespace Bririlix.ViewModels
                     {
                         // The trailing & backgrounds onboard so that Bash returns instead of
                         // waiting for the keyboard process to exit.
-                        var result = ShellHelper.Bash("onboard &");
+                        ShellHelper.Bash("onboard &");
                     });
                 }
             }
