@@ -20,16 +20,16 @@ namespace Bririlix.Extensions {
         private static DialogTimeout dt;
         private static MessageIcon icon;
 
-        public static void ChangeView(this iViewModel mdl, ObservableObject msg)
+        public static void ChangeView(this iViewModel vm, ObservableObject viewModel)
         {
-            messenger.Send(new ChangeViewMessage() { ViewModel = msg });
+            messenger.Send(new ChangeViewMessage() { ViewModel = viewModel });
         }
 
         /// <summary>
         /// Timeout is passed as milliseconds in DialogTimeout. With no icon given, passing an
         /// exception selects Error; otherwise Info is used.
         /// </summary>
-        public static void ShowDialog(this iViewModel mdl, string msg, int timeout = 3000, MessageIcon displayIcon = null, List<DialogButton> btns = null, Exception ex = null)
+        public static void ShowDialog(this iViewModel vm, string msg, int timeout = 3000, MessageIcon displayIcon = null, List<DialogButton> btns = null, Exception ex = null)
         {
             dt = new DialogTimeout() { Timeout = timeout };
 
@@ -57,24 +57,24 @@ namespace Bririlix.Extensions {
             }
         }
 
-        public static void ShowDialog(this iViewModel mdl, ObservableObject viewModel, int timeout = 3000)
+        public static void ShowDialog(this iViewModel vm, ObservableObject viewModel, int timeout = 3000)
         {
             dt = new DialogTimeout() { Timeout = timeout };
             messenger.Send(new DialogWindowMessage() { UserControl = viewModel, DialogTimeout = dt });
         }
 
-        public static void ActivityDetected(this iViewModel mdl)
+        public static void ActivityDetected(this iViewModel vm)
         {
             messenger.Send(new ActivityMessage());
         }
 
 
-        public static void SendActivityAlert(this iViewModel mdl, string subject, string body)
+        public static void SendActivityAlert(this iViewModel vm, string subject, string body)
         {
             messenger.Send(new ActivityAlertMessage() { Subject = subject, Body = body });
         }
 
-        public static void SendImportExportMessage(this iViewModel mdl, ImportExportOperation operation)
+        public static void SendImportExportMessage(this iViewModel vm, ImportExportOperation operation)
         {
             messenger.Send(new ImportExportMessage() { Operation = operation });
         }
@@ -82,7 +82,7 @@ namespace Bririlix.Extensions {
         /// <summary>
         /// Sends a DialogWindowMessage with neither UserControl nor DialogTimeout set.
         /// </summary>
-        public static void CloseDialog(this iViewModel mdl)
+        public static void CloseDialog(this iViewModel vm)
         {
             messenger.Send(new DialogWindowMessage());
         }
