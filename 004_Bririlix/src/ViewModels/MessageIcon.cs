@@ -1,3 +1,0 @@
-namespace Bririlix.ViewModels
-{
-}
