@@ -1,28 +1,3 @@
-using Avalonia.Collections;
-using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Chrome;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.Input;
-using DeviceService;
-using LibVLCSharp.Shared;
-using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using NLog;
-using ReactiveUI;
-using System.Buffers.Text;
-using System.ComponentModel.DataAnnotations;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Reactive;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using UCBMonitorService;
-using Bririlix.Configuration;
-using Bririlix.Database;
-using Bririlix.Views;
-using Window = Avalonia.Controls.Window;
-
 namespace Bririlix.ViewModels
 {
     /// <summary>
