@@ -5,7 +5,7 @@ namespace DeviceService.Devices
         /// <summary>
         /// Values are implicit and sequential from zero, so numeric codes depend on declaration
         /// order; inserting or reordering members shifts every later value, e.g.
-        /// EVENT_UNKNOWN_ID_40 is 40 only because thirty-nine members precede it.
+        /// EVENT_UNKNOWN_ID_40 is 40 only because forty members precede it.
         /// </summary>
         EVENT_NULL = 0,
         EVENT_POWER_UP,
