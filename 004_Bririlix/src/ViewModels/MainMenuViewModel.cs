@@ -241,15 +241,15 @@ namespace Bririlix.ViewModels {
             waitTimer.AutoReset = false;
             waitTimer.Elapsed += WaitTimer_Elapsed;
 
-            bannerTimer = new Timer(30000);
+            bannerTimer = new Timer(THIRTY_SECONDS);
             bannerTimer.AutoReset = false;
             bannerTimer.Elapsed += BannerTimer_Elapsed;
 
-            ucbOnlineTimer = new Timer(10000);
+            ucbOnlineTimer = new Timer(TEN_SECONDS);
             ucbOnlineTimer.AutoReset = false;
             ucbOnlineTimer.Elapsed += UcbOnlineTimer_Elapsed;
 
-            selectionDisplayTimer = new Timer(5000);
+            selectionDisplayTimer = new Timer(FIVE_SECONDS);
             selectionDisplayTimer.AutoReset = false;
             selectionDisplayTimer.Elapsed += SelectionDisplayTimer_Elapsed;
 
@@ -267,12 +267,12 @@ namespace Bririlix.ViewModels {
             // Releases ADAVendEngaged after 10 s if no price message arrives.
             ADAVendTimer = new Timer();
             ADAVendTimer.AutoReset = false;
-            ADAVendTimer.Interval = 10000;
+            ADAVendTimer.Interval = TEN_SECONDS;
             ADAVendTimer.Elapsed += ADAVendTimer_Elapsed;
 
             PriceSyncDebounceTimer = new Timer();
             PriceSyncDebounceTimer.AutoReset = false;
-            PriceSyncDebounceTimer.Interval = 10000;
+            PriceSyncDebounceTimer.Interval = TEN_SECONDS;
             PriceSyncDebounceTimer.Elapsed += PriceSyncDebounceTimer_Elapsed;
 
             // Touchscreen Selection Commands
