@@ -1122,9 +1122,9 @@ namespace Bririlix.ViewModels {
                             PlanogramSlot planogramSlot = db.PlanogramSlots.Where(x => x.SlotNum == selection).FirstOrDefault() ?? null;
 
                             if (planogramSlot != null && planogramSlot.Par > 0) {
-                                var iSClass = PARInventoryExtension.CheckInventory(planogramSlot, true);
-                                if (iSClass.OutOfStock) {
-                                    this.SendActivityAlert("OutOfStock", $"Product {iSClass.POGSlotProduct?.Name} in slot {selection} is Out Of Stock");
+                                var inventoryStatus = PARInventoryExtension.CheckInventory(planogramSlot, true);
+                                if (inventoryStatus.OutOfStock) {
+                                    this.SendActivityAlert("OutOfStock", $"Product {inventoryStatus.POGSlotProduct?.Name} in slot {selection} is Out Of Stock");
                                 }
                             }
 
