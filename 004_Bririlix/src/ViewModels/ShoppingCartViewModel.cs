@@ -372,14 +372,14 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
 
     private void AddItem(ShoppingCartItemModel item)
     {
-        var qty = 0;
-        // The quantity passed is the Value of the first SlotNumbers entry, and 0 when the item has
+        var slotNum = 0;
+        // The slot number passed is the Value of the first SlotNumbers entry, and 0 when the item has
         // no slots.
         if (item.SlotNumbers.Any())
         {
-            qty = item.SlotNumbers.FirstOrDefault().Value;
+            slotNum = item.SlotNumbers.FirstOrDefault().Value;
         }
-        shoppingCartService.AddItem(item.Product, item.ScannedBarcode, qty);
+        shoppingCartService.AddItem(item.Product, item.ScannedBarcode, slotNum);
         UpdateCart();
     }
 
