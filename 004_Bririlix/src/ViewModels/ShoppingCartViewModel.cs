@@ -562,9 +562,9 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
 
                     //calc grand total
                     grandTotal = 0.00M;
-                    foreach (var sellit in sale.SaleItems)
+                    foreach (var saleItem in sale.SaleItems)
                     {
-                        grandTotal += (sellit.Price * sellit.Quantity);
+                        grandTotal += (saleItem.Price * saleItem.Quantity);
                     }
                     sale.GrandTotal = grandTotal;
                 }
@@ -619,16 +619,16 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                 }
             });
         }
-        catch (Exception us)
+        catch (Exception ex)
         {
             if (selections.Any())
             {
                 var products = string.Join(",", selections.Select(x => x.Product.Name).ToList());
-                logger.Error(us, $"Vending failed out for one or more of these products: {products}");
+                logger.Error(ex, $"Vending failed out for one or more of these products: {products}");
             }
             else
             {
-                logger.Error(us, "Vending failed");
+                logger.Error(ex, "Vending failed");
             }
         }
         vending = false;
