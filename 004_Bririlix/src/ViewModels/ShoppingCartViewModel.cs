@@ -357,7 +357,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
             {
                 // The card surcharge is TieredPricingFee read as cents and added per unit. For
                 // example, a fee of 25 on a 1.50 item gives 1.75, and two units give 3.50.
-                creditTotal += (item.Product.Price + ((decimal)ventureConfig.TieredPricingFee / 100m)) * item.Quantity;
+                creditTotal += (item.Product.Price + (ventureConfig.TieredPricingFee / 100m)) * item.Quantity;
             }
             CreditTotalValue = creditTotal;
         }
@@ -443,7 +443,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
         grandTotal = 0.00M;
         // DoVends still runs after its caller continues, so vending stays true until every
         // selection has been tried. ResetShoppingCart relies on that flag.
-        creditPrice = (decimal)ventureConfig.TieredPricingFee;
+        creditPrice = ventureConfig.TieredPricingFee;
 
         //setup our sale, in case some vends fail we'll save the portion that's successful
         var sale = new Sale()
