@@ -115,12 +115,11 @@ namespace Bririlix.ViewModels
         }
         public void UnloadContent()
         {
-            decimal rounded = 0.00m;
             // Clear out the values on exit
-            AvailableCredit = rounded;
+            AvailableCredit = 0.00m;
             // Only the amounts are zeroed. Visibility flags stay as they are until the next
             // SetDialog resets them.
-            GrandTotalValue = CreditTotalValue = rounded;
+            GrandTotalValue = CreditTotalValue = 0.00m;
         }
 
         #endregion iViewModel Methods
