@@ -53,7 +53,7 @@ namespace Bririlix.ViewModels
             AvailableCredit = 0.00m;
             // "c" formats with the current culture's currency, e.g. 5.5 shows as "$5.50" under
             // en-US.
-            FundsText = FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
+            FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
             CancelCommand = new RelayCommand(Cancel);
         }
 
