@@ -53,7 +53,7 @@ namespace Bririlix.ViewModels
             AvailableCredit = 0.00m;
             // "c" formats with the current culture's currency, e.g. 5.5 shows as "$5.50" under
             // en-US.
-            FundsText = FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
+            FundsText = (languageService.GetValue(LanguageEntry.CREDIT, false) + ": " + AvailableCredit.ToString("c"));
             CancelCommand = new RelayCommand(Cancel);
         }
 
@@ -115,12 +115,11 @@ namespace Bririlix.ViewModels
         }
         public void UnloadContent()
         {
-            decimal rounded = 0.00m;
             // Clear out the values on exit
-            AvailableCredit = rounded;
+            AvailableCredit = 0.00m;
             // Only the amounts are zeroed. Visibility flags stay as they are until the next
             // SetDialog resets them.
-            GrandTotalValue = CreditTotalValue = rounded;
+            GrandTotalValue = CreditTotalValue = 0.00m;
         }
 
         #endregion iViewModel Methods

@@ -357,7 +357,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
             {
                 // The card surcharge is TieredPricingFee read as cents and added per unit. For
                 // example, a fee of 25 on a 1.50 item gives 1.75, and two units give 3.50.
-                creditTotal += (item.Product.Price + ((decimal)ventureConfig.TieredPricingFee / 100m)) * item.Quantity;
+                creditTotal += (item.Product.Price + (ventureConfig.TieredPricingFee / 100m)) * item.Quantity;
             }
             CreditTotalValue = creditTotal;
         }
@@ -372,14 +372,14 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
 
     private void AddItem(ShoppingCartItemModel item)
     {
-        var qty = 0;
-        // The quantity passed is the Value of the first SlotNumbers entry, and 0 when the item has
+        var slotNum = 0;
+        // The slot number passed is the Value of the first SlotNumbers entry, and 0 when the item has
         // no slots.
         if (item.SlotNumbers.Any())
         {
-            qty = item.SlotNumbers.FirstOrDefault().Value;
+            slotNum = item.SlotNumbers.FirstOrDefault().Value;
         }
-        shoppingCartService.AddItem(item.Product, item.ScannedBarcode, qty);
+        shoppingCartService.AddItem(item.Product, item.ScannedBarcode, slotNum);
         UpdateCart();
     }
 
@@ -443,7 +443,7 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
         grandTotal = 0.00M;
         // DoVends still runs after its caller continues, so vending stays true until every
         // selection has been tried. ResetShoppingCart relies on that flag.
-        creditPrice = (decimal)ventureConfig.TieredPricingFee;
+        creditPrice = ventureConfig.TieredPricingFee;
 
         //setup our sale, in case some vends fail we'll save the portion that's successful
         var sale = new Sale()
@@ -562,9 +562,9 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
 
                     //calc grand total
                     grandTotal = 0.00M;
-                    foreach (var sellit in sale.SaleItems)
+                    foreach (var saleItem in sale.SaleItems)
                     {
-                        grandTotal += (sellit.Price * sellit.Quantity);
+                        grandTotal += (saleItem.Price * saleItem.Quantity);
                     }
                     sale.GrandTotal = grandTotal;
                 }
@@ -619,16 +619,16 @@ public partial class ShoppingCartViewModel : ObservableObject, iViewModel
                 }
             });
         }
-        catch (Exception us)
+        catch (Exception ex)
         {
             if (selections.Any())
             {
                 var products = string.Join(",", selections.Select(x => x.Product.Name).ToList());
-                logger.Error(us, $"Vending failed out for one or more of these products: {products}");
+                logger.Error(ex, $"Vending failed out for one or more of these products: {products}");
             }
             else
             {
-                logger.Error(us, "Vending failed");
+                logger.Error(ex, "Vending failed");
             }
         }
         vending = false;
