@@ -139,7 +139,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
     private int currentRow = 0, currentRowNumber, totalRows, sel, count, result;
     private decimal adjustment, PriceResult;
 
-    private String spc, productCode, productName;
+    private String newLine, productCode, productName;
     private string? response, message, revision, revStr;
     private String[]? returnedSelections;
     private Boolean CancelCurrentTask, TaskFailed, AllPricesAvailable;
@@ -208,7 +208,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
         ToFillText = "To Fill:";
         ExportText = "EXPORT PLANOGRAM";
         LoadStatusText = "Loading Please Wait . . .";
-        spc = Environment.NewLine;
+        newLine = Environment.NewLine;
         FillRowVisibility = false;
         WorkingVisibility = false;
         ApplyPogVisibility = false;
@@ -366,7 +366,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
             }),
             new DialogButton(DialogButtonType.CANCEL, null)
         };
-        this.ShowDialog($"insert a usb drive{spc}{spc}with the label set to VENTURE", 30000, null, buttons);
+        this.ShowDialog($"insert a usb drive{newLine}{newLine}with the label set to VENTURE", 30000, null, buttons);
     }
 
     private async void HandleOperationRequest(ImportExportMessage msg)
@@ -437,7 +437,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                         Directory.CreateDirectory(tempMedia);
                         Directory.CreateDirectory(zipPath);
 
-                        processingVM.SetDialog($"Mounting USB Drive{spc}{spc}to {drivePath}", false, false);
+                        processingVM.SetDialog($"Mounting USB Drive{newLine}{newLine}to {drivePath}", false, false);
                         // mount prints nothing on success, so any output at all is treated as a
                         // failed mount.
                         result = (testing ? String.Empty : ShellHelper.Bash("sudo mount " + ShellQuote(drive) + " " + ShellQuote(drivePath) + " 2>&1"));
@@ -531,7 +531,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                 // count++ is read before it increments, so the first record
                                 // reports 0 percent.
                                 progress = ((double)count++ / (double)total) * 100.0F;
-                                processingVM.SetDialog($"Product records exported{spc}{spc}{index++}", progress, true, false);
+                                processingVM.SetDialog($"Product records exported{newLine}{newLine}{index++}", progress, true, false);
                                 await Task.Delay(updateDelay);
                             }
 
@@ -562,7 +562,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     });
 
                                 progress = ((double)count++ / (double)total) * 100.0F;
-                                processingVM.SetDialog($"selection records exported{spc}{spc}{index++}", progress, true, false);
+                                processingVM.SetDialog($"selection records exported{newLine}{newLine}{index++}", progress, true, false);
                                 await Task.Delay(updateDelay);
                             }
 
@@ -596,7 +596,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     });
 
                                 progress = ((double)count++ / (double)total) * 100.0F;
-                                processingVM.SetDialog($"product image records exported{spc}{spc}{index++}", progress, true, false);
+                                processingVM.SetDialog($"product image records exported{newLine}{newLine}{index++}", progress, true, false);
                                 await Task.Delay(updateDelay);
                             }
 
@@ -654,7 +654,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     });
 
                                 progress = ((double)count++ / (double)total) * 100.0F;
-                                processingVM.SetDialog($"advertisements exported{spc}{spc}{index++}", progress, true, false);
+                                processingVM.SetDialog($"advertisements exported{newLine}{newLine}{index++}", progress, true, false);
                                 await Task.Delay(updateDelay);
                             }
 
@@ -691,7 +691,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
                                     progress = ((double)count++ / (double)total) * 100.0F;
                                     this.ActivityDetected();
-                                    processingVM.SetDialog($"Media exported{spc}{spc}{index++} of {productImages.Count()}", progress, true, false);
+                                    processingVM.SetDialog($"Media exported{newLine}{newLine}{index++} of {productImages.Count()}", progress, true, false);
                                     await Task.Delay(updateDelay);
                                 }
                             }
@@ -736,7 +736,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
                                     progress = ((double)count++ / (double)total) * 100.0F;
                                     this.ActivityDetected();
-                                    processingVM.SetDialog($"Advertisements media exported{spc}{spc}{index++} of {promotionList.Count()}", progress, false, false);
+                                    processingVM.SetDialog($"Advertisements media exported{newLine}{newLine}{index++} of {promotionList.Count()}", progress, false, false);
                                     await Task.Delay(updateDelay);
                                 }
                             }
@@ -866,7 +866,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     {
                                         generalVM = App.Current.IoC.GetService<GeneralDialogViewModel>();
                                         this.ShowDialog(generalVM, 10000);
-                                        generalVM.SetDialog($"completed successfully!{spc}you can now remove your USB flash drive", MessageIcon.Info);
+                                        generalVM.SetDialog($"completed successfully!{newLine}you can now remove your USB flash drive", MessageIcon.Info);
                                     }
                                 }
                             }
