@@ -137,7 +137,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
 
     private char[] digits;
     private int currentRow = 0, currentRowNumber, totalRows, sel, count, result;
-    private decimal adjustment, PriceResult;
+    private decimal adjustment, selectionPrice;
 
     private String newLine, productCode, productName;
     private string? response, message, revision, revStr;
@@ -991,7 +991,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
         }
 
         LoadSuccess = true;
-        PriceResult = new decimal(0.00);
+        selectionPrice = new decimal(0.00);
 
         try
         {
@@ -1097,7 +1097,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     // GetValueOrDefault gives 0 for a selection missing from the
                                     // bulk reply. Such a selection is priced at 0, not the 9.00
                                     // default.
-                                    PriceResult = allPrices.GetValueOrDefault(s);
+                                    selectionPrice = allPrices.GetValueOrDefault(s);
                                     ucbPriceResult = new PriceResult() { Amount = allPrices.GetValueOrDefault(s) };
                                     // Add throws if the board lists a selection twice. The outer
                                     // catch then marks the whole load as failed.
