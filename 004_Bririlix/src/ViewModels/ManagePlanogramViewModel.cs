@@ -617,7 +617,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                     break;
                                 }
 
-                                // The mp4 choice here and the numeric PlacementType cases in the
+                                // The mp4 choice here and the PlacementType cases in the
                                 // advertisement media pass decide separately which files are
                                 // video. Keep the two in step, or a record will name a file with
                                 // the wrong extension.
@@ -722,9 +722,9 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                                         {
                                             switch (promo.PlacementType)
                                             {
-                                                case 4:
-                                                case 7:
-                                                case 8:
+                                                case (int)AdvertisementTypes.CarouselVideo:
+                                                case (int)AdvertisementTypes.SplitScreenVideoSmall:
+                                                case (int)AdvertisementTypes.SplitScreenVideoLarge:
                                                     SaveBytesToFile(data.Data, tempMedia + "/", data.Id, "video");
                                                     break;
                                                 default:
