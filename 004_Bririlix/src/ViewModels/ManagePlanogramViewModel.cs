@@ -480,7 +480,7 @@ public partial class ManagePlanogramViewModel : ObservableObject, iViewModel
                             // pass and once for their media pass. For example, 10 products, 20
                             // slots, 5 images and 2 ads give 10 + 20 + 10 + 4 = 44 steps.
                             int total = products.Count + pog.Count + (productImages.Count * 2) + (promotions.Count * 2);
-                            double progress = (double)0;
+                            double progress = 0;
                             await Task.Delay(taskDelay);
 
                             //Products Export
