@@ -216,33 +216,33 @@ namespace Bririlix.ViewModels
                 await Task.Run(async () =>
                 {
                     //find the drive
-                    string x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_A);
+                    string output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_A);
                     // foundDrive is set before each probe. If all three probes come back empty it
                     // is left as DRIVE_C, which is why the not-found branch clears it.
                     foundDrive = DRIVE_A;
-                    if (string.IsNullOrEmpty(x))
+                    if (string.IsNullOrEmpty(output))
                     {
-                        x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_B);
+                        output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_B);
                         foundDrive = DRIVE_B;
                     }
-                    if (string.IsNullOrEmpty(x))
+                    if (string.IsNullOrEmpty(output))
                     {
-                        x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_C);
+                        output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_C);
                         foundDrive = DRIVE_C;
                     }
-                    if (!string.IsNullOrEmpty(x))
+                    if (!string.IsNullOrEmpty(output))
                     {
                         //Drive Found - load it
-                        x = DeviceService.ShellHelper.Bash("ls " + MEDIA_FOLDER);
-                        if (!x.Contains(USB_FOLDER))
+                        output = DeviceService.ShellHelper.Bash("ls " + MEDIA_FOLDER);
+                        if (!output.Contains(USB_FOLDER))
                         {
                             DeviceService.ShellHelper.Bash("sudo mkdir /media/" + USB_FOLDER);
                         }
                         DeviceService.ShellHelper.Bash("sudo mount " + foundDrive + " /media/" + USB_FOLDER + "/");
                         // The mount command's own output is not checked. Grepping the mount table
                         // is what confirms the drive is now mounted.
-                        x = DeviceService.ShellHelper.Bash("mount | grep " + foundDrive);
-                        if (!string.IsNullOrEmpty(x))
+                        output = DeviceService.ShellHelper.Bash("mount | grep " + foundDrive);
+                        if (!string.IsNullOrEmpty(output))
                         {
                             //get files
                             ShowProcessing($"Found USB Drive{System.Environment.NewLine}Loading Compatible Files{System.Environment.NewLine}Please Wait . . .", 3000);
