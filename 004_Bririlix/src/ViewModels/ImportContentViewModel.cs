@@ -859,7 +859,7 @@ namespace Bririlix.ViewModels
                             // One GUID links Advertisement.DataFileGuid to DataFile.Id. Both rows
                             // go in with the same SaveChanges.
                             string fileGuid = System.Guid.NewGuid().ToString();
-                            var st = AdvertisementTypes.Screensaver;
+                            var adType = AdvertisementTypes.Screensaver;
                             if (item.Type == FileItemType.IMAGE)
                             {
                                 //convert to data                               
@@ -873,14 +873,14 @@ namespace Bririlix.ViewModels
                                         data = ms.ToArray();
                                     }
                                     var size = ImageDisplay.Size;
-                                    st = size.Width > size.Height ? AdvertisementTypes.MenuBarImage : AdvertisementTypes.Screensaver; //random location
+                                    adType = size.Width > size.Height ? AdvertisementTypes.MenuBarImage : AdvertisementTypes.Screensaver; //random location
                                 }
                             }
                             else if (item.Type == FileItemType.MOVIE)
                             {
                                 //convert the movie file to a byte array
                                 data = FileToByteArray(ROOT_FOLDER + TEMP_FOLDER + item.FileName.Trim());
-                                st = AdvertisementTypes.CarouselVideo;
+                                adType = AdvertisementTypes.CarouselVideo;
                             }
                             if (data != null)
                             {
@@ -888,9 +888,9 @@ namespace Bririlix.ViewModels
                                 Advertisement ad = new Advertisement()
                                 {
                                     DataFileGuid = fileGuid,
-                                    ScreenSaver = st != AdvertisementTypes.MenuBarImage,
-                                    FullScreen = st != AdvertisementTypes.MenuBarImage,
-                                    AdvertisementType = st,
+                                    ScreenSaver = adType != AdvertisementTypes.MenuBarImage,
+                                    FullScreen = adType != AdvertisementTypes.MenuBarImage,
+                                    AdvertisementType = adType,
                                     Description = item.FileName,
                                 };
                                 DataFile file = new DataFile()
