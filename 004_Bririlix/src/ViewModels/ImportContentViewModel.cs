@@ -986,7 +986,6 @@ namespace Bririlix.ViewModels
                 for (int i = 0; i < FileList.Count; i++) {
                     if (FileList[i].Selected && !FileList[i].Completed)
                     {
-                        var item = FileList[i];
                         FileList[i].Completed = true;
                         break;
                     }
