@@ -89,7 +89,7 @@ namespace Bririlix.ViewModels
         private string foundDrive;
         private string response;
         private string filePath;
-        private string machineType;
+        private string machineId;
         private string[] linesOfDex;
         private int loadPos;
 
@@ -210,7 +210,7 @@ namespace Bririlix.ViewModels
                     }
                 });
 
-                machineType = rev.MachineId;
+                machineId = rev.MachineId;
 
                 // Partitions are probed in the order sda1, sdb1, sdc1, and the first one fdisk
                 // lists is used. foundDrive is set before each probe, so it only names a found
@@ -254,9 +254,9 @@ namespace Bririlix.ViewModels
                     {
                         dt = DateTime.Now;
 
-                        if (!string.IsNullOrEmpty(machineType))
+                        if (!string.IsNullOrEmpty(machineId))
                         {
-                            FileName = machineType;
+                            FileName = machineId;
                         }
                         else
                         {
