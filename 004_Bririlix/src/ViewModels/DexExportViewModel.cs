@@ -125,7 +125,7 @@ namespace Bririlix.ViewModels
             CancelCommand = new RelayCommand(Cancel);
 
             SaveToDriveCommand = new RelayCommand(SaveDexFile);
-            CancelSaveCommand = new RelayCommand(CancelLoad);
+            CancelSaveCommand = new RelayCommand(CancelSave);
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace Bririlix.ViewModels
         /// <summary>
         /// Cancelling the save also unmounts the drive and removes the temp folder.
         /// </summary>
-        private void CancelLoad()
+        private void CancelSave()
         {
             ButtonsEnabled = false;
             SaveDexVisible = false;
