@@ -8,19 +8,14 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.IO;
 using System.Reflection;
-using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 using UCBMonitorService;
 using Bririlix.Configuration;
 using Bririlix.Extensions;
 using NLog;
 using System.Linq;
-using System.Linq.Expressions;
-using System.ComponentModel.Design;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using System.ComponentModel.DataAnnotations;
 using MiddlewareService.Models;
 
 namespace Bririlix.ViewModels
