@@ -62,7 +62,7 @@ namespace Bririlix.Extensions {
         /// </summary>
         public static Bitmap GetProductImageSource(this ProductImage productImage)
         {
-            Bitmap imgBytes = null;
+            Bitmap bitmap = null;
 
             if (productImage != null)
             {
@@ -74,7 +74,7 @@ namespace Bririlix.Extensions {
                         // returns null.
                         using (MemoryStream ms = new MemoryStream(db.DataFiles.Where(x => x.Id == productImage.DataFileId).FirstOrDefault().Data))
                         {
-                            imgBytes = new Bitmap(ms);
+                            bitmap = new Bitmap(ms);
                         }    
                     }
                 }
@@ -84,7 +84,7 @@ namespace Bririlix.Extensions {
                 }
             }
 
-            return imgBytes;
+            return bitmap;
         }
 
         /// <summary>
