@@ -102,7 +102,7 @@ namespace Bririlix.Extensions {
                 {
                     using (EFDBContext db = new EFDBContext())
                     {
-                        var exists = db.ProductImages.Include("DataFile").ToList()
+                        var missingFromImport = db.ProductImages.Include("DataFile").ToList()
                                     .GroupJoin(
                                         productImages,
                                         pi => new { pi.ProductCode, pi.ImageType },
@@ -115,10 +115,10 @@ namespace Bririlix.Extensions {
                                     .Select(x => x.d.pi)
                                     .ToList();
 
-                        if (exists.Any())
+                        if (missingFromImport.Any())
                         {
-                            db.DataFiles.RemoveRange(exists.Where(x => x.DataFile != null).Select(x => x.DataFile));
-                            db.ProductImages.RemoveRange(exists);
+                            db.DataFiles.RemoveRange(missingFromImport.Where(x => x.DataFile != null).Select(x => x.DataFile));
+                            db.ProductImages.RemoveRange(missingFromImport);
                             db.SaveChanges();
                         }
 
