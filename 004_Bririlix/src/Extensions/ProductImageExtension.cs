@@ -62,7 +62,7 @@ namespace Bririlix.Extensions {
         /// </summary>
         public static Bitmap GetProductImageSource(this ProductImage productImage)
         {
-            Bitmap imgBytes = null;
+            Bitmap bitmap = null;
 
             if (productImage != null)
             {
@@ -74,7 +74,7 @@ namespace Bririlix.Extensions {
                         // returns null.
                         using (MemoryStream ms = new MemoryStream(db.DataFiles.Where(x => x.Id == productImage.DataFileId).FirstOrDefault().Data))
                         {
-                            imgBytes = new Bitmap(ms);
+                            bitmap = new Bitmap(ms);
                         }    
                     }
                 }
@@ -84,7 +84,7 @@ namespace Bririlix.Extensions {
                 }
             }
 
-            return imgBytes;
+            return bitmap;
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace Bririlix.Extensions {
                 {
                     using (EFDBContext db = new EFDBContext())
                     {
-                        var exists = db.ProductImages.Include("DataFile").ToList()
+                        var missingFromImport = db.ProductImages.Include("DataFile").ToList()
                                     .GroupJoin(
                                         productImages,
                                         pi => new { pi.ProductCode, pi.ImageType },
@@ -115,10 +115,10 @@ namespace Bririlix.Extensions {
                                     .Select(x => x.d.pi)
                                     .ToList();
 
-                        if (exists.Any())
+                        if (missingFromImport.Any())
                         {
-                            db.DataFiles.RemoveRange(exists.Where(x => x.DataFile != null).Select(x => x.DataFile));
-                            db.ProductImages.RemoveRange(exists);
+                            db.DataFiles.RemoveRange(missingFromImport.Where(x => x.DataFile != null).Select(x => x.DataFile));
+                            db.ProductImages.RemoveRange(missingFromImport);
                             db.SaveChanges();
                         }
 

@@ -8,19 +8,14 @@ using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.IO;
 using System.Reflection;
-using Timer = System.Timers.Timer;
 using System.Threading.Tasks;
 using UCBMonitorService;
 using Bririlix.Configuration;
 using Bririlix.Extensions;
 using NLog;
 using System.Linq;
-using System.Linq.Expressions;
-using System.ComponentModel.Design;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
-using System.ComponentModel.DataAnnotations;
 using MiddlewareService.Models;
 
 namespace Bririlix.ViewModels
@@ -89,7 +84,7 @@ namespace Bririlix.ViewModels
         private string foundDrive;
         private string response;
         private string filePath;
-        private string machineType;
+        private string machineId;
         private string[] linesOfDex;
         private int loadPos;
 
@@ -125,7 +120,7 @@ namespace Bririlix.ViewModels
             CancelCommand = new RelayCommand(Cancel);
 
             SaveToDriveCommand = new RelayCommand(SaveDexFile);
-            CancelSaveCommand = new RelayCommand(CancelLoad);
+            CancelSaveCommand = new RelayCommand(CancelSave);
         }
 
         /// <summary>
@@ -210,7 +205,7 @@ namespace Bririlix.ViewModels
                     }
                 });
 
-                machineType = rev.MachineId;
+                machineId = rev.MachineId;
 
                 // Partitions are probed in the order sda1, sdb1, sdc1, and the first one fdisk
                 // lists is used. foundDrive is set before each probe, so it only names a found
@@ -254,9 +249,9 @@ namespace Bririlix.ViewModels
                     {
                         dt = DateTime.Now;
 
-                        if (!string.IsNullOrEmpty(machineType))
+                        if (!string.IsNullOrEmpty(machineId))
                         {
-                            FileName = machineType;
+                            FileName = machineId;
                         }
                         else
                         {
@@ -394,7 +389,7 @@ namespace Bririlix.ViewModels
         /// <summary>
         /// Cancelling the save also unmounts the drive and removes the temp folder.
         /// </summary>
-        private void CancelLoad()
+        private void CancelSave()
         {
             ButtonsEnabled = false;
             SaveDexVisible = false;

@@ -216,33 +216,33 @@ namespace Bririlix.ViewModels
                 await Task.Run(async () =>
                 {
                     //find the drive
-                    string x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_A);
+                    string output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_A);
                     // foundDrive is set before each probe. If all three probes come back empty it
                     // is left as DRIVE_C, which is why the not-found branch clears it.
                     foundDrive = DRIVE_A;
-                    if (string.IsNullOrEmpty(x))
+                    if (string.IsNullOrEmpty(output))
                     {
-                        x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_B);
+                        output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_B);
                         foundDrive = DRIVE_B;
                     }
-                    if (string.IsNullOrEmpty(x))
+                    if (string.IsNullOrEmpty(output))
                     {
-                        x = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_C);
+                        output = DeviceService.ShellHelper.Bash("sudo fdisk -l | grep " + DRIVE_C);
                         foundDrive = DRIVE_C;
                     }
-                    if (!string.IsNullOrEmpty(x))
+                    if (!string.IsNullOrEmpty(output))
                     {
                         //Drive Found - load it
-                        x = DeviceService.ShellHelper.Bash("ls " + MEDIA_FOLDER);
-                        if (!x.Contains(USB_FOLDER))
+                        output = DeviceService.ShellHelper.Bash("ls " + MEDIA_FOLDER);
+                        if (!output.Contains(USB_FOLDER))
                         {
                             DeviceService.ShellHelper.Bash("sudo mkdir /media/" + USB_FOLDER);
                         }
                         DeviceService.ShellHelper.Bash("sudo mount " + foundDrive + " /media/" + USB_FOLDER + "/");
                         // The mount command's own output is not checked. Grepping the mount table
                         // is what confirms the drive is now mounted.
-                        x = DeviceService.ShellHelper.Bash("mount | grep " + foundDrive);
-                        if (!string.IsNullOrEmpty(x))
+                        output = DeviceService.ShellHelper.Bash("mount | grep " + foundDrive);
+                        if (!string.IsNullOrEmpty(output))
                         {
                             //get files
                             ShowProcessing($"Found USB Drive{System.Environment.NewLine}Loading Compatible Files{System.Environment.NewLine}Please Wait . . .", 3000);
@@ -859,7 +859,7 @@ namespace Bririlix.ViewModels
                             // One GUID links Advertisement.DataFileGuid to DataFile.Id. Both rows
                             // go in with the same SaveChanges.
                             string fileGuid = System.Guid.NewGuid().ToString();
-                            var st = AdvertisementTypes.Screensaver;
+                            var adType = AdvertisementTypes.Screensaver;
                             if (item.Type == FileItemType.IMAGE)
                             {
                                 //convert to data                               
@@ -873,14 +873,14 @@ namespace Bririlix.ViewModels
                                         data = ms.ToArray();
                                     }
                                     var size = ImageDisplay.Size;
-                                    st = size.Width > size.Height ? AdvertisementTypes.MenuBarImage : AdvertisementTypes.Screensaver; //random location
+                                    adType = size.Width > size.Height ? AdvertisementTypes.MenuBarImage : AdvertisementTypes.Screensaver; //random location
                                 }
                             }
                             else if (item.Type == FileItemType.MOVIE)
                             {
                                 //convert the movie file to a byte array
                                 data = FileToByteArray(ROOT_FOLDER + TEMP_FOLDER + item.FileName.Trim());
-                                st = AdvertisementTypes.CarouselVideo;
+                                adType = AdvertisementTypes.CarouselVideo;
                             }
                             if (data != null)
                             {
@@ -888,9 +888,9 @@ namespace Bririlix.ViewModels
                                 Advertisement ad = new Advertisement()
                                 {
                                     DataFileGuid = fileGuid,
-                                    ScreenSaver = st != AdvertisementTypes.MenuBarImage,
-                                    FullScreen = st != AdvertisementTypes.MenuBarImage,
-                                    AdvertisementType = st,
+                                    ScreenSaver = adType != AdvertisementTypes.MenuBarImage,
+                                    FullScreen = adType != AdvertisementTypes.MenuBarImage,
+                                    AdvertisementType = adType,
                                     Description = item.FileName,
                                 };
                                 DataFile file = new DataFile()
@@ -986,7 +986,6 @@ namespace Bririlix.ViewModels
                 for (int i = 0; i < FileList.Count; i++) {
                     if (FileList[i].Selected && !FileList[i].Completed)
                     {
-                        var item = FileList[i];
                         FileList[i].Completed = true;
                         break;
                     }
