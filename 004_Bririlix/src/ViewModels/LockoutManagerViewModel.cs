@@ -245,9 +245,8 @@ namespace Bririlix.ViewModels
                     // shows 40%.
                     total = ucbLockouts.Count - 1;
 
-                    foreach (var ip in ucbLockouts)
+                    foreach (var item in ucbLockouts)
                     {
-                        var item = ip;
                         if (item.Length > 0)
                         {
                             progress = (((double)count / (double)total) * 100);
@@ -377,9 +376,8 @@ namespace Bririlix.ViewModels
 
                         total = ucbLockouts.Count - 1;
 
-                        foreach (var ip in ucbLockouts)
+                        foreach (var item in ucbLockouts)
                         {
-                            var item = ip;
 
                             if (item.Length > 0)
                             {
@@ -970,7 +968,7 @@ namespace Bririlix.ViewModels
                     total = ucbLockouts.Count - 1;
                     count = 0;
 
-                    foreach (var lock_out in ucbLockouts)
+                    foreach (var selection in ucbLockouts)
                     {
                         // count also advances for entries that are skipped, so the last entry
                         // reaches count = total and shows 100%.
@@ -978,9 +976,9 @@ namespace Bririlix.ViewModels
 
                         // Entries shorter than three characters are skipped. A repeated entry
                         // makes Dictionary.Add throw, which ends the load in the catch.
-                        if (lock_out.Length >= 3)
+                        if (selection.Length >= 3)
                         {
-                            selectionDict.Add(lock_out, false);
+                            selectionDict.Add(selection, false);
 
                             procVM.SetDialog("Loading Selections" + Environment.NewLine + "Please Wait . . .", progress, false, false);
                             await Task.Delay(25);
@@ -1001,9 +999,8 @@ namespace Bririlix.ViewModels
                         index = 0;
                         total = ucbLockouts.Count - 1;
 
-                        foreach (var lock_out in ucbLockouts)
+                        foreach (var item in ucbLockouts)
                         {
-                            var item = lock_out;
 
                             if (item.Length > 0)
                             {
