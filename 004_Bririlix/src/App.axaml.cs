@@ -64,61 +64,61 @@ namespace Bririlix
 
         private static readonly NLog.Logger logger = LogManager.GetLogger("VENTURE");
 
-        public static IBrush BannerBackground = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294943488u), (double)1);
+        public static IBrush BannerBackground = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294943488u), 1);
 
-        public static IBrush BannerForeground = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967295u), (double)1);
+        public static IBrush BannerForeground = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967295u), 1);
 
-        public static IBrush Black = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283256143u), (double)1);
+        public static IBrush Black = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283256143u), 1);
 
-        public static IBrush Blue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4280051365u), (double)1);
+        public static IBrush Blue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4280051365u), 1);
 
-        public static IBrush BlueFill = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4293653497u), (double)1);
+        public static IBrush BlueFill = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4293653497u), 1);
 
-        public static IBrush BlueLine = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4281633214u), (double)1);
+        public static IBrush BlueLine = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4281633214u), 1);
             
-        public static IBrush ComplementBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4281579763u), (double)1);
+        public static IBrush ComplementBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4281579763u), 1);
 
-        public static IBrush ComplementPurple = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290642041u), (double)1);
+        public static IBrush ComplementPurple = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290642041u), 1);
 
-        public static IBrush Cyan = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283946481u), (double)1);
+        public static IBrush Cyan = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283946481u), 1);
 
-        public static IBrush DarkBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4280037465u), (double)1);
+        public static IBrush DarkBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4280037465u), 1);
 
-        public static IBrush DarkGray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4282466370u), (double)1);
+        public static IBrush DarkGray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4282466370u), 1);
 
-        public static IBrush DarkOrange = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290076677u), (double)1);
+        public static IBrush DarkOrange = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290076677u), 1);
 
-        public static IBrush Gray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4286611584u), (double)1);
+        public static IBrush Gray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4286611584u), 1);
 
-        public static IBrush GrayAlternate = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4291612367u), (double)1);
+        public static IBrush GrayAlternate = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4291612367u), 1);
 
-        public static IBrush GrayBorder = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4289374890u), (double)1);
+        public static IBrush GrayBorder = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4289374890u), 1);
 
-        public static IBrush GrayBrush = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4285953914u), (double)1);
+        public static IBrush GrayBrush = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4285953914u), 1);
 
-        public static IBrush GrayFill = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4293717485u), (double)1);
+        public static IBrush GrayFill = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4293717485u), 1);
 
-        public static IBrush GrayLine = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4285361777u), (double)1);
+        public static IBrush GrayLine = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4285361777u), 1);
 
-        public static IBrush GrayOutline = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283980123u), (double)1);
+        public static IBrush GrayOutline = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4283980123u), 1);
 
-        public static IBrush Green = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4278238789u), (double)1);
+        public static IBrush Green = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4278238789u), 1);
 
-        public static IBrush LightBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4282953688u), (double)1);
+        public static IBrush LightBlue = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4282953688u), 1);
             
-        public static IBrush LightGray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290230715u), (double)1);
+        public static IBrush LightGray = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4290230715u), 1);
 
-        public static IBrush LightGrayADA = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4288849063u), (double)1);
+        public static IBrush LightGrayADA = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4288849063u), 1);
 
-        public static IBrush LightGrayBrush = new SolidColorBrush(Avalonia.Media.Colors.LightSlateGray, (double)1);
+        public static IBrush LightGrayBrush = new SolidColorBrush(Avalonia.Media.Colors.LightSlateGray, 1);
 
-        public static IBrush Orange = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294143539u), (double)1);
+        public static IBrush Orange = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294143539u), 1);
 
-        public static IBrush SystemBlack = new SolidColorBrush(Avalonia.Media.Colors.Black, (double)1);
+        public static IBrush SystemBlack = new SolidColorBrush(Avalonia.Media.Colors.Black, 1);
             
-        public static IBrush White = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967295u), (double)1);
+        public static IBrush White = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967295u), 1);
 
-        public static IBrush Yellow = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967040u), (double)1);
+        public static IBrush Yellow = new SolidColorBrush(Avalonia.Media.Color.FromUInt32(4294967040u), 1);
 
         public static Uri SelectionGif;
 
