@@ -202,12 +202,12 @@ namespace Bririlix.Models
 			// tile with no selection or no product, get an error message instead of the dialog.
 			if (CurrentSelection?.SlotNum > 100 && CurrentProduct != null)
             {
-                MachineRowCol d = GetLocation();
+                MachineRowCol location = GetLocation();
 				pcvm = App.Current.IoC.GetService<PriceChangeDialogViewModel>();
 				ViewModelExtension.ShowDialog(this, pcvm, 120000);
                 // The dialog is filled in after it is shown, using the current product's price as
                 // its starting value.
-                pcvm.SetDialog(CurrentSelection.SlotNum, d.Row, CurrentProduct.Price);
+                pcvm.SetDialog(CurrentSelection.SlotNum, location.Row, CurrentProduct.Price);
             } else
             {
 				ViewModelExtension.ShowDialog(this, "Unable to set price." + Environment.NewLine + "There was an issue looking up the selection.", 3000, MessageIcon.Error, null, null);
