@@ -84,10 +84,10 @@ public partial class MainWindow : Window
     private void HandleShutdown()
     {
         // This kills every process named mplayer on the machine, not only ones this app started.
-        Process[] p = Process.GetProcessesByName("mplayer");
-        foreach(Process v in p)
+        Process[] mplayers = Process.GetProcessesByName("mplayer");
+        foreach(Process mplayer in mplayers)
         {
-            v.Kill();
+            mplayer.Kill();
         }
 
         if (Program.VideoViewer is not null)
