@@ -17,7 +17,7 @@ namespace Bririlix.Services
             if (value is string str)
             {
                 // ToUpper uses the current culture, not the culture argument.
-                return str.ToString().ToUpper();
+                return str.ToUpper();
             }
 
             return value;
