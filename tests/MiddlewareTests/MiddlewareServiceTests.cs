@@ -25,6 +25,9 @@ public class MiddlewareServiceTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The service's timer passes block pool threads on their HTTP calls, and the stand-in runs in
+        // this process: with the default two threads it could wait on itself.
+        ThreadPool.SetMinThreads(32, 32);
         Directory.CreateDirectory(Path.Combine(store, "Media"));
         portal = PortalStandIn.Program.Build(["--urls", "http://127.0.0.1:0", "--store", store, "--api-key", KEY, "--Logging:LogLevel:Default=Warning"]);
         await portal.StartAsync();
