@@ -389,8 +389,10 @@ public class CustomerJobTests
         }
     }
 
-    [AvaloniaFact]
-    public async Task Screen_saver_shows_the_adverts_of_the_database_and_leaves_on_touch()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Screen_saver_shows_the_adverts_of_the_database_and_leaves_on_touch(bool fullScreen)
     {
         var window = await KioskApp.Started();
         var mainVM = (MainWindowViewModel)window.DataContext;
@@ -401,7 +403,7 @@ public class CustomerJobTests
         {
             db.DataFiles.Add(new DataFile { Id = "customer-ad", Data = png, Created = DateTime.Now, LastAccessed = DateTime.Now });
             // Id -1 puts it ahead of any advert already stored, so it is the first one shown.
-            db.Advertisements.Add(new Advertisement { Id = -1, AdvertisementType = AdvertisementTypes.Screensaver, ScreenSaver = true, Title = "Ad", Description = "Test", DataFileGuid = "customer-ad", LastUpdatedUtc = DateTime.UtcNow });
+            db.Advertisements.Add(new Advertisement { Id = -1, AdvertisementType = AdvertisementTypes.Screensaver, ScreenSaver = true, FullScreen = fullScreen, Title = "Ad", Description = "Test", DataFileGuid = "customer-ad", LastUpdatedUtc = DateTime.UtcNow });
             db.SaveChanges();
         }
         try
@@ -414,6 +416,12 @@ public class CustomerJobTests
             Assert.True(screenSaverVM.AdImageVisible);
             Assert.False(screenSaverVM.FullAdImageVisible);
             Assert.NotNull(screenSaverVM.AdImage);
+            // A full-screen advert with text shows its own image, at full size, under the text.
+            if (fullScreen)
+            {
+                Assert.Same(screenSaverVM.FullAdImage, screenSaverVM.AdImage);
+                Assert.Equal(800, screenSaverVM.AdImageWidth);
+            }
 
             screenSaverVM.StopCommand.Execute(null);
             await KioskApp.Wait(500);

@@ -462,6 +462,7 @@ namespace Bririlix.ViewModels
                 }
                 else
                 {
+                    this.AdImage = img;
                     this.FullAdImageVisible = false;
                     this.AdImageVisible = true;
                     SlideTextVisible = false;
